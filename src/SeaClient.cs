@@ -469,7 +469,7 @@ public partial class SeaClient : MonoBehaviour
     uint inputSeq;
     float rudderWanted;
     bool wantDockToggle;
-    Screen_ screen = Screen_.Playing;
+    Screen_ screen = Screen_.Login;
     uint myId;
     CaptainMsg captain;
 

@@ -1,0 +1,104 @@
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// Issue 3: accounts over https and the link over wss, against the stand-in server.
+public class LinkTests : IClassFixture<ServerFixture>
+{
+    readonly ServerFixture srv;
+    public LinkTests(ServerFixture s) { srv = s; }
+
+    [Fact]
+    public void LogIn()
+    {
+        srv.Captain("anna");
+        string s = Play.Game("wait 0.3\ntype 2 anna\ntype 3 12345\nwait 0.1\nscreen\ntype 3 wrongpass\nwait 0.1\nclick Войти\nwait 1\nscreen\n"
+            + "type 3 secret1\nwait 0.1\nclick Войти\nwait 2\nscreen", srv.Host);
+        string[] shots = s.Split("label: Пираты");
+        Assert.Contains("button (disabled): Войти", shots[1]);
+        Assert.Contains("label: Неверный логин или пароль", shots[2]);
+        Assert.Contains("label: Кэп anna", shots.Last());
+        Assert.Equal(srv.Game.PlayerOf("anna").Id, Sea.Get<uint>("myId"));
+    }
+
+    [Fact]
+    public void RegisterChecksNickAndMail()
+    {
+        string s = Play.Game("wait 0.3\nclick Создать капитана\nwait 0.1\ntype 2 newbie\ntype 3 secret1\ntype 4 Ab\ntype 5 a@b\nwait 0.1\nscreen\n"
+            + "type 4 Абордаж\ntype 5 ab\nwait 0.1\nscreen\ntype 5 a@b\nwait 0.1\nclick Создать капитана\nwait 2\nscreen", srv.Host);
+        string[] shots = s.Split("label: Пираты");
+        Assert.Contains("button (disabled): Создать капитана", shots[1]);
+        Assert.Contains("button (disabled): Создать капитана", shots[2]);
+        Assert.Contains("label: Абордаж", s);
+        Assert.Equal("Абордаж", srv.Game.PlayerOf("newbie").Nick);
+    }
+
+    [Fact]
+    public void ResetPasswordBothSteps()
+    {
+        srv.Captain("rita");
+        string s = Play.Game("wait 0.3\ntype 2 rita\nwait 0.1\nclick Забыли пароль?\nwait 0.1\nclick Запросить код\nwait 1\nscreen", srv.Host);
+        Assert.Contains("Код выдаёт администратор игры", s);
+        string code = srv.Game.ResetCodes.First(c => c.Value == "rita").Key;
+        s = Engine.Run($"type 1 {code}\ntype 2 newpass1\nwait 0.1\nclick Сменить пароль\nwait 1\nscreen\nclick Войти\nwait 2\nscreen");
+        Assert.Contains("label: Пароль сменён — можно входить.", s);
+        Assert.Equal("newpass1", srv.Game.Accounts["rita"].Password);
+        Assert.NotEqual(0u, Sea.Get<uint>("myId"));
+    }
+
+    [Fact]
+    public void RememberMeThenLogOut()
+    {
+        srv.Captain("mira");
+        Play.Game("wait 0.3\ntype 2 mira\ntype 3 secret1\nwait 0.1\nclick Войти\nwait 1.5", srv.Host);
+        string s = Play.Again("wait 2\nscreen", srv.Host);
+        Assert.DoesNotContain("label: Пароль", s);
+        Assert.Equal(srv.Game.PlayerOf("mira").Id, Sea.Get<uint>("myId"));
+        s = Engine.Run("press f1\nwait 0.2\nclick Выйти из учётки\nwait 2\nscreen");
+        Assert.Contains("field 2: mira", s);
+        Assert.DoesNotContain(srv.Game.Tokens.Values, a => a.Login == "mira");
+    }
+
+    [Fact]
+    public void LinkCare()
+    {
+        srv.Captain("lena");
+        string s = Play.Game("wait 0.3\ntype 2 lena\ntype 3 secret1\nwait 0.1\nclick Войти\nwait 3\nscreen", srv.Host);
+        Assert.Matches(new Regex(@"в море   \d+ мс"), s);
+        var p = srv.Game.PlayerOf("lena");
+        var first = p.Conn;
+        lock (srv.Game.Gate) first.Drop();
+        s = Engine.Run("wait 3");
+        Assert.Contains("Связь восстановлена", s);
+        Assert.NotSame(first, p.Conn);
+        Assert.Equal(first.Token, p.Conn.Token);
+        srv.Game.Logout(new() { ["token"] = p.Conn.Token });
+        s = Engine.Run("wait 1\nscreen");
+        Assert.Contains("label: Сеанс истёк — войдите снова.", s);
+    }
+
+    [Fact]
+    public void OtherProtocolVersionAsksForUpdate()
+    {
+        srv.Captain("olga");
+        srv.Game.Version = 2;
+        try
+        {
+            string s = Play.Game("wait 0.3\ntype 2 olga\ntype 3 secret1\nwait 0.1\nclick Войти\nwait 2\nscreen", srv.Host);
+            Assert.Contains("label: Игра устарела: сервер работает по другой версии. Обновите клиент.", s);
+        }
+        finally { srv.Game.Version = 1; }
+    }
+}
+
+/// The game's own state of the last run, for checks the screen print does not show.
+static class Sea
+{
+    /// Commands that log a captain made by ServerFixture.Captain in and wait for the sea.
+    public static string Enter(string login) => $"wait 0.3\ntype 2 {login}\ntype 3 secret1\nwait 0.1\nclick Войти\nwait 1.5\n";
+
+    public static T Get<T>(string field) =>
+        (T)typeof(SeaClient).GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(Play.Client);
+}

@@ -1,0 +1,129 @@
+using System.Linq;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// Issue 5: окно порта — по закладке на заведение, у причала стенда сервера.
+public class PortTests : IClassFixture<ServerFixture>
+{
+    readonly ServerFixture srv;
+    public PortTests(ServerFixture s) { srv = s; }
+
+    const string Enter = "wait 0.3\ntype 2 {0}\ntype 3 secret1\npress enter\nwait 2\npress e\nwait 0.5\n";
+
+    /// Свой капитан входит, швартуется у ближнего причала, жмёт M и выполняет команды ("; " — пауза); в конце — screen.
+    string Docked(string login, string commands)
+    {
+        srv.Captain(login);
+        return Play.Game(string.Format(Enter, login) + "press m\nwait 0.3\n" + commands.Replace("; ", "\nwait 0.3\n") + "\nwait 0.3\nscreen", srv.Host);
+    }
+
+    /// Окно порта: от строки с именем порта.
+    static string Window(string s) => s.Substring(s.IndexOf("button: Закрыть (M)") - 40);
+
+    [Fact]
+    public void MarketBuysIntoHold()
+    {
+        string s = Window(Docked("market", "click +10"));
+        Assert.Contains("label: Приморск   золото 700", s);
+        Assert.Contains("label: Трюм: 10 из 40", s);
+    }
+
+    [Fact]
+    public void RefusalShowsServerText()
+    {
+        string s = Window(Docked("poor", "click Оружейная; click Перевооружить 1400"));
+        Assert.Contains("label: Не хватает золота: нужно 1400, есть 1000", s);
+    }
+
+    [Fact]
+    public void MagazineBuysShot()
+    {
+        string s = Window(Docked("magazine", "click Погреб; click Купить 10"));
+        Assert.Contains("label: Заряжено: Ядра   ядер 110 из 200", s);
+    }
+
+    [Fact]
+    public void ArmoryAddsGun()
+    {
+        string s = Window(Docked("armory", "click Склад; click Построить склад; click Снять орудия; click Оружейная; click Добавить"));
+        Assert.Contains("label: Орудий 1 из 8: левый борт 1, правый 0", s);
+    }
+
+    [Fact]
+    public void ShipMovesCrew()
+    {
+        string s = Window(Docked("ship", "click Склад; click Корабль; click Передать 10"));
+        Assert.Contains("label: Экипаж 10 из 20", s);
+        Assert.Contains("label: экипаж 10 из 40", s);
+    }
+
+    [Fact]
+    public void StoreKeepsGoods()
+    {
+        string s = Window(Docked("store", "click +10; click Склад; click Построить склад; click положить всё"));
+        Assert.Contains("label: Склад 1 уровня: 10 из 200      Трюм: 0 из 40", s);
+        Assert.Contains("label: на складе 10", s);
+    }
+
+    [Fact]
+    public void ShipyardSwitchesShip()
+    {
+        string s = Window(Docked("yard", "click Склад; click Верфь; click Пересесть"));
+        Assert.Contains("label: корпус 100/100", s);
+        Assert.DoesNotContain("label: корпус 160/160", s);
+    }
+
+    [Fact]
+    public void WorkshopCrafts()
+    {
+        string s = Window(Docked("workshop", "click +10 #2; click Склад; click Построить склад; click положить всё; click Мастерская; click ×1"));
+        Assert.Contains("label: Сахар 8/2", s);
+    }
+
+    [Fact]
+    public void TavernDoorOpensAndContractTaken()
+    {
+        srv.Captain("tavern");
+        string o = Play.Game(string.Format(Enter, "tavern") + "wait 0.5\nobjects", srv.Host);
+        string[] at = o.Split('\n').First(l => l.StartsWith("Tavern @ ")).Substring(9).Split(',');
+        string s = Window(Engine.Run($"mouse {at[0]} {720 - int.Parse(at[1])}\nwait 0.3\nclick Взять\nwait 0.3\nscreen"));
+        Assert.Contains("label: Контракт: Сахар в Солнечный — 10 шт. сахара, награда 300", s);
+    }
+
+    [Fact]
+    public void AuctionBuysLot()
+    {
+        string s = Window(Docked("auction", "click Аукцион; click Купить"));
+        Assert.Contains("label: Лотов нет", s);
+        Assert.Contains("label: Золото 400, сбор 5%", s);
+    }
+
+    [Fact]
+    public void ResidenceChangesFlag()
+    {
+        string s = Window(Docked("residence", "click Резиденция; click Торговый"));
+        Assert.Contains("toolbar: Свой | [Торговый] | Нейтральный", s);
+    }
+
+    [Fact]
+    public void BuildingsBuyLicence()
+    {
+        string s = Window(Docked("licence", "click Здания; click Купить лицензию"));
+        Assert.Contains("label: Приморск: лицензий 1, построек 0 из 1, провиант 0", s);
+    }
+
+    [Fact]
+    public void BankTakesDeposit()
+    {
+        string s = Window(Docked("bank", "click Банк; click Положить"));
+        Assert.Contains("label: В банке 1000, при себе 0", s);
+    }
+
+    [Fact]
+    public void DyeworksShowsDraftAndPrice()
+    {
+        string s = Window(Docked("dyer", "click Красильня; click Кровавый"));
+        Assert.Contains("toolbar: Смоляной | [Кровавый]", s);
+        Assert.Contains("label: Цена 208 зол., у вас 1000", s);
+    }
+}

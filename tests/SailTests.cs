@@ -1,0 +1,82 @@
+using System;
+using System.Collections;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// Issue 3: sailing, the world map and autopilot, other ships, the camera.
+public class SailTests : IClassFixture<ServerFixture>
+{
+    readonly ServerFixture srv;
+    public SailTests(ServerFixture s) { srv = s; }
+
+    [Fact]
+    public void SailsRudderLandAndZone()
+    {
+        srv.Captain("sam");
+        string s = Play.Game(Sea.Enter("sam") + "press up\npress up\npress up\nwait 1.5\nhold d 1\nwait 1\nscreen", srv.Host);
+        var p = srv.Game.PlayerOf("sam");
+        Assert.Contains("label: Полный", s);
+        Assert.Contains("label: 100 / 100", s);
+        Assert.Matches(@"label: ветер\nlabel: \S+  [+−]\d+%", s);
+        float speed = float.Parse(s.Split("label: ход\nlabel: ")[^1].Split('\n')[0], System.Globalization.CultureInfo.InvariantCulture);
+        Assert.True(speed > 20f, "ход " + speed);
+        // The server stepped the same inputs: the prediction agrees with it.
+        Assert.True(Math.Abs(Sea.Get<float>("myX") - p.X) < 8f && Math.Abs(Sea.Get<float>("myY") - p.Y) < 8f);
+        Assert.True(Math.Abs(Mathf.DeltaAngle(Sea.Get<float>("myHeading") * Mathf.Rad2Deg, srv.Game.StartHeading * Mathf.Rad2Deg)) > 10f);
+        s = Engine.Run("wait 12");
+        Assert.Contains("ОПАСНЫЕ ВОДЫ — вас могут потопить и забрать груз", s);
+        Assert.True(Math.Abs(p.Speed) < 5f, "на берегу ход " + p.Speed);   // the coast stopped it under full sail
+    }
+
+    [Fact]
+    public void WorldMapAndAutopilot()
+    {
+        srv.Captain("wendy");
+        string s = Play.Game(Sea.Enter("wendy") + "press k\nwait 0.5\nscreen\nclick Идти #2\nwait 1", srv.Host);
+        Assert.Contains("label: Карта мира", s);
+        foreach (var port in WorldBuilder.Ports) Assert.Contains("label: " + port.name, s);
+        Assert.Matches(@"label: \d+ ед\.", s);
+        Assert.True(Sea.Get<bool>("autoOn"));
+        Engine.Run("hold a 0.3");
+        Assert.False(Sea.Get<bool>("autoOn"));   // the rudder cancels it
+        var dock = WorldBuilder.Ports[0];
+        string dbg = Engine.Run("screen\nclick Идти\nwait 2\nscreen\nwait 12");
+        dbg += Sea.Get<bool>("autoOn") + " " + Sea.Get<float>("autoX") + " " + Sea.Get<float>("myX") + " " + Sea.Get<float>("myY");
+        var p = srv.Game.PlayerOf("wendy");
+        Assert.True(Math.Abs(p.X - dock.dockX) + Math.Abs(p.Y - dock.dockY) < 80f, $"{p.X},{p.Y}" + dbg);
+        Assert.True(Math.Abs(p.Speed) < 5f);
+    }
+
+    [Fact]
+    public void OtherShipsShownCaptionedAndRemoved()
+    {
+        srv.Captain("otto");
+        Play.Game(Sea.Enter("otto") + "wait 0.5", srv.Host);
+        var ships = Sea.Get<IDictionary>("ships");
+        Assert.True(ships.Contains(900u) && ships.Contains(901u));
+        Assert.Equal("Санта-Мария\nТорговец", View(ships[900u], "text") is TextMesh t ? t.text : null);
+        float[] at = Enumerable.Range(0, 4).Select(_ => { Engine.Run("wait 0.03"); return (float)View(ships[901u], "atX"); }).ToArray();
+        Assert.Equal(4, at.Distinct().Count());   // the circler glides between snapshots
+        lock (srv.Game.Gate) srv.Game.Bots.RemoveAll(b => b.Id == 901);
+        Engine.Run("wait 0.5");
+        Assert.False(ships.Contains(901u));
+    }
+
+    [Fact]
+    public void CameraFollowsZoomsAndTurns()
+    {
+        srv.Captain("cora");
+        Play.Game(Sea.Enter("cora") + "wait 0.5", srv.Host);
+        var cam = Play.Client.cameraFollow;
+        Assert.Same(Play.Client.myShip, cam.target);
+        float d = cam.distance;
+        Engine.Run("wheel 3\nwait 0.2\ndrag 200 0\nwait 0.2");
+        Assert.True(cam.distance < d);
+        Assert.True(cam.turn > 20f, "turn " + cam.turn);
+        Assert.True((cam.transform.position - Play.Client.myShip.position).magnitude < d * 1.5f);
+    }
+
+    static object View(object v, string field) => v.GetType().GetField(field).GetValue(v);
+}
