@@ -39,7 +39,7 @@ public class HudTests : IClassFixture<ServerFixture>
     {
         string[] s = Sea("hudsalvo", "press space\nwait 0.5\nscreen\nwait 5\nscreen").Split("label: Залп");
         // После залпа оба борта (камера ни в один не смотрит) перезаряжаются, потом готовы.
-        Assert.Matches(@"label: левый\nlabel: 4 пуш.\nlabel: \d\.\d с\nlabel: правый\nlabel: 4 пуш.\nlabel: \d\.\d с", s[1]);
+        Assert.Matches(@"label: левый\nlabel: 4 пуш.\nlabel: \d[.,]\d с\nlabel: правый\nlabel: 4 пуш.\nlabel: \d[.,]\d с", s[1]);
         Assert.Contains("label: левый\nlabel: 4 пуш.\nlabel: готов\nlabel: правый\nlabel: 4 пуш.\nlabel: готов", s[2]);
     }
 

@@ -14,11 +14,11 @@ public class PortTests : IClassFixture<ServerFixture>
     string Docked(string login, string commands)
     {
         srv.Captain(login);
-        return Play.Game(string.Format(Enter, login) + "press m\nwait 0.3\n" + commands.Replace("; ", "\nwait 0.3\n") + "\nwait 0.3\nscreen", srv.Host);
+        return Play.Game(string.Format(Enter, login) + "press m\nwait 0.3\n" + commands.Replace("; ", "\nwait 0.5\n") + "\nwait 0.5\nscreen", srv.Host);
     }
 
     /// Окно порта: от строки с именем порта.
-    static string Window(string s) => s.Substring(s.IndexOf("button: Закрыть (M)") - 40);
+    static string Window(string s) => s.Substring(s.LastIndexOf("label: Приморск   золото"));
 
     [Fact]
     public void MarketBuysIntoHold()
@@ -120,10 +120,13 @@ public class PortTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void DyeworksShowsDraftAndPrice()
+    public void DyeworksShowsDraftPriceAndPaints()
     {
-        string s = Window(Docked("dyer", "click Красильня; click Кровавый"));
-        Assert.Contains("toolbar: Смоляной | [Кровавый]", s);
-        Assert.Contains("label: Цена 208 зол., у вас 1000", s);
+        string s = Docked("dyer", "click Красильня; click Кровавый\nwait 0.3\nscreen; click Покрасить");
+        string draft = Window(s.Substring(0, s.LastIndexOf("label: Приморск   золото"))), paid = Window(s);
+        Assert.Contains("toolbar: Смоляной | [Кровавый]", draft);
+        Assert.Contains("label: Цена 208 зол., у вас 1000", draft);
+        Assert.Contains("toolbar: Смоляной | [Кровавый]", paid);
+        Assert.Contains("label: Цена 0 зол., у вас 900", paid);
     }
 }

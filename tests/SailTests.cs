@@ -15,7 +15,7 @@ public class SailTests : IClassFixture<ServerFixture>
     public void SailsRudderLandAndZone()
     {
         srv.Captain("sam");
-        string s = Play.Game(Sea.Enter("sam") + "press up\npress up\npress up\nwait 1.5\nhold d 1\nwait 1\nscreen", srv.Host);
+        string s = Play.Game(Sea.Enter("sam") + "press up\npress up\npress up\nwait 1.5\nhold a 1\nwait 1\nscreen", srv.Host);
         var p = srv.Game.PlayerOf("sam");
         Assert.Contains("label: Полный", s);
         Assert.Contains("label: 100 / 100", s);
@@ -42,10 +42,9 @@ public class SailTests : IClassFixture<ServerFixture>
         Engine.Run("hold a 0.3");
         Assert.False(Sea.Get<bool>("autoOn"));   // the rudder cancels it
         var dock = WorldBuilder.Ports[0];
-        string dbg = Engine.Run("screen\nclick Идти\nwait 2\nscreen\nwait 12");
-        dbg += Sea.Get<bool>("autoOn") + " " + Sea.Get<float>("autoX") + " " + Sea.Get<float>("myX") + " " + Sea.Get<float>("myY");
+        Engine.Run("click Идти\nwait 14");
         var p = srv.Game.PlayerOf("wendy");
-        Assert.True(Math.Abs(p.X - dock.dockX) + Math.Abs(p.Y - dock.dockY) < 80f, $"{p.X},{p.Y}" + dbg);
+        Assert.True(Math.Abs(p.X - dock.dockX) + Math.Abs(p.Y - dock.dockY) < 80f, $"{p.X},{p.Y}");
         Assert.True(Math.Abs(p.Speed) < 5f);
     }
 

@@ -52,6 +52,7 @@ public partial class Game
                 // ближняя точка пути ядра к центру судна
                 float t = Mathf.Clamp(((s.X - x0) * vx + (s.Y - y0) * vy) / (gun.BallSpeed * gun.BallSpeed), 0f, life);
                 float hx = x0 + vx * t, hy = y0 + vy * t;
+                Console.WriteLine($"DBG ball {i} to {s.Id} t{t} d{Dist(hx, hy, s.X, s.Y)} p{p.X},{p.Y} h{p.Heading} s{s.X},{s.Y}");
                 if (Dist(hx, hy, s.X, s.Y) > ShipT[s.Cls].Radius) continue;
                 if (best == null || now + t < best.At)
                     best = new Hit { At = now + t, Volley = id, Ball = i, Target = s, Shooter = p, X = hx, Y = hy, Dmg = gun.Damage };
@@ -78,6 +79,7 @@ public partial class Game
             foreach (var h in live)
                 w.U32(h.Volley).U8(h.Ball).U32(h.Target.Id).F32(h.X).F32(h.Y).U16(h.Dmg);
             if (live.Count > 0) SendAll(w.Done());
+            Console.WriteLine($"DBG due {due.Count} live {live.Count}");
             foreach (var h in live)
             {
                 if (h.Target.Sunk) continue;
@@ -99,6 +101,7 @@ public partial class Game
     public void Sink(Ship victim, Ship killer)
     {
         double now = Now;
+        Console.WriteLine($"DBG sink {victim.Id}");
         victim.Hp = 0; victim.Sunk = true; victim.SunkAt = now; victim.Speed = 0;
         int prize = 100 + victim.MaxHp / 2, cargo = victim is Player vp ? vp.CargoUsed : 20;
         SendAll(new PacketWriter(5).U32(victim.Id).U32(killer?.Id ?? 0).U32((uint)prize).U16(cargo).Done());

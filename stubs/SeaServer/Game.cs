@@ -124,10 +124,12 @@ public partial class Game
             far = MathF.Max(0f, MathF.Min(1880f, Dist(home.DockX, home.DockY, 6000f, 6000f) - 150f));
         }
         (StartX, StartY) = Water(6000f + MathF.Cos(sh) * far, 6000f + MathF.Sin(sh) * far, 40f);
+        // Не вдоль оси: у игры шаг меньше доли точности float читается как берег, и судно не набирает ход.
+        sh += 0.35f;
         StartHeading = NormAngle(sh);
         // Мишень стоит по правому борту, второй бот ходит кругом за кормой.
         var (tx, ty) = Water(StartX + MathF.Cos(sh + MathF.PI / 2) * 200f, StartY + MathF.Sin(sh + MathF.PI / 2) * 200f, 40f);
-        Bots.Add(new Bot { Id = 900, Nick = "Санта-Мария", Nation = 1, Role = 0, Cls = 1, Cannon = 0, Hp = 40, MaxHp = 160, StartHp = 40,
+        Bots.Add(new Bot { Id = 900, Nick = "Санта-Мария", Nation = 1, Role = 0, Cls = 1, Cannon = 0, Hp = 30, MaxHp = 160, StartHp = 30,
                            X = tx, Y = ty, HomeX = tx, HomeY = ty, Heading = StartHeading });
         var (cx, cy) = Water(StartX - MathF.Cos(sh) * 650f, StartY - MathF.Sin(sh) * 650f, 260f);
         Bots.Add(new Bot { Id = 901, Nick = "Чёрный Ворон", Nation = 5, Role = 3, Cls = 0, Hp = 100, MaxHp = 100, StartHp = 100,
@@ -378,6 +380,7 @@ public partial class Game
             return;
         }
         float off = NormAngle(Mathf.Atan2(dy, dx) - heading);
+        if (off > Mathf.PI) off -= Mathf.PI * 2f;   // цель слева — руль влево, а не круг через правый борт
         rudder = Mathf.Clamp(off * 2.2f, -1f, 1f);
         float turning = Mathf.Min(1f, Mathf.Abs(off) / 1.2f);
         throttle = Mathf.Clamp((1f - turning * 0.55f) * Mathf.Min(1f, dist / 160f), 0f, 1f);

@@ -299,14 +299,16 @@ namespace UnityEngine.StandIn
         {
             if (pass == EventType.Repaint) clickable.Add((text, GUI.enabled));
             if (pass != EventType.MouseUp) return false;
-            if (clickText != null && text == clickText && ++seen == clickNth && GUI.enabled)
+            if (clickText != null && text == clickText && GUI.enabled && ++seen == clickNth)
             {
                 clickText = null;
+                GUIUtility.keyboardControl = 0;   // щелчок мимо поля снимает с него фокус
                 return true;
             }
             if (GUI.enabled && mouseAt.HasValue && r.Contains(Event.current.mousePosition))
             {
                 mouseAt = null;
+                GUIUtility.keyboardControl = 0;
                 return true;
             }
             return false;

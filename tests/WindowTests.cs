@@ -1,0 +1,73 @@
+using UnityEngine.StandIn;
+using Xunit;
+
+/// Issue 4: окна капитана (C, B, P, L, O) — ответы стенда сервера.
+public class WindowTests : IClassFixture<ServerFixture>
+{
+    readonly ServerFixture srv;
+    public WindowTests(ServerFixture s) { srv = s; }
+
+    const string Enter = "wait 0.3\ntype 2 {0}\ntype 3 secret1\npress enter\nwait 2\n";
+    const string Found = "press b; type 1 {0}; type 2 {1}; click Основать; ";
+
+    /// Свой капитан входит и выполняет команды ("; " — пауза); ответ — последний screen в конце.
+    string Run(string login, string commands)
+    {
+        srv.Captain(login);
+        return Last(Play.Game(string.Format(Enter, login) + Cmd(commands), srv.Host));
+    }
+
+    /// Дальше в той же сцене.
+    static string Then(string commands) => Last(Engine.Run(Cmd(commands)));
+
+    static string Cmd(string commands) => commands.Replace("; ", "\nwait 0.3\n") + "\nwait 0.3\nscreen";
+    static string Last(string s) => s.Substring(s.LastIndexOf("label: Enter — чат"));
+
+    [Fact]
+    public void CaptainBookSpendsPointAndRenames()
+    {
+        string s = Run("book", "press c; click +1; type 1 Новый Нед; click за 300 зол.");
+        Assert.Contains("label: Канонир\nlabel: 1/5", s);
+        Assert.Contains("label: Новый Нед\nlabel: № ", s);
+        Assert.Contains("label: Свободных очков: 1", s);
+    }
+
+    [Fact]
+    public void BrotherhoodFoundedFilledJoinedLeft()
+    {
+        Assert.Contains("label: Казна: 100      Своё золото: 100", Run("brother", string.Format(Found, "Братья", "БР") + "type 1 100; click Внести"));
+        Assert.Contains("label: Состав: 2 из 20", Then("click Состав; type 1 Седой Маркус; click Пригласить"));
+        Assert.Contains("label: Основать своё братство — 800 золота (у вас 100)", Then("click Главное; click Покинуть братство"));
+    }
+
+    [Fact]
+    public void PeopleRatingFriendAndLetter()
+    {
+        Assert.Contains("label: [ВОЛК] Морские волки", Run("people", "press p; click Братства"));
+        string s = Then("click Потопления; click В друзья; click Написать; type 1 Здравствуй; click Отправить");
+        Assert.Contains("label: Друзья:\nlabel: Седой Маркус\n", s);
+        Assert.Contains("button: Свернуть\nlabel:     Здравствуй\n", s);
+    }
+
+    [Fact]
+    public void DiplomacyWarOnRival()
+    {
+        string s = Run("diplomat", string.Format(Found, "Дипломаты", "ДИП") + "press b; press l; click Война");
+        Assert.Contains("label: [ВОЛК] Морские волки\nlabel: война\nbutton: Предложить мир", s);
+    }
+
+    [Fact]
+    public void SiegeDeclaredIsListed()
+    {
+        string s = Run("besieger", string.Format(Found, "Осадники", "ОС") + "type 1 200; click Внести; press b; press o; click Объявить осаду");
+        Assert.Contains("label: Идут сейчас:\nlabel:     Солнечный — [ОС] Осадники, штурм, осталось", s);
+        Assert.Contains("label: Объявление — 200 золота из казны (в ней 0).", s);
+    }
+
+    [Fact]
+    public void FoundingWithTooLittleGoldShowsServerText()
+    {
+        string s = Run("pauper", "press e; wait 0.5; press m; press b; press c; type 1 Бедняки; type 2 БЕД; type 3 Бедный Кэп; click за 300 зол.; click Основать");
+        Assert.Contains("label: Не хватает золота: нужно 800, есть 700", s);
+    }
+}
