@@ -457,6 +457,7 @@ public partial class SeaClient : MonoBehaviour {
             return;
         }
         float off = NormAngle(Mathf.Atan2(dy, dx) - heading);
+        if (off > Mathf.PI) off -= Mathf.PI * 2f;   // поворот кратчайшим путём: угол в (−π, π]
         // Full rudder from about 0.45 rad (26°) off course.
         rudder = Mathf.Clamp(off * 2.2f, -1f, 1f);
         float turning = Mathf.Min(1f, Mathf.Abs(off) / 1.2f);

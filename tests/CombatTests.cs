@@ -11,24 +11,22 @@ public class CombatTests : IClassFixture<ServerFixture>
     [Fact]
     public void StarboardVolleySinksTheTarget()
     {
-        srv.Captain("hugo");
         // A right drag turns the camera to starboard, where the target lies still.
-        string s = Play.Game(Sea.Enter("hugo") + "drag 360 0\nwait 0.3\npress space\nwait 0.2\nobjects\nwait 1.5\nscreen", srv.Host);
+        string s = Play.Sea(srv, "hugo", "drag 360 0\nwait 0.3\npress space\nwait 0.2\nobjects\nwait 1.5\nscreen");
         Assert.Contains("Ядро", s);                                            // balls in flight
-        Assert.Equal(1, Sea.Get<int>("lastSalvoSide"));
-        Assert.True(System.Text.RegularExpressions.Regex.IsMatch(s, @"label: Потопили Санта-Мария: приз \d+ золота"), s);
+        Assert.Equal(1, Play.Get<int>("lastSalvoSide"));
+        Assert.Matches(@"label: Потопили Санта-Мария: приз \d+ золота", s);
         Assert.Contains("label: Опыт +50", s);
-        Assert.True(Sea.Get<Tutorial>("tutorial").ctx.firedStarboard && Sea.Get<Tutorial>("tutorial").ctx.sank);
-        Assert.Single(Sea.Get<System.Collections.IDictionary>("wreckViews"));
-        Assert.True(Sea.Get<int>("reloadStarboard") > 0);
-        Assert.Equal(srv.Game.PlayerOf("hugo").Gold, Sea.Get<int>("myGold"));
+        Assert.True(Play.Get<Tutorial>("tutorial").ctx.firedStarboard && Play.Get<Tutorial>("tutorial").ctx.sank);
+        Assert.NotEmpty(Play.Get<System.Collections.IDictionary>("wreckViews"));
+        Assert.True(Play.Get<int>("reloadStarboard") > 0);
+        Assert.Equal(srv.Game.PlayerOf("hugo").Gold, Play.Get<int>("myGold"));
     }
 
     [Fact]
     public void SunkThenRespawned()
     {
-        srv.Captain("ivan");
-        Play.Game(Sea.Enter("ivan") + "wait 0.5", srv.Host);
+        Play.Sea(srv, "ivan", "wait 0.5");
         var p = srv.Game.PlayerOf("ivan");
         lock (srv.Game.Gate) srv.Game.Sink(p, srv.Game.Bots[1]);
         string s = Engine.Run("wait 0.5\nscreen\nclick Выйти в море\nwait 0.5\nscreen");

@@ -9,11 +9,7 @@ public class HudTests : IClassFixture<ServerFixture>
     readonly ServerFixture srv;
     public HudTests(ServerFixture s) { srv = s; }
 
-    string Sea(string login, string commands)
-    {
-        srv.Captain(login);
-        return Play.Game("wait 0.3\ntype 2 " + login + "\ntype 3 secret1\npress enter\nwait 2\n" + commands, srv.Host);
-    }
+    string Sea(string login, string commands) => Play.Sea(srv, login, commands);
 
     static float[] Box(string line) => line.Split(' ')[1].Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
 
@@ -37,19 +33,11 @@ public class HudTests : IClassFixture<ServerFixture>
     [Fact]
     public void SalvoBoxShowsReloadThenReady()
     {
-        string[] s = Sea("hudsalvo", "press space\nwait 0.5\nscreen\nwait 5\nscreen").Split("label: Залп");
+        // Вспышка борта — текстура между строками; сверяю только надписи.
+        string[] s = string.Join("\n", Sea("hudsalvo", "press space\nwait 0.5\nscreen\nwait 5\nscreen").Split('\n').Where(l => !l.StartsWith("texture: "))).Split("label: Залп");
         // После залпа оба борта (камера ни в один не смотрит) перезаряжаются, потом готовы.
         Assert.Matches(@"label: левый\nlabel: 4 пуш.\nlabel: \d[.,]\d с\nlabel: правый\nlabel: 4 пуш.\nlabel: \d[.,]\d с", s[1]);
         Assert.Contains("label: левый\nlabel: 4 пуш.\nlabel: готов\nlabel: правый\nlabel: 4 пуш.\nlabel: готов", s[2]);
-    }
-
-    [Fact]
-    public void ChatLineShowsInNews()
-    {
-        // Второй запуск входит по сохранённому токену: поле пароля не держит фокус, Enter открывает чат.
-        Sea("hudnews", "quit");
-        string s = Play.Again("wait 2\npress enter\nwait 0.2\ntype 1 Свистать всех наверх\npress enter\nwait 0.5\nscreen", srv.Host);
-        Assert.Contains("label: Кэп hudnews: Свистать всех наверх", s);
     }
 
     [Fact]

@@ -20,7 +20,7 @@ public class LinkTests : IClassFixture<ServerFixture>
         Assert.Contains("button (disabled): Войти", shots[1]);
         Assert.Contains("label: Неверный логин или пароль", shots[2]);
         Assert.Contains("label: Кэп anna", shots.Last());
-        Assert.Equal(srv.Game.PlayerOf("anna").Id, Sea.Get<uint>("myId"));
+        Assert.Equal(srv.Game.PlayerOf("anna").Id, Play.Get<uint>("myId"));
     }
 
     [Fact]
@@ -45,7 +45,7 @@ public class LinkTests : IClassFixture<ServerFixture>
         s = Engine.Run($"type 1 {code}\ntype 2 newpass1\nwait 0.1\nclick Сменить пароль\nwait 1\nscreen\nclick Войти\nwait 2\nscreen");
         Assert.Contains("label: Пароль сменён — можно входить.", s);
         Assert.Equal("newpass1", srv.Game.Accounts["rita"].Password);
-        Assert.NotEqual(0u, Sea.Get<uint>("myId"));
+        Assert.NotEqual(0u, Play.Get<uint>("myId"));
     }
 
     [Fact]
@@ -55,10 +55,11 @@ public class LinkTests : IClassFixture<ServerFixture>
         Play.Game("wait 0.3\ntype 2 mira\ntype 3 secret1\nwait 0.1\nclick Войти\nwait 1.5", srv.Host);
         string s = Play.Again("wait 2\nscreen", srv.Host);
         Assert.DoesNotContain("label: Пароль", s);
-        Assert.Equal(srv.Game.PlayerOf("mira").Id, Sea.Get<uint>("myId"));
+        Assert.Equal(srv.Game.PlayerOf("mira").Id, Play.Get<uint>("myId"));
+        string saved = srv.Game.PlayerOf("mira").Conn.Token;
         s = Engine.Run("press f1\nwait 0.2\nclick Выйти из учётки\nwait 2\nscreen");
         Assert.Contains("field 2: mira", s);
-        Assert.DoesNotContain(srv.Game.Tokens.Values, a => a.Login == "mira");
+        Assert.False(srv.Game.Tokens.ContainsKey(saved));
     }
 
     [Fact]
@@ -91,14 +92,4 @@ public class LinkTests : IClassFixture<ServerFixture>
         }
         finally { srv.Game.Version = 1; }
     }
-}
-
-/// The game's own state of the last run, for checks the screen print does not show.
-static class Sea
-{
-    /// Commands that log a captain made by ServerFixture.Captain in and wait for the sea.
-    public static string Enter(string login) => $"wait 0.3\ntype 2 {login}\ntype 3 secret1\nwait 0.1\nclick Войти\nwait 1.5\n";
-
-    public static T Get<T>(string field) =>
-        (T)typeof(SeaClient).GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(Play.Client);
 }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -13,16 +14,42 @@ public static class Play
     /// Новый запуск с чистыми настройками: сцена по args (game, fleet, ship), сервер host.
     public static string Game(string commands, string host = null, params string[] args)
     {
+        Quit();
         Engine.PrefsFolder = Directory.CreateTempSubdirectory("sea-prefs").FullName;
-        return Again(commands, host, args);
+        return Start(commands, host, args);
     }
 
     /// Следующий запуск с теми же PlayerPrefs, что остались от прошлого.
     public static string Again(string commands, string host = null, params string[] args)
+    {
+        Quit();
+        return Start(commands, host, args);
+    }
+
+    static string Start(string commands, string host, string[] args)
     {
         Engine.Reset();
         Program.Setup(host == null ? args : [.. args, "--host=" + host]);
         Engine.LoadScene();
         return Engine.Run(commands);
     }
+
+    /// Прошлый запуск закрывается, как закрылась бы игра: его связь не висит до конца тестов.
+    static void Quit()
+    {
+        if (Client != null) Engine.Run("quit");
+    }
+
+    /// Капитан, заведённый на сервере, входит с формы; дальше команды — когда сервер принял его в море.
+    public static string Sea(ServerFixture srv, string login, string commands)
+    {
+        srv.Captain(login);
+        string s = Game($"wait 0.3\ntype 2 {login}\ntype 3 secret1\nwait 0.1\nclick Войти", srv.Host);
+        for (int i = 0; i < 100 && Get<uint>("myId") == 0; i++) s += Engine.Run("wait 0.1");
+        return s + Engine.Run("wait 0.3\n" + commands);
+    }
+
+    /// Поле SeaClient последнего запуска: для проверок того, чего не видно на экране.
+    public static T Get<T>(string field) =>
+        (T)typeof(SeaClient).GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(Client);
 }

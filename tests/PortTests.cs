@@ -8,13 +8,10 @@ public class PortTests : IClassFixture<ServerFixture>
     readonly ServerFixture srv;
     public PortTests(ServerFixture s) { srv = s; }
 
-    const string Enter = "wait 0.3\ntype 2 {0}\ntype 3 secret1\npress enter\nwait 2\npress e\nwait 0.5\n";
-
     /// Свой капитан входит, швартуется у ближнего причала, жмёт M и выполняет команды ("; " — пауза); в конце — screen.
     string Docked(string login, string commands)
     {
-        srv.Captain(login);
-        return Play.Game(string.Format(Enter, login) + "press m\nwait 0.3\n" + commands.Replace("; ", "\nwait 0.5\n") + "\nwait 0.5\nscreen", srv.Host);
+        return Play.Sea(srv, login, "press e\nwait 0.5\npress m\nwait 0.3\n" + commands.Replace("; ", "\nwait 0.8\n") + "\nwait 0.8\nscreen\nquit");
     }
 
     /// Окно порта: от строки с именем порта.
@@ -52,7 +49,7 @@ public class PortTests : IClassFixture<ServerFixture>
     [Fact]
     public void ShipMovesCrew()
     {
-        string s = Window(Docked("ship", "click Склад; click Корабль; click Передать 10"));
+        string s = Window(Docked("ship", "click Корабль; click Передать 10"));
         Assert.Contains("label: Экипаж 10 из 20", s);
         Assert.Contains("label: экипаж 10 из 40", s);
     }
@@ -68,7 +65,7 @@ public class PortTests : IClassFixture<ServerFixture>
     [Fact]
     public void ShipyardSwitchesShip()
     {
-        string s = Window(Docked("yard", "click Склад; click Верфь; click Пересесть"));
+        string s = Window(Docked("yard", "click Верфь; click Пересесть"));
         Assert.Contains("label: корпус 100/100", s);
         Assert.DoesNotContain("label: корпус 160/160", s);
     }
@@ -83,10 +80,9 @@ public class PortTests : IClassFixture<ServerFixture>
     [Fact]
     public void TavernDoorOpensAndContractTaken()
     {
-        srv.Captain("tavern");
-        string o = Play.Game(string.Format(Enter, "tavern") + "wait 0.5\nobjects", srv.Host);
+        string o = Play.Sea(srv, "tavern", "press e\nwait 1\nobjects");
         string[] at = o.Split('\n').First(l => l.StartsWith("Tavern @ ")).Substring(9).Split(',');
-        string s = Window(Engine.Run($"mouse {at[0]} {720 - int.Parse(at[1])}\nwait 0.3\nclick Взять\nwait 0.3\nscreen"));
+        string s = Window(Engine.Run($"mouse {at[0]} {at[1]}\nwait 0.3\nclick Взять\nwait 0.8\nscreen\nquit"));
         Assert.Contains("label: Контракт: Сахар в Солнечный — 10 шт. сахара, награда 300", s);
     }
 

@@ -14,8 +14,7 @@ public class SailTests : IClassFixture<ServerFixture>
     [Fact]
     public void SailsRudderLandAndZone()
     {
-        srv.Captain("sam");
-        string s = Play.Game(Sea.Enter("sam") + "press up\npress up\npress up\nwait 1.5\nhold a 1\nwait 1\nscreen", srv.Host);
+        string s = Play.Sea(srv, "sam", "press up\npress up\npress up\nwait 1.5\nhold a 1\nwait 1\nscreen");
         var p = srv.Game.PlayerOf("sam");
         Assert.Contains("label: Полный", s);
         Assert.Contains("label: 100 / 100", s);
@@ -23,8 +22,8 @@ public class SailTests : IClassFixture<ServerFixture>
         float speed = float.Parse(s.Split("label: ход\nlabel: ")[^1].Split('\n')[0], System.Globalization.CultureInfo.InvariantCulture);
         Assert.True(speed > 20f, "ход " + speed);
         // The server stepped the same inputs: the prediction agrees with it.
-        Assert.True(Math.Abs(Sea.Get<float>("myX") - p.X) < 8f && Math.Abs(Sea.Get<float>("myY") - p.Y) < 8f);
-        Assert.True(Math.Abs(Mathf.DeltaAngle(Sea.Get<float>("myHeading") * Mathf.Rad2Deg, srv.Game.StartHeading * Mathf.Rad2Deg)) > 10f);
+        Assert.True(Math.Abs(Play.Get<float>("myX") - p.X) < 8f && Math.Abs(Play.Get<float>("myY") - p.Y) < 8f);
+        Assert.True(Math.Abs(Mathf.DeltaAngle(Play.Get<float>("myHeading") * Mathf.Rad2Deg, srv.Game.StartHeading * Mathf.Rad2Deg)) > 10f);
         s = Engine.Run("wait 12");
         Assert.Contains("ОПАСНЫЕ ВОДЫ — вас могут потопить и забрать груз", s);
         Assert.True(Math.Abs(p.Speed) < 5f, "на берегу ход " + p.Speed);   // the coast stopped it under full sail
@@ -33,14 +32,13 @@ public class SailTests : IClassFixture<ServerFixture>
     [Fact]
     public void WorldMapAndAutopilot()
     {
-        srv.Captain("wendy");
-        string s = Play.Game(Sea.Enter("wendy") + "press k\nwait 0.5\nscreen\nclick Идти #2\nwait 1", srv.Host);
+        string s = Play.Sea(srv, "wendy", "press k\nwait 0.5\nscreen\nclick Идти #2\nwait 1");
         Assert.Contains("label: Карта мира", s);
         foreach (var port in WorldBuilder.Ports) Assert.Contains("label: " + port.name, s);
         Assert.Matches(@"label: \d+ ед\.", s);
-        Assert.True(Sea.Get<bool>("autoOn"));
+        Assert.True(Play.Get<bool>("autoOn"));
         Engine.Run("hold a 0.3");
-        Assert.False(Sea.Get<bool>("autoOn"));   // the rudder cancels it
+        Assert.False(Play.Get<bool>("autoOn"));   // the rudder cancels it
         var dock = WorldBuilder.Ports[0];
         Engine.Run("click Идти\nwait 14");
         var p = srv.Game.PlayerOf("wendy");
@@ -51,13 +49,12 @@ public class SailTests : IClassFixture<ServerFixture>
     [Fact]
     public void OtherShipsShownCaptionedAndRemoved()
     {
-        srv.Captain("otto");
-        Play.Game(Sea.Enter("otto") + "wait 0.5", srv.Host);
-        var ships = Sea.Get<IDictionary>("ships");
+        Play.Sea(srv, "otto", "wait 0.5");
+        var ships = Play.Get<IDictionary>("ships");
         Assert.True(ships.Contains(900u) && ships.Contains(901u));
         Assert.Equal("Санта-Мария\nТорговец", View(ships[900u], "text") is TextMesh t ? t.text : null);
-        float[] at = Enumerable.Range(0, 4).Select(_ => { Engine.Run("wait 0.03"); return (float)View(ships[901u], "atX"); }).ToArray();
-        Assert.Equal(4, at.Distinct().Count());   // the circler glides between snapshots
+        float[] at = Enumerable.Range(0, 6).Select(_ => { Engine.Run("wait 0.02"); return (float)View(ships[901u], "atX"); }).ToArray();
+        Assert.True(at.Distinct().Count() > 2);   // the circler glides between snapshots, which come at most twice in this time
         lock (srv.Game.Gate) srv.Game.Bots.RemoveAll(b => b.Id == 901);
         Engine.Run("wait 0.5");
         Assert.False(ships.Contains(901u));
@@ -66,8 +63,7 @@ public class SailTests : IClassFixture<ServerFixture>
     [Fact]
     public void CameraFollowsZoomsAndTurns()
     {
-        srv.Captain("cora");
-        Play.Game(Sea.Enter("cora") + "wait 0.5", srv.Host);
+        Play.Sea(srv, "cora", "wait 0.5");
         var cam = Play.Client.cameraFollow;
         Assert.Same(Play.Client.myShip, cam.target);
         float d = cam.distance;

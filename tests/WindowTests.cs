@@ -7,20 +7,18 @@ public class WindowTests : IClassFixture<ServerFixture>
     readonly ServerFixture srv;
     public WindowTests(ServerFixture s) { srv = s; }
 
-    const string Enter = "wait 0.3\ntype 2 {0}\ntype 3 secret1\npress enter\nwait 2\n";
     const string Found = "press b; type 1 {0}; type 2 {1}; click Основать; ";
 
     /// Свой капитан входит и выполняет команды ("; " — пауза); ответ — последний screen в конце.
     string Run(string login, string commands)
     {
-        srv.Captain(login);
-        return Last(Play.Game(string.Format(Enter, login) + Cmd(commands), srv.Host));
+        return Last(Play.Sea(srv, login, Cmd(commands)));
     }
 
     /// Дальше в той же сцене.
     static string Then(string commands) => Last(Engine.Run(Cmd(commands)));
 
-    static string Cmd(string commands) => commands.Replace("; ", "\nwait 0.3\n") + "\nwait 0.3\nscreen";
+    static string Cmd(string commands) => commands.Replace("; ", "\nwait 0.5\n") + "\nwait 0.5\nscreen";
     static string Last(string s) => s.Substring(s.LastIndexOf("label: Enter — чат"));
 
     [Fact]

@@ -39,7 +39,8 @@ public partial class Game
         // Ядра летят так же, как их рисует клиент: тот же посев, тот же разброс.
         var m = new Mulberry32(salt);
         float dir = p.Heading + sign * Mathf.PI / 2f, life = gun.Range / gun.BallSpeed;
-        var targets = AllShips().Where(s => s != p && !s.Sunk).ToList();
+        // в учебных водах игроков не топят (так пишет игра)
+        var targets = AllShips().Where(s => s != p && !s.Sunk && !(s is Player && Dist(s.X, s.Y, 6000f, 6000f) <= 2000f)).ToList();
         for (int i = 0; i < guns; i++)
         {
             float ang = dir + (m.Next() * 2f - 1f) * gun.Spread;
@@ -52,7 +53,6 @@ public partial class Game
                 // ближняя точка пути ядра к центру судна
                 float t = Mathf.Clamp(((s.X - x0) * vx + (s.Y - y0) * vy) / (gun.BallSpeed * gun.BallSpeed), 0f, life);
                 float hx = x0 + vx * t, hy = y0 + vy * t;
-                Console.WriteLine($"DBG ball {i} to {s.Id} t{t} d{Dist(hx, hy, s.X, s.Y)} p{p.X},{p.Y} h{p.Heading} s{s.X},{s.Y}");
                 if (Dist(hx, hy, s.X, s.Y) > ShipT[s.Cls].Radius) continue;
                 if (best == null || now + t < best.At)
                     best = new Hit { At = now + t, Volley = id, Ball = i, Target = s, Shooter = p, X = hx, Y = hy, Dmg = gun.Damage };
@@ -79,7 +79,6 @@ public partial class Game
             foreach (var h in live)
                 w.U32(h.Volley).U8(h.Ball).U32(h.Target.Id).F32(h.X).F32(h.Y).U16(h.Dmg);
             if (live.Count > 0) SendAll(w.Done());
-            Console.WriteLine($"DBG due {due.Count} live {live.Count}");
             foreach (var h in live)
             {
                 if (h.Target.Sunk) continue;
@@ -101,7 +100,6 @@ public partial class Game
     public void Sink(Ship victim, Ship killer)
     {
         double now = Now;
-        Console.WriteLine($"DBG sink {victim.Id}");
         victim.Hp = 0; victim.Sunk = true; victim.SunkAt = now; victim.Speed = 0;
         int prize = 100 + victim.MaxHp / 2, cargo = victim is Player vp ? vp.CargoUsed : 20;
         SendAll(new PacketWriter(5).U32(victim.Id).U32(killer?.Id ?? 0).U32((uint)prize).U16(cargo).Done());

@@ -445,7 +445,7 @@ public partial class Game
     public void SendPortState(Player p)
     {
         var port = World.PortById(p.DockedAt);
-        if (port != null) Send(p, new PacketWriter(11).Json(PortState(p, port)).Done());
+        if (port != null) SendTabState(p, port, T(p));   // с тем, что ведут вкладки: склад, флот, заказы
     }
 
     public int BuyPrice(Port port, int good) => Goods[good].Price * (good == Surplus(port) ? 6 : good == Deficit(port) ? 15 : 10) / 10;

@@ -531,11 +531,8 @@ public partial class Game
         p.Gold -= cost; p.Paint = paint;
         SendAll(Names(AllShips()));
         // Своя окраска приходит клиенту с состоянием капитана.
-        Send(p, new PacketWriter(16).Json(new
-        {
-            nick = p.Nick, paint, gold = p.Gold, tokens = p.Tokens, shipClass = p.Cls, hp = p.Hp, maxHp = p.MaxHp, ship = ShipT[p.Cls].Name,
-            crew = new { now = p.Crew, max = p.CrewMax }, guns = new { now = p.GunsPort + p.GunsStar, max = ShipT[p.Cls].Guns * 2 },
-        }).Done());
+        SeedWindows();
+        Send(p, new PacketWriter(16).Json(CaptainState(p, C(p.Account))).Done());
         return null;
     }
 }

@@ -1,0 +1,28 @@
+using UnityEngine.StandIn;
+using Xunit;
+
+/// Issue 3: docking (too fast, then slow), the town view and its building labels, undocking.
+public class DockTests : IClassFixture<ServerFixture>
+{
+    readonly ServerFixture srv;
+    public DockTests(ServerFixture s) { srv = s; }
+
+    [Fact]
+    public void DockTownViewAndUndock()
+    {
+        string s = Play.Sea(srv, "dora", "press up\npress up\nwait 2.5\nscreen\npress e\nwait 0.5");
+        Assert.Matches(@"button: Сбросьте ход: \d+ из 14", s);
+        Assert.Matches(@"WARN: Сервер: Сбросьте ход: \d+ из 14", s);
+        s = Engine.Run("press down\npress down\nwait 3\nclick Пришвартоваться: Приморск\nwait 0.5\nscreen");
+        Assert.Contains("LOG: Пришвартовались: Приморск", s);
+        Assert.Contains("label: Гавань: нажмите по зданию. E — отшвартоваться", s);
+        Assert.Contains("label: Рынок", s);
+        Assert.Contains("label: Верфь", s);
+        Assert.Equal(srv.Game.PlayerOf("dora").DockedAt, Play.Get<int>("dockedAt"));
+        Assert.Equal(8, Play.Get<SeaClient.PortStateMsg>("portState").goods.Length);
+        s = Engine.Run("press e\nwait 0.5\nscreen");
+        Assert.Contains("LOG: Отшвартовались", s);
+        Assert.Contains("button: Пришвартоваться: Приморск", s);
+        Assert.Equal(-1, srv.Game.PlayerOf("dora").DockedAt);
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Linq;
+using SeaServer;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// Issue 3: chat, settings kept between starts, sound, the unknown-packet probe.
+public class SessionTests : IClassFixture<ServerFixture>
+{
+    readonly ServerFixture srv;
+    public SessionTests(ServerFixture s) { srv = s; }
+
+    [Fact]
+    public void ChatLineComesBack()
+    {
+        string s = Play.Sea(srv, "chloe", "press enter\nwait 0.2\ntype 1 Всем привет\nwait 0.1\npress enter\nwait 0.5\nscreen");
+        Assert.Contains("label: Кэп chloe: Всем привет", s);
+    }
+
+    [Fact]
+    public void SettingsKeptBetweenStarts()
+    {
+        try
+        {
+            string s = Play.Sea(srv, "sven", "click Пропустить\npress f1\nwait 0.2\nclick Сверху\nclick Показывать миникарту\nwait 0.2\n"
+                + "press f3\npress f4\nwait 0.2\nscreen\nclick Пройти обучение заново\nwait 0.2\nscreen\nquit");
+            Assert.True(Perf.Shown && Perf.Uncapped);
+            Assert.Contains("toggle [x]   без ограничения кадров (F4)", s);
+            Assert.Contains("label: 1 / 9", s.Split("button: Пройти обучение заново")[^1]);
+            s = Play.Again("wait 1.5\npress f1\nwait 0.2\nscreen", srv.Host);
+            Assert.Contains("toolbar: Ближний | Обычный | [Сверху]", s);
+            Assert.Contains("toggle [ ] Показывать миникарту", s);
+        }
+        finally { Perf.Shown = Perf.Uncapped = false; }
+    }
+
+    [Fact]
+    public void SoundIsNotSilent()
+    {
+        Engine.WavPath = Path.GetTempFileName();
+        try
+        {
+            Play.Sea(srv, "sonya", "press space\nwait 1");
+            byte[] wav = File.ReadAllBytes(Engine.WavPath);
+            int loud = Enumerable.Range(0, (wav.Length - 44) / 2).Max(i => Math.Abs((int)BitConverter.ToInt16(wav, 44 + i * 2)));
+            Assert.True(loud > 1000, "peak " + loud);
+        }
+        finally { File.Delete(Engine.WavPath); Engine.WavPath = null; }
+    }
+
+    [Fact]
+    public void UnknownPacketProbed()
+    {
+        Play.Sea(srv, "pavel", "wait 5");   // the probe logs an opcode at most once in 5 s from the start
+        Play.Client.probeUnknown = true;
+        srv.Game.SendAll(new PacketWriter(50).Json(new { note = "проба" }).Done());
+        string s = Engine.Run("wait 0.3");
+        Assert.Contains("LOG: Опкод 50: пакетов 1", s);
+        string file = s.Split("Целиком: ")[1].Split('\n')[0].Trim();
+        try { Assert.Equal("{\"note\":\"проба\"}", File.ReadAllText(file)); }
+        finally
+        {
+            File.Delete(file);
+            if (!Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(file)).Any()) Directory.Delete(Path.GetDirectoryName(file));
+        }
+    }
+}
