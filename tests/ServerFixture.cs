@@ -1,6 +1,7 @@
+extern alias server;
 using System;
 using System.Collections.Generic;
-using SeaServer;
+using server::SeaServer;
 
 /// <summary>The stand-in server in-process on a free loopback port, one per test class.</summary>
 public class ServerFixture : IDisposable

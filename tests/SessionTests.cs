@@ -1,7 +1,8 @@
+extern alias server;
 using System;
 using System.IO;
 using System.Linq;
-using SeaServer;
+using server::SeaServer;
 using UnityEngine.StandIn;
 using Xunit;
 

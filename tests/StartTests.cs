@@ -10,8 +10,7 @@ public class StartTests
     {
         string s = Play.Game("wait 0.3\ntype 2 ab\ntype 3 secret1\nscreen\ntype 2 abc\ntype 3 secre\nscreen\ntype 3 secret\nscreen");
         Assert.Equal(3, WorldBuilder.Ports.Length);
-        // Land есть и в сборке стенда сервера (он берёт Land.cs игры), так что — через сборку игры.
-        Assert.Equal(3, ((Array)typeof(WorldBuilder).Assembly.GetType("Land").GetField("Islands").GetValue(null)).Length);
+        Assert.Equal(3, Land.Islands.Length);
         Assert.Contains("field 2: abc", s);
         var enter = s.Split('\n').Where(l => l.EndsWith(": Войти")).ToArray();
         Assert.Equal(new[] { "button (disabled): Войти", "button (disabled): Войти", "button: Войти" }, enter);

@@ -106,9 +106,11 @@ public partial class Game
         wrecks.Add(new Wreck { Id = nextWreck++, X = victim.X, Y = victim.Y, Until = now + 120 });
         SendAll(Wrecks());
         if (victim is Bot b) b.RespawnAt = now + 20;
-        if (victim is Player v) v.Hold.Clear();
+        if (victim is Player v) { v.Hold.Clear(); C(v.Account).Deaths++; }
         if (killer is Player k)
         {
+            var c = C(k.Account);
+            c.Xp += 50; c.Kills++;   // для книги капитана и рейтинга
             k.Gold += prize;
             Purse(k);
             Send(k, new PacketWriter(17).Json(new { xp = 50, levelUp = 0 }).Done());
