@@ -9,9 +9,15 @@ public class PortTests : IClassFixture<ServerFixture>
     public PortTests(ServerFixture s) { srv = s; }
 
     /// Свой капитан входит, швартуется у ближнего причала, жмёт M и выполняет команды ("; " — пауза); в конце — screen.
-    string Docked(string login, string commands)
+    string Docked(string login, string commands) =>
+        Dock(login) + Engine.Run("wait 0.3\npress m\nwait 0.3\n" + commands.Replace("; ", "\nwait 0.8\n") + "\nwait 0.8\nscreen\nquit");
+
+    /// Вход и швартовка (E): ждёт, пока сервер не поставит к причалу.
+    string Dock(string login)
     {
-        return Play.Sea(srv, login, "press e\nwait 0.5\npress m\nwait 0.3\n" + commands.Replace("; ", "\nwait 0.8\n") + "\nwait 0.8\nscreen\nquit");
+        string s = Play.Sea(srv, login, "press e");
+        for (int i = 0; i < 50 && Play.Get<int>("dockedAt") < 0; i++) s += Engine.Run("wait 0.1");
+        return s;
     }
 
     /// Окно порта: от строки с именем порта.
@@ -80,7 +86,7 @@ public class PortTests : IClassFixture<ServerFixture>
     [Fact]
     public void TavernDoorOpensAndContractTaken()
     {
-        string o = Play.Sea(srv, "tavern", "press e\nwait 1\nobjects");
+        string o = Dock("tavern") + Engine.Run("wait 0.5\nobjects");
         string[] at = o.Split('\n').First(l => l.StartsWith("Tavern @ ")).Substring(9).Split(',');
         string s = Window(Engine.Run($"mouse {at[0]} {at[1]}\nwait 0.3\nclick Взять\nwait 0.8\nscreen\nquit"));
         Assert.Contains("label: Контракт: Сахар в Солнечный — 10 шт. сахара, награда 300", s);
@@ -123,6 +129,6 @@ public class PortTests : IClassFixture<ServerFixture>
         Assert.Contains("toolbar: Смоляной | [Кровавый]", draft);
         Assert.Contains("label: Цена 208 зол., у вас 1000", draft);
         Assert.Contains("toolbar: Смоляной | [Кровавый]", paid);
-        Assert.Contains("label: Цена 0 зол., у вас 900", paid);
+        Assert.Contains("label: Цена 0 зол., у вас 792", paid);
     }
 }

@@ -65,7 +65,7 @@ public class WindowTests : IClassFixture<ServerFixture>
     [Fact]
     public void FoundingWithTooLittleGoldShowsServerText()
     {
-        string s = Run("pauper", "press e; wait 0.5; press m; press b; press c; type 1 Бедняки; type 2 БЕД; type 3 Бедный Кэп; click за 300 зол.; click Основать");
+        string s = Run("pauper", "press e; wait 1.5; press m; press b; press c; type 1 Бедняки; type 2 БЕД; type 3 Бедный Кэп; click за 300 зол.; click Основать");
         Assert.Contains("label: Не хватает золота: нужно 800, есть 700", s);
     }
 }

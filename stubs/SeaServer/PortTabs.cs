@@ -524,8 +524,7 @@ public partial class Game
     string PaintShip(Player p, string paint)
     {
         if (paint.Length != 7 || paint.Any(c => !char.IsAsciiLetterOrDigit(c))) return "Нет такой окраски";
-        // Покраска — по 100 за каждую сменённую часть.
-        int cost = 100 * paint.Where((c, i) => i >= p.Paint.Length || p.Paint[i] != c).Count();
+        int cost = Paint.Cost(p.Cls, p.Paint, paint);   // цена та же, что видит игра
         if (cost == 0) return "Окраска та же";
         if (Short(cost, p) is string e) return e;
         p.Gold -= cost; p.Paint = paint;
