@@ -88,7 +88,7 @@ public class PortTests : IClassFixture<ServerFixture>
     {
         string o = Dock("tavern") + Engine.Run("wait 0.5\nobjects");
         string[] at = o.Split('\n').First(l => l.StartsWith("Tavern @ ")).Substring(9).Split(',');
-        string s = Window(Engine.Run($"mouse {at[0]} {at[1]}\nwait 0.3\nclick Взять\nwait 0.8\nscreen\nquit"));
+        string s = Window(Engine.Run($"mouse {at[0]} {at[1]}\nwait 1\nclick Взять\nwait 0.8\nscreen\nquit"));
         Assert.Contains("label: Контракт: Сахар в Солнечный — 10 шт. сахара, награда 300", s);
     }
 

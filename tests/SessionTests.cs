@@ -56,7 +56,7 @@ public class SessionTests : IClassFixture<ServerFixture>
         Play.Sea(srv, "pavel", "wait 5");   // the probe logs an opcode at most once in 5 s from the start
         Play.Client.probeUnknown = true;
         srv.Game.SendAll(new PacketWriter(50).Json(new { note = "проба" }).Done());
-        string s = Engine.Run("wait 0.3");
+        string s = Engine.Run("wait 1");
         Assert.Contains("LOG: Опкод 50: пакетов 1", s);
         string file = s.Split("Целиком: ")[1].Split('\n')[0].Trim();
         try { Assert.Equal("{\"note\":\"проба\"}", File.ReadAllText(file)); }

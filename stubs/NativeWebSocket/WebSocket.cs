@@ -61,7 +61,8 @@ namespace NativeWebSocket
             {
                 await socket.ConnectAsync(uri, CancellationToken.None);
                 OnOpen?.Invoke();
-                await Receive();
+                // Приём идёт вне потока игры, закрытие — снова на нём.
+                OnClose?.Invoke(await Receive());
             }
             catch (Exception e)
             {
@@ -70,17 +71,17 @@ namespace NativeWebSocket
             }
         }
 
-        async Task Receive()
+        async Task<WebSocketCloseCode> Receive()
         {
             var buf = new byte[64 * 1024];
             var ms = new System.IO.MemoryStream();
             while (socket.State == System.Net.WebSockets.WebSocketState.Open)
             {
-                var r = await socket.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None);
+                var r = await socket.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None).ConfigureAwait(false);
                 if (r.MessageType == WebSocketMessageType.Close)
                 {
                     if (socket.State == System.Net.WebSockets.WebSocketState.CloseReceived)
-                        try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None); } catch { }
+                        try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false); } catch { }
                     break;
                 }
                 ms.Write(buf, 0, r.Count);
@@ -88,8 +89,7 @@ namespace NativeWebSocket
                 lock (queue) queue.Enqueue(ms.ToArray());
                 ms.SetLength(0);
             }
-            var code = socket.CloseStatus.HasValue ? (WebSocketCloseCode)(int)socket.CloseStatus.Value : WebSocketCloseCode.Abnormal;
-            OnClose?.Invoke(code);
+            return socket.CloseStatus.HasValue ? (WebSocketCloseCode)(int)socket.CloseStatus.Value : WebSocketCloseCode.Abnormal;
         }
 
         /// <summary>Отдаёт принятое на потоке вызывающего.</summary>
