@@ -18,7 +18,7 @@ public class WindowTests : IClassFixture<ServerFixture>
     /// Дальше в той же сцене.
     static string Then(string commands) => Last(Engine.Run(Cmd(commands)));
 
-    static string Cmd(string commands) => commands.Replace("; ", "\nwait 0.7\n") + "\nwait 0.7\nscreen";
+    static string Cmd(string commands) => commands.Replace("; ", "\nwait 1\n") + "\nwait 1\nscreen";
     static string Last(string s) => s.Substring(s.LastIndexOf("label: Enter — чат"));
 
     [Fact]
