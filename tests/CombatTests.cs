@@ -29,7 +29,7 @@ public class CombatTests : IClassFixture<ServerFixture>
         Play.Sea(srv, "ivan", "wait 0.5");
         var p = srv.Game.PlayerOf("ivan");
         lock (srv.Game.Gate) srv.Game.Sink(p, srv.Game.Bots[1]);
-        string s = Engine.Run("wait 0.5\nscreen\nclick Выйти в море\nwait 0.5\nscreen");
+        string s = Play.Until("", "LOG: Наш корабль потоплен") + Engine.Run("wait 0.2\nscreen\nclick Выйти в море\nwait 0.5\nscreen");
         string[] shots = s.Split("label: Кэп ivan");
         Assert.Contains("label: Корабль потоплен", shots[1]);
         Assert.Contains("label: Наш корабль потоплен", shots[1]);

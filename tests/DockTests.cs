@@ -10,17 +10,17 @@ public class DockTests : IClassFixture<ServerFixture>
     [Fact]
     public void DockTownViewAndUndock()
     {
-        string s = Play.Sea(srv, "dora", "press up\npress up\nwait 2.5\nscreen\npress e\nwait 0.5");
+        string s = Play.Until(Play.Sea(srv, "dora", "press up\npress up\nwait 2.5\nscreen\npress e"), "WARN: Сервер");
         Assert.Matches(@"button: Сбросьте ход: \d+ из 14", s);
         Assert.Matches(@"WARN: Сервер: Сбросьте ход: \d+ из 14", s);
-        s = Engine.Run("press down\npress down\nwait 3\nclick Пришвартоваться: Приморск\nwait 0.5\nscreen");
+        s = Play.Until(Engine.Run("press down\npress down\nwait 3\nclick Пришвартоваться: Приморск"), "LOG: Пришвартовались") + Engine.Run("wait 0.3\nscreen");
         Assert.Contains("LOG: Пришвартовались: Приморск", s);
         Assert.Contains("label: Гавань: нажмите по зданию. E — отшвартоваться", s);
         Assert.Contains("label: Рынок", s);
         Assert.Contains("label: Верфь", s);
         Assert.Equal(srv.Game.PlayerOf("dora").DockedAt, Play.Get<int>("dockedAt"));
         Assert.Equal(8, Play.Get<SeaClient.PortStateMsg>("portState").goods.Length);
-        s = Engine.Run("press e\nwait 0.5\nscreen");
+        s = Play.Until(Engine.Run("press e"), "LOG: Отшвартовались") + Engine.Run("wait 0.3\nscreen");
         Assert.Contains("LOG: Отшвартовались", s);
         Assert.Contains("button: Пришвартоваться: Приморск", s);
         Assert.Equal(-1, srv.Game.PlayerOf("dora").DockedAt);

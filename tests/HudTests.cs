@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using UnityEngine.StandIn;
 using Xunit;
 
 /// Issue 6: миникарта, залп, вестник, награда за вход.
@@ -43,7 +44,8 @@ public class HudTests : IClassFixture<ServerFixture>
     [Fact]
     public void DailyRewardClaimedOnce()
     {
-        string s = Sea("huddaily", "screen\npress n\nwait 0.5\nclick Забрать награду\nwait 0.5\nscreen");
+        string s = Play.Until(Sea("huddaily", "screen\npress n"), _ => Play.Get<SeaClient.DailyMsg>("dailyState") != null);
+        s = Play.Until(s + Engine.Run("wait 0.1\nclick Забрать награду"), _ => !Play.Get<SeaClient.DailyMsg>("dailyState").can) + Engine.Run("wait 0.2\nscreen");
         // Жетоны — на карточке капитана после «✦».
         int Tokens(string screen) => screen.Split('\n').Where(l => l.StartsWith("label: ") && l.Contains("✦")).Select(l => int.Parse(l.Split('✦')[1])).FirstOrDefault();
         string[] part = s.Split("label: Кэп huddaily");

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -45,9 +46,19 @@ public static class Play
     {
         srv.Captain(login);
         string s = Game($"wait 0.3\ntype 2 {login}\ntype 3 secret1\nwait 0.1\nclick Войти", srv.Host);
-        for (int i = 0; i < 100 && Get<uint>("myId") == 0; i++) s += Engine.Run("wait 0.1");
+        s = Until(s, _ => Get<uint>("myId") != 0, 10);
         return s + Engine.Run("wait 0.3\n" + commands);
     }
+
+    /// Ждёт ответа сервера: до seconds секунд, пока вывод s (с тем, что выведено за ожидание) не подойдёт под done.
+    public static string Until(string s, System.Func<string, bool> done, double seconds = 5)
+    {
+        for (int i = 0; i < seconds * 10 && !done(s); i++) s += Engine.Run("wait 0.1");
+        return s;
+    }
+
+    /// То же, пока в выводе не появится pattern.
+    public static string Until(string s, string pattern) => Until(s, o => Regex.IsMatch(o, pattern));
 
     /// Поле SeaClient последнего запуска: для проверок того, чего не видно на экране.
     public static T Get<T>(string field) =>

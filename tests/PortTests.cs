@@ -15,9 +15,7 @@ public class PortTests : IClassFixture<ServerFixture>
     /// Вход и швартовка (E): ждёт, пока сервер не поставит к причалу.
     string Dock(string login)
     {
-        string s = Play.Sea(srv, login, "press e");
-        for (int i = 0; i < 50 && Play.Get<int>("dockedAt") < 0; i++) s += Engine.Run("wait 0.1");
-        return s;
+        return Play.Until(Play.Sea(srv, login, "press e"), _ => Play.Get<int>("dockedAt") >= 0);
     }
 
     /// Окно порта: от строки с именем порта.

@@ -15,7 +15,8 @@ public class SessionTests : IClassFixture<ServerFixture>
     [Fact]
     public void ChatLineComesBack()
     {
-        string s = Play.Sea(srv, "chloe", "press enter\nwait 0.2\ntype 1 Всем привет\nwait 0.1\npress enter\nwait 0.5\nscreen");
+        Play.Until(Play.Sea(srv, "chloe", "press enter\nwait 0.2\ntype 1 Всем привет\nwait 0.1\npress enter"), "LOG: Кэп chloe: Всем привет");
+        string s = Engine.Run("wait 0.1\nscreen");
         Assert.Contains("label: Кэп chloe: Всем привет", s);
     }
 
