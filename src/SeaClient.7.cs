@@ -199,11 +199,7 @@ public partial class SeaClient : MonoBehaviour {
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(c.@out + " ×" + c.count, GUILayout.Width(150));
                 GUILayout.Label(c.gold > 0 ? c.gold + " зол." : "—", GUILayout.Width(80));
-                var parts = new System.Text.StringBuilder();
-                if (c.from != null)
-                    foreach (var p in c.from)
-                        parts.Append(p.name).Append(' ').Append(p.have).Append('/').Append(p.need).Append("  ");
-                GUILayout.Label(parts.ToString(), GUILayout.Width(230));
+                GUILayout.Label(PartsLine(c.from), GUILayout.Width(230));
                 // GUI.enabled is turned off for the buttons and set back to true afterwards. If it
                 // is not restored, every control drawn after this row stays disabled.
                 GUI.enabled = c.can > 0;

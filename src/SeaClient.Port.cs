@@ -14,12 +14,8 @@ public partial class SeaClient : MonoBehaviour
         AskTab(tab);
     }
 
-    /// <summary>Введённое целое: пусто, не число или меньше нуля — 0.</summary>
-    static int Amount(string s)
-    {
-        int n;
-        return int.TryParse((s ?? "").Trim(), out n) && n > 0 ? n : 0;
-    }
+    /// <summary>Введённое целое по правилу Num: пусто, не число или меньше нуля — 0.</summary>
+    static int Amount(string s) => int.Parse(Num(s));
 
     static bool Has(Contract c) => c != null && !string.IsNullOrEmpty(c.title);
     static bool Has(GovContract c) => c != null && !string.IsNullOrEmpty(c.title);
