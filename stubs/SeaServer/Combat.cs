@@ -89,10 +89,7 @@ public partial class Game
         }
         // перезарядка: раз в такт, пока борт не готов, и последний раз нулями
         foreach (var p in Online)
-        {
-            bool loading = p.ReadyPort > now || p.ReadyStar > now;
-            if (loading || p.ReadyPort > now - 0.06 || p.ReadyStar > now - 0.06) Reload(p);
-        }
+            if (p.ReadyPort > now - 0.06 || p.ReadyStar > now - 0.06) Reload(p);
         if (wrecks.RemoveAll(x => x.Until <= now) > 0) SendAll(Wrecks());
     }
 

@@ -62,6 +62,8 @@ public partial class Game
     public readonly Dictionary<string, string> ResetCodes = new Dictionary<string, string>();
     public readonly List<Bot> Bots = new List<Bot>();
     public readonly float StartX, StartY, StartHeading;
+    /// <summary>Ближний к учебным водам порт: там стартуют и ждут суда флота.</summary>
+    readonly Port home;
     public const float DockRadius = 520f, DockMaxSpeed = 14f;
     public const float WindDir = 0.9f, WindTail = 1.18f, WindHead = 0.58f, WindBeam = 1f;
 
@@ -116,7 +118,7 @@ public partial class Game
             foreach (var g in Goods)
                 Stock[(p.Id, g.Id)] = g.Id == Surplus(p) ? 300 : g.Id == Deficit(p) ? 10 : 100;
         // Старт — в учебных водах как можно ближе к пристани ближнего порта, носом к ней.
-        var home = world.Ports.OrderBy(p => Dist(p.DockX, p.DockY, 6000f, 6000f)).FirstOrDefault();
+        home = world.Ports.OrderBy(p => Dist(p.DockX, p.DockY, 6000f, 6000f)).FirstOrDefault();
         float sh = 0f, far = 0f;
         if (home != null)
         {
@@ -228,7 +230,7 @@ public partial class Game
         p.MaxHp = c.Hp; p.Hp = c.Hp; p.Sunk = false; p.DockedAt = -1;
     }
 
-    public IEnumerable<Ship> AllShips() => Accounts.Values.Select(a => a.Player).Where(p => p != null && p.Online).Cast<Ship>().Concat(Bots);
+    public IEnumerable<Ship> AllShips() => Online.Cast<Ship>().Concat(Bots);
     IEnumerable<Player> Online => Accounts.Values.Select(a => a.Player).Where(p => p != null && p.Online);
 
     public Player PlayerOf(string login) => Accounts.TryGetValue(login, out var a) ? a.Player : null;
@@ -445,17 +447,24 @@ public partial class Game
     public void SendPortState(Player p)
     {
         var port = World.PortById(p.DockedAt);
-        if (port != null) SendTabState(p, port, T(p));   // с тем, что ведут вкладки: склад, флот, заказы
+        if (port != null) Send(p, new PacketWriter(11).Json(PortState(p, port, T(p))).Done());
     }
 
     public int BuyPrice(Port port, int good) => Goods[good].Price * (good == Surplus(port) ? 6 : good == Deficit(port) ? 15 : 10) / 10;
     public int SellPrice(Port port, int good) => BuyPrice(port, good) * 8 / 10;
 
-    /// <summary>Состояние порта (PortStateMsg клиента).</summary>
-    public object PortState(Player p, Port port)
+    /// <summary>Состояние порта (PortStateMsg клиента) с тем, что ведут вкладки: склад, флот, заказы, передел.</summary>
+    object PortState(Player p, Port port, Tabs t)
     {
         var cls = ShipT[p.Cls];
-        int repairHp = p.MaxHp - p.Hp;
+        var st = t.Stores.GetValueOrDefault(port.Id);
+        int Have(int good) => st?.Goods.GetValueOrDefault(good) ?? 0;
+        object Fleet(Spare s) => new
+        {
+            id = s.Id, cls = s.Cls, name = ShipT[s.Cls].Name, portName = World.PortById(s.Port)?.Name, here = s.Port == port.Id,
+            wrecked = s.Wrecked, hp = s.Hp, maxHp = ShipT[s.Cls].Hp, guns = s.GunsPort + s.GunsStar, gunSlots = ShipT[s.Cls].Guns * 2,
+            crew = s.Crew, crewMax = ShipT[s.Cls].Crew, cargo = 0, cargoCap = ShipT[s.Cls].Cargo, cannon = CannonT[s.Cannon].Name,
+        };
         return new
         {
             port = new { id = port.Id, name = port.Name, nation = port.NationName, shipyard = port.Shipyard },
@@ -466,8 +475,8 @@ public partial class Game
                 role = g.Id == Surplus(port) ? "производит" : g.Id == Deficit(port) ? "требует" : "",
             }),
             gold = p.Gold, cargoUsed = p.CargoUsed, cargoCap = cls.Cargo, owner = "",
-            hp = p.Hp, maxHp = p.MaxHp, repair = new { hp = repairHp, cost = repairHp * 2 }, wrecked = false,
-            crew = p.Crew, crewMax = p.CrewMax, ammoType = p.AmmoType, ammoTotal = p.Ammo.Values.Sum(), ammoCap = 200,
+            hp = p.Hp, maxHp = p.MaxHp, repair = new { hp = p.MaxHp - p.Hp, cost = RepairCost(p) }, wrecked = false,
+            crew = p.Crew, crewMax = p.CrewMax, ammoType = p.AmmoType, ammoTotal = p.Ammo.Values.Sum(), ammoCap = AmmoCap,
             ammo = AmmoT.Select((a, i) => new { type = i, name = a.Name, price = a.Price, held = p.Ammo.GetValueOrDefault(i), note = a.Note }),
             guns = p.GunsPort + p.GunsStar, gunSlots = cls.Guns * 2, gunsPort = p.GunsPort, gunsStarboard = p.GunsStar,
             cannons = CannonT.Select((c, i) => new
@@ -477,15 +486,40 @@ public partial class Game
                 allowed = true, rearm = (p.GunsPort + p.GunsStar) * c.Price / 2, inShop = true,
                 canAdd = i == p.Cannon && p.GunsPort + p.GunsStar < cls.Guns * 2,
             }),
-            hasStore = false, bank = p.Bank,
+            hasStore = st != null, bank = p.Bank,
             build = !port.Shipyard ? new object[0] : ShipT.Select((c, i) => new
             {
-                cls = i, gold = c.Price, minutes = 10 + i * 10, name = c.Name,
-                parts = new[] { new { name = "Доски", need = 20 * (i + 1), have = p.Hold.GetValueOrDefault(5) } },
+                cls = i, gold = c.Price, minutes = BuildMinutes(i), name = c.Name,
+                parts = new[] { new { name = "Доски", need = Boards(i), have = p.Hold.GetValueOrDefault(5) } },
             }).Skip(1).ToArray<object>(),
-            orders = new object[0], fleet = new object[0], fleetAll = new object[0], craft = new object[0],
-            cast = new { iron = p.Hold.GetValueOrDefault(6), boards = p.Hold.GetValueOrDefault(5), powder = p.Hold.GetValueOrDefault(7),
-                         guns = new object[0], ammo = new object[0] },
+            orders = t.Orders.Select(x => new
+            {
+                id = x.Id, name = ShipT[x.Cls].Name, portName = World.PortById(x.Port)?.Name, here = x.Port == port.Id,
+                leftMs = (int)Math.Max(0, (x.ReadyAt - Now) * 1000), ready = Now >= x.ReadyAt,
+            }),
+            fleet = t.Fleet.Where(s => s.Port == port.Id).Select(Fleet), fleetAll = t.Fleet.Select(Fleet),
+            craft = Recipes.Select((c, i) => new
+            {
+                index = i, count = c.Count, gold = c.Gold, @out = Goods[c.Out].Name,
+                can = c.From.Min(f => Have(f.Good) / f.Need),
+                from = c.From.Select(f => new { name = Goods[f.Good].Name, need = f.Need, have = Have(f.Good) }),
+            }),
+            cast = new
+            {
+                iron = Have(6), boards = Have(5), powder = Have(7),
+                guns = CannonT.Select((c, i) =>
+                {
+                    var k = CastCost(true, i);
+                    return new { cannon = i, name = c.Name, iron = k.Iron, boards = k.Other, gold = k.Gold, buyPrice = c.Price,
+                        can = Math.Min(Have(6) / k.Iron, Have(5) / k.Other) };
+                }),
+                ammo = AmmoT.Select((a, i) =>
+                {
+                    var k = CastCost(false, i);
+                    return new { ammo = i, name = a.Name, batch = AmmoBatch, iron = k.Iron, powder = k.Other, gold = k.Gold, buyPrice = a.Price * AmmoBatch,
+                        can = Math.Min(Have(6) / k.Iron, Have(7) / k.Other) };
+                }),
+            },
         };
     }
 

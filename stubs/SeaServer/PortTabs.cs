@@ -1,5 +1,4 @@
 // Part of the stand-in for the game's server: the port window's commands (market, magazine, armory, ship, store, shipyard, workshop, tavern, auction, residence, buildings, bank, dyeworks).
-using System.Text.Json.Nodes;
 
 namespace SeaServer;
 
@@ -34,15 +33,13 @@ public partial class Game
     };
     static readonly byte[] PortOps = { 7, 8, 10, 18, 19, 20, 21, 24, 25, 26, 28, 29, 30, 31, 33, 34, 35, 38, 39, 40, 43 };
 
-    Port Home => World.Ports.OrderBy(x => Dist(x.DockX, x.DockY, 6000f, 6000f)).First();
-
     Tabs T(Player p)
     {
         if (tabs.TryGetValue(p, out var t)) return t;
         // В родном порту ждут пустой бриг и разбитый шлюп — есть что водить и что разбирать.
         tabs[p] = t = new Tabs();
-        t.Fleet.Add(new Spare { Id = nextTabId++, Cls = 1, Port = Home.Id, Hp = ShipT[1].Hp });
-        t.Fleet.Add(new Spare { Id = nextTabId++, Cls = 0, Port = Home.Id, Wrecked = true });
+        t.Fleet.Add(new Spare { Id = nextTabId++, Cls = 1, Port = home.Id, Hp = ShipT[1].Hp });
+        t.Fleet.Add(new Spare { Id = nextTabId++, Cls = 0, Port = home.Id, Wrecked = true });
         return t;
     }
 
@@ -51,6 +48,19 @@ public partial class Game
 
     static void Add(Dictionary<int, int> d, int k, int n) { n += d.GetValueOrDefault(k); if (n == 0) d.Remove(k); else d[k] = n; }
     static string Short(int need, Player p) => p.Gold < need ? $"Не хватает золота: нужно {need}, есть {p.Gold}" : null;
+    static int RepairCost(Player p) => (p.MaxHp - p.Hp) * 2;
+    static int Boards(int cls) => 20 * (cls + 1);
+    static int BuildMinutes(int cls) => 10 + cls * 10;
+    const int StoreLevels = 3;
+    static int StoreCap(int level) => 200 * level;
+    static int StoreUpgrade(int level) => 1000 * level;
+    /// <summary>Литьё одной пушки (железо, доски, золото) или одной партии ядер (железо, порох, золото).</summary>
+    static (int Iron, int Other, int Gold) CastCost(bool gun, int what) => gun ? (5 + 5 * what, 5, CannonT[what].Price / 4) : (5, 2, 10);
+    const int AmmoBatch = 50;
+    /// <summary>Судно флота у этого причала: целое или разбитое.</summary>
+    static Spare Berthed(Tabs t, int port, int id, bool wrecked = false) => t.Fleet.FirstOrDefault(x => x.Id == id && x.Port == port && x.Wrecked == wrecked);
+    /// <summary>Пушки встают по бортам поровну.</summary>
+    static void Mount(Player p, int n) { for (int i = 0; i < n; i++) if (p.GunsPort <= p.GunsStar) p.GunsPort++; else p.GunsStar++; }
     int Rep(Tabs t, int nation) => t.Rep.GetValueOrDefault(nation, 20);
 
     private partial bool OnPortPacket(Player p, byte op, PacketReader r)
@@ -63,7 +73,7 @@ public partial class Game
         string err = sub == 0 ? null : op switch
         {
             7 => Trade(p, port, r.U16(), r.I32()),
-            8 => Short((p.MaxHp - p.Hp) * 2, p) ?? (p.Hp >= p.MaxHp ? "Корпус цел" : Do(() => { p.Gold -= (p.MaxHp - p.Hp) * 2; p.Hp = p.MaxHp; })),
+            8 => Short(RepairCost(p), p) ?? (p.Hp >= p.MaxHp ? "Корпус цел" : Do(() => { p.Gold -= RepairCost(p); p.Hp = p.MaxHp; })),
             19 => "Капитальный ремонт нужен только разбитому кораблю",
             10 => Cannon(p, r.U8(), r.U8() == 1),
             29 => Ammo(p, r.U8(), r.U16()),
@@ -89,7 +99,7 @@ public partial class Game
         if (op == 31) Send(p, new PacketWriter(30).Json(GovState(p, port, t)).Done());
         if (op == 35) Send(p, new PacketWriter(32).Json(AuctionState(p, port, t)).Done());
         if (op == 40) Send(p, new PacketWriter(35).Json(ProdState(p, port, t)).Done());
-        SendTabState(p, port, t);
+        SendPortState(p);
         Purse(p);
         return true;
     }
@@ -99,48 +109,10 @@ public partial class Game
 
     string Scrap(Player p, Tabs t, int id)
     {
-        var w = t.Fleet.FirstOrDefault(s => s.Id == id && s.Port == p.DockedAt && s.Wrecked);
+        var w = Berthed(t, p.DockedAt, id, true);
         if (w == null) return "Здесь нет такого разбитого судна";
         t.Fleet.Remove(w); p.Gold += 50;
         return null;
-    }
-
-    /// <summary>Состояние порта ядра и то, что ведут вкладки: склад, флот, заказы, передел.</summary>
-    void SendTabState(Player p, Port port, Tabs t)
-    {
-        var o = JsonNode.Parse(PacketWriter.ToJson(PortState(p, port))).AsObject();
-        JsonNode N(object x) => JsonNode.Parse(PacketWriter.ToJson(x));
-        var st = t.Stores.GetValueOrDefault(port.Id);
-        object Fleet(Spare s) => new
-        {
-            id = s.Id, cls = s.Cls, name = ShipT[s.Cls].Name, portName = World.PortById(s.Port)?.Name, here = s.Port == port.Id,
-            wrecked = s.Wrecked, hp = s.Hp, maxHp = ShipT[s.Cls].Hp, guns = s.GunsPort + s.GunsStar, gunSlots = ShipT[s.Cls].Guns * 2,
-            crew = s.Crew, crewMax = ShipT[s.Cls].Crew, cargo = 0, cargoCap = ShipT[s.Cls].Cargo, cannon = CannonT[s.Cannon].Name,
-        };
-        o["hasStore"] = st != null;
-        o["fleet"] = N(t.Fleet.Where(s => s.Port == port.Id).Select(Fleet));
-        o["fleetAll"] = N(t.Fleet.Select(Fleet));
-        o["orders"] = N(t.Orders.Select(x => new
-        {
-            id = x.Id, name = ShipT[x.Cls].Name, portName = World.PortById(x.Port)?.Name, here = x.Port == port.Id,
-            leftMs = (int)Math.Max(0, (x.ReadyAt - Now) * 1000), ready = Now >= x.ReadyAt,
-        }));
-        int Have(int good) => st?.Goods.GetValueOrDefault(good) ?? 0;
-        o["craft"] = N(Recipes.Select((c, i) => new
-        {
-            index = i, count = c.Count, gold = c.Gold, @out = Goods[c.Out].Name,
-            can = c.From.Min(f => Have(f.Good) / f.Need),
-            from = c.From.Select(f => new { name = Goods[f.Good].Name, need = f.Need, have = Have(f.Good) }),
-        }));
-        o["cast"] = N(new
-        {
-            iron = Have(6), boards = Have(5), powder = Have(7),
-            guns = CannonT.Select((c, i) => new { cannon = i, name = c.Name, iron = 5 + 5 * i, boards = 5, gold = c.Price / 4, buyPrice = c.Price,
-                can = Math.Min(Have(6) / (5 + 5 * i), Have(5) / 5) }),
-            ammo = AmmoT.Select((a, i) => new { ammo = i, name = a.Name, batch = 50, iron = 5, powder = 2, gold = 10, buyPrice = a.Price * 50,
-                can = Math.Min(Have(6) / 5, Have(7) / 2) }),
-        });
-        Send(p, new PacketWriter(11).Str16(PacketWriter.ToJson(o)).Done());
     }
 
     string Trade(Player p, Port port, int good, int qty)
@@ -175,7 +147,7 @@ public partial class Game
         return Short(price, p) ?? Do(() =>
         {
             p.Gold -= price; p.Cannon = type;
-            if (p.GunsPort <= p.GunsStar) p.GunsPort++; else p.GunsStar++;
+            Mount(p, 1);
         });
     }
 
@@ -188,7 +160,7 @@ public partial class Game
 
     string Crew(Player p, Tabs t, int id, int count)
     {
-        var s = t.Fleet.FirstOrDefault(x => x.Id == id && x.Port == p.DockedAt && !x.Wrecked);
+        var s = Berthed(t, p.DockedAt, id);
         if (s == null) return "Здесь нет такого судна";
         // count > 0 — с моего судна на то, меньше нуля — обратно.
         int n = count > 0 ? Math.Min(count, Math.Min(p.Crew, ShipT[s.Cls].Crew - s.Crew))
@@ -202,11 +174,11 @@ public partial class Game
     {
         if (!port.Shipyard) return "Верфи здесь нет";
         if (cls < 1 || cls >= ShipT.Length) return "Такого судна не строят";
-        int boards = 20 * (cls + 1);
+        int boards = Boards(cls);
         if (p.Hold.GetValueOrDefault(5) < boards) return $"Нужно досок: {boards}";
         if (Short(ShipT[cls].Price, p) is string e) return e;
         p.Gold -= ShipT[cls].Price; Add(p.Hold, 5, -boards);
-        t.Orders.Add(new ShipOrder { Id = nextTabId++, Cls = cls, Port = port.Id, ReadyAt = Now + (10 + cls * 10) * 60 });
+        t.Orders.Add(new ShipOrder { Id = nextTabId++, Cls = cls, Port = port.Id, ReadyAt = Now + BuildMinutes(cls) * 60 });
         return null;
     }
 
@@ -222,7 +194,7 @@ public partial class Game
 
     string Switch(Player p, Tabs t, int id)
     {
-        var s = t.Fleet.FirstOrDefault(x => x.Id == id && x.Port == p.DockedAt && !x.Wrecked);
+        var s = Berthed(t, p.DockedAt, id);
         if (s == null) return "Здесь нет такого судна";
         if (p.CargoUsed > ShipT[s.Cls].Cargo) return "Груз в тот трюм не влезет";
         t.Fleet.Remove(s);
@@ -237,9 +209,9 @@ public partial class Game
         var st = t.Stores.GetValueOrDefault(port.Id);
         if (sub == 1)
         {
-            int price = st == null ? StorePrice : 1000 * st.Level;
+            int price = st == null ? StorePrice : StoreUpgrade(st.Level);
             if (st == null && t.Stores.Count >= StoreMax) return "Больше складов держать нельзя";
-            if (st != null && st.Level >= 3) return "Склад уже самый большой";
+            if (st != null && st.Level >= StoreLevels) return "Склад уже самый большой";
             return Short(price, p) ?? Do(() => { p.Gold -= price; if (st == null) t.Stores[port.Id] = new Stash(); else st.Level++; });
         }
         if (st == null) return "Склада здесь нет";
@@ -248,7 +220,7 @@ public partial class Game
             case 2:
                 n = Math.Min(n, p.Hold.GetValueOrDefault(a));
                 if (n <= 0) return "В трюме этого нет";
-                if (st.Goods.Values.Sum() + n > 200 * st.Level) return "Склад полон";
+                if (st.Goods.Values.Sum() + n > StoreCap(st.Level)) return "Склад полон";
                 Add(p.Hold, a, -n); Add(st.Goods, a, n); return null;
             case 3:
                 n = Math.Min(n, st.Goods.GetValueOrDefault(a));
@@ -263,7 +235,7 @@ public partial class Game
                 n = Math.Min(st.Guns.GetValueOrDefault(a), ShipT[p.Cls].Guns * 2 - p.GunsPort - p.GunsStar);
                 if (n <= 0) return "Ставить нечего или некуда";
                 Add(st.Guns, a, -n); p.Cannon = a;
-                for (int i = 0; i < n; i++) if (p.GunsPort <= p.GunsStar) p.GunsPort++; else p.GunsStar++;
+                Mount(p, n);
                 return null;
         }
         return "Не знаю такого действия";
@@ -275,8 +247,8 @@ public partial class Game
         return new
         {
             exists = st != null, canBuild = t.Stores.Count < StoreMax, built = t.Stores.Count, max = StoreMax, price = StorePrice,
-            firstCap = 200, gold = p.Gold, level = st?.Level ?? 0, maxLevel = 3, cap = 200 * (st?.Level ?? 0), used = st?.Goods.Values.Sum() ?? 0,
-            upgrade = st == null || st.Level >= 3 ? null : new { price = 1000 * st.Level, cap = 200 * (st.Level + 1) },
+            firstCap = StoreCap(1), gold = p.Gold, level = st?.Level ?? 0, maxLevel = StoreLevels, cap = StoreCap(st?.Level ?? 0), used = st?.Goods.Values.Sum() ?? 0,
+            upgrade = st == null || st.Level >= StoreLevels ? null : new { price = StoreUpgrade(st.Level), cap = StoreCap(st.Level + 1) },
             hold = new { used = p.CargoUsed, cap = ShipT[p.Cls].Cargo },
             goods = Goods.Where(g => p.Hold.ContainsKey(g.Id) || (st?.Goods.ContainsKey(g.Id) ?? false))
                 .Select(g => new { id = g.Id, name = g.Name, stored = st?.Goods.GetValueOrDefault(g.Id) ?? 0, held = p.Hold.GetValueOrDefault(g.Id) }),
@@ -304,13 +276,14 @@ public partial class Game
         var st = t.Stores.GetValueOrDefault(port.Id);
         if (st == null) return "Склада здесь нет";
         if (what >= (gun ? CannonT.Length : AmmoT.Length) || count <= 0) return "Такого не льют";
-        int iron = (gun ? 5 + 5 * what : 5) * count, other = (gun ? 5 : 2) * count, kind = gun ? 5 : 7;
-        int gold = (gun ? CannonT[what].Price / 4 : 10) * count;
+        var (iron, other, gold) = CastCost(gun, what);
+        iron *= count; other *= count; gold *= count;
+        int kind = gun ? 5 : 7;
         if (st.Goods.GetValueOrDefault(6) < iron || st.Goods.GetValueOrDefault(kind) < other) return "Сырья на складе мало";
-        if (!gun && p.Ammo.Values.Sum() + 50 * count > AmmoCap) return "Погреб полон";
+        if (!gun && p.Ammo.Values.Sum() + AmmoBatch * count > AmmoCap) return "Погреб полон";
         if (Short(gold, p) is string e) return e;
         p.Gold -= gold; Add(st.Goods, 6, -iron); Add(st.Goods, kind, -other);
-        if (gun) Add(st.Guns, what, count); else Add(p.Ammo, what, 50 * count);
+        if (gun) Add(st.Guns, what, count); else Add(p.Ammo, what, AmmoBatch * count);
         return null;
     }
 
@@ -370,7 +343,7 @@ public partial class Game
                 if (st == null || n <= 0 || st.Goods.GetValueOrDefault(a) < n) return "На складе столько нет";
                 Add(st.Goods, a, -n); Lots.Add(New(0, a, n)); return null;
             case 2:
-                var s = t.Fleet.FirstOrDefault(x => x.Id == a && x.Port == port.Id && !x.Wrecked);
+                var s = Berthed(t, port.Id, a);
                 if (s == null) return "Здесь нет такого судна";
                 t.Fleet.Remove(s); var l2 = New(1, s.Cls, 1); l2.Ship = s; Lots.Add(l2); return null;
             case 3:

@@ -113,7 +113,6 @@ public partial class Game
     Cap CapById(int id) => AllCaps().FirstOrDefault(x => x.Id == id);
     Cap CapByNick(string n) => botCaps.FirstOrDefault(x => Eq(x.Nick, n)) ?? (Accounts.Values.FirstOrDefault(a => Eq(a.Nick, n)) is Account a ? C(a) : null);
     static bool Eq(string a, string b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
-    static string Lack(int need, int have) => $"Не хватает золота: нужно {need}, есть {have}";
     static long Ms() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     int Points(Cap c) => c.Level + 1 - c.Skills.Sum();
     void Tell(Cap c, string text) => c.Notes.Add(new Note { Id = nextNote++, Text = text, At = Ms() });
@@ -133,7 +132,7 @@ public partial class Game
         if (nick.Length < 3 || nick.Length > 16) return "Имя капитана — от 3 до 16 знаков";
         if (Accounts.Values.Any(a => a != p.Account && Eq(a.Nick, nick)) || botCaps.Any(x => Eq(x.Nick, nick)) || Bots.Any(x => Eq(x.Nick, nick)))
             return "Это имя уже носит другой капитан";
-        if (p.Gold < RenameCost) return Lack(RenameCost, p.Gold);
+        if (Short(RenameCost, p) is string e) return e;
         p.Gold -= RenameCost;
         p.Account.Nick = p.Nick = nick;
         SendAll(Names(AllShips()));
@@ -187,8 +186,7 @@ public partial class Game
             5 => b == null ? "Вы не в братстве" : Quit(c),
             6 => b == null || c.Rank < 1 || t == null || t.Rank >= c.Rank ? "Исключить может только старший по рангу" : Quit(t),
             7 => b == null || c.Rank < 2 || t == null || t.Rank >= 2 ? "Ранги назначает глава" : Do(() => t.Rank = Int(a, "rank") >= 1 ? 1 : 0),
-            8 => b == null ? "Вы не в братстве" : amount <= 0 ? "Укажите сумму" : p.Gold < amount ? Lack(amount, p.Gold)
-                : Do(() => { p.Gold -= amount; b.Treasury += amount; }),
+            8 => b == null ? "Вы не в братстве" : amount <= 0 ? "Укажите сумму" : Short(amount, p) ?? Do(() => { p.Gold -= amount; b.Treasury += amount; }),
             9 => b == null || c.Rank < 1 ? "Снимать из казны может помощник и выше" : amount <= 0 ? "Укажите сумму"
                 : b.Treasury < amount ? $"В казне столько нет: {b.Treasury}" : Do(() => { p.Gold += amount; b.Treasury -= amount; }),
             _ => "Не знаю такого действия",
@@ -206,7 +204,7 @@ public partial class Game
         if (tag.Length < 2 || tag.Length > 5 || !tag.All(char.IsLetterOrDigit)) return "Тег — от 2 до 5 букв и цифр";
         if (bhs.Any(x => Eq(x.Tag, tag))) return $"Тег [{tag}] уже занят";
         if (bhs.Any(x => Eq(x.Name, name))) return "Братство с таким названием уже есть";
-        if (p.Gold < BhCost) return Lack(BhCost, p.Gold);
+        if (Short(BhCost, p) is string e) return e;
         p.Gold -= BhCost;
         var b = new Bh { Id = nextBh++, Name = name, Tag = tag, Founder = c, Nation = p.Nation };
         bhs.Add(b);
@@ -242,8 +240,9 @@ public partial class Game
         foreach (var m in c.Rank >= 2 ? b.Members.ToList() : new List<Cap> { c })
         {
             b.Members.Remove(m); m.Bh = null; m.Rank = 0;
-            Tag(m, "");
+            if (m.P != null) m.P.Tag = "";
         }
+        SendAll(Names(AllShips()));
         if (b.Members.Count > 0) return null;
         bhs.Remove(b);
         foreach (var k in holds.Where(h => h.Value.Owner == b).Select(h => h.Key).ToList()) holds.Remove(k);
@@ -310,7 +309,7 @@ public partial class Game
             2 => none || !asks.Contains((t, c)) ? "Вас не звали" : Befriend(c, t),
             3 => none ? "Нет такого капитана" : Do(() => { asks.Remove((c, t)); asks.Remove((t, c)); }),
             4 => none ? "Нет такого капитана" : text.Trim().Length == 0 ? "Письмо пустое" : Write(c, t, text.Trim()),
-            5 => none ? "Нет такого капитана" : Do(() => { foreach (var l in letters.Where(l => l.From == t && l.To == c)) l.Read = true; }),
+            5 => none ? "Нет такого капитана" : Do(() => MarkRead(t, c)),
             6 => c.Notes.RemoveAll(n => n.Id == id) > 0 ? null : "Нет такой вести",
             _ => "Не знаю такого действия",
         };
@@ -331,10 +330,12 @@ public partial class Game
 
     string Write(Cap c, Cap t, string text)
     {
-        foreach (var l in letters.Where(l => l.From == t && l.To == c)) l.Read = true;   // ответил — значит прочёл
+        MarkRead(t, c);   // ответил — значит прочёл
         letters.Add(new Letter { Id = letters.Count + 1, From = c, To = t, Text = text, At = Ms() });
         return null;
     }
+
+    void MarkRead(Cap from, Cap to) { foreach (var l in letters.Where(l => l.From == from && l.To == to)) l.Read = true; }
 
     object SocialState(Cap c)
     {
@@ -355,7 +356,8 @@ public partial class Game
 
     // ---- дипломатия --------------------------------------------------------------
 
-    int Stance(Bh a, Bh b) => stances.GetValueOrDefault(a.Id < b.Id ? (a, b) : (b, a));
+    static (Bh, Bh) Pair(Bh a, Bh b) => a.Id < b.Id ? (a, b) : (b, a);
+    int Stance(Bh a, Bh b) => stances.GetValueOrDefault(Pair(a, b));
 
     void OnDiplo(Player p, Cap c, int sub, int id)
     {
@@ -372,7 +374,7 @@ public partial class Game
     {
         int s = Stance(me, them);
         int offered = offers.GetValueOrDefault((them, me));
-        void Set(int v) { stances[me.Id < them.Id ? (me, them) : (them, me)] = v; offers.Remove((me, them)); offers.Remove((them, me)); }
+        void Set(int v) { stances[Pair(me, them)] = v; offers.Remove((me, them)); offers.Remove((them, me)); }
         string err = sub switch
         {
             1 => s == 1 ? "Война уже идёт" : Do(() => Set(1)),
@@ -414,8 +416,6 @@ public partial class Game
 
     // ---- осады -------------------------------------------------------------------
 
-    Port HomePort => World.Ports.OrderBy(x => Dist(x.DockX, x.DockY, 6000f, 6000f)).First();
-
     void OnSiege(Player p, Cap c, int sub, JsonNode a)
     {
         var b = c.Bh;
@@ -437,7 +437,7 @@ public partial class Game
         Send(p, new PacketWriter(20).Json(SiegeState(c)).Done());
     }
 
-    string Why(Port x, SiegeRec s) => x == HomePort ? "учебные воды — осаждать нельзя" : s != null ? "уже в осаде" : "";
+    string Why(Port x, SiegeRec s) => x == home ? "учебные воды — осаждать нельзя" : s != null ? "уже в осаде" : "";
 
     string Declare(Cap c, Port port)
     {
@@ -489,10 +489,11 @@ public partial class Game
                 var s = sieges.FirstOrDefault(y => y.Port == x);
                 int level = h?.Level ?? 1;
                 bool mine = b != null && h?.Owner == b;
+                var garrison = Garrison(h);
                 return new
                 {
                     id = x.Id, name = x.Name, owner = h == null ? x.NationName : $"[{h.Owner.Tag}] {h.Owner.Name}", mine, underSiege = s != null, level,
-                    garrison = Garrison(h), garrisonHp = Garrison(h).Length * 130, garrisonNpc = h == null, treasury = 0,
+                    garrison, garrisonHp = garrison.Length * 130, garrisonNpc = h == null, treasury = 0,
                     taxPercent = h?.Tax ?? 0, taxMax = TaxMax, collectInMs = 0L, windowOpen = true, windowMsLeft = 0L, immuneMsLeft = 0L,
                     why = mine ? "" : Why(x, s), nextLevel = level < MaxFort ? level + 1 : 0, fortifyCost = 300 * level,
                 };
