@@ -9,6 +9,10 @@ using Xunit;
 /// Запуск сцены хозяина в стенде движка и команды к ней.
 public static class Play
 {
+    /// Цикл кадров идёт на потоке теста, а это поток пула: без запаса сервер в процессе и сокет игры
+    /// ждут свободного потока до секунды (пул добавляет их медленно).
+    static Play() => System.Threading.ThreadPool.SetMinThreads(16, 16);
+
     /// Клиент последнего запуска, чтобы смотреть его состояние.
     public static SeaClient Client => Program.Client;
 
