@@ -34,10 +34,13 @@ public static class Program
         });
     }
 
-    /// Заготовка корабля: коробка с физикой и старым управлением, вне сцены.
+    static GameObject shipPrefab;
+
+    /// Заготовка корабля: коробка с физикой и старым управлением, вне сцены; одна на все загрузки сцен.
     static GameObject ShipPrefab()
     {
-        var ship = Engine.Prefab("Корабль");
+        if (shipPrefab != null) return shipPrefab;
+        var ship = shipPrefab = Engine.Prefab("Корабль");
         ship.AddComponent<MeshRenderer>();
         ship.AddComponent<BoxCollider>();
         ship.AddComponent<Rigidbody>().mass = 20000f;   // кг: тяга 40 кН даёт 2 м/с²

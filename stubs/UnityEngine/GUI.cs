@@ -104,8 +104,8 @@ namespace UnityEngine
         public static void Label(Rect r, string text, GUIStyle style) => Gui.Record("label", text, r, false);
         public static bool Button(Rect r, string text) => Button(r, text, skin.button);
         public static bool Button(Rect r, string text, GUIStyle style) => Gui.Press("button", text, r);
-        public static bool RepeatButton(Rect r, string text) => Gui.Press("button", text, r);
-        public static void DrawTexture(Rect r, Texture t) => Gui.Record("texture", null, r, false);
+        public static bool RepeatButton(Rect r, string text) => Button(r, text);
+        public static void DrawTexture(Rect r, Texture t) => Gui.Texture(r);
         public static string TextField(Rect r, string text, int maxLength) => Gui.Field(text, maxLength, '\0', r);
         public static void SetNextControlName(string name) => Gui.nextName = name;
         public static void FocusControl(string name) => GUIUtility.keyboardControl = name != null && Gui.named.TryGetValue(name, out int id) ? id : 0;
@@ -134,7 +134,7 @@ namespace UnityEngine
         public static void Label(string text, params GUILayoutOption[] o) => Label(text, GUI.skin.label, o);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] o) => Gui.Record("label", text, Gui.Place(text, style, o), false);
         public static bool Button(string text, params GUILayoutOption[] o) => Gui.Press("button", text, Gui.Place(text, GUI.skin.button, o));
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] o) => Gui.Field(text, maxLength, '\0', Gui.Place(text + "    ", GUI.skin.label, o));
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] o) => PasswordField(text, '\0', maxLength, o);
         public static string PasswordField(string text, char mask, int maxLength, params GUILayoutOption[] o) => Gui.Field(text, maxLength, mask, Gui.Place(text + "    ", GUI.skin.label, o));
         public static bool Toggle(bool on, string text, params GUILayoutOption[] o)
         {
@@ -183,10 +183,9 @@ namespace UnityEngine.StandIn
         }
 
         static readonly List<Group> stack = new List<Group>();
-        internal static readonly List<string> drawn = new List<string>(), last = new List<string>();
+        internal static readonly List<string> drawn = new List<string>();
         internal static readonly Dictionary<string, int> named = new Dictionary<string, int>();
         internal static readonly List<(string text, bool enabled)> clickable = new List<(string, bool)>();
-        internal static readonly List<(string text, bool enabled)> clickableLast = new List<(string, bool)>();
         internal static string nextName;
 
         // Ожидающие нажатия: по надписи (n-я по счёту), поле по номеру, мышь в точке.
@@ -211,13 +210,6 @@ namespace UnityEngine.StandIn
             seen = 0; fields = 0;
             pass = Event.current.type;
             if (pass == EventType.Repaint) { drawn.Clear(); clickable.Clear(); }
-        }
-
-        internal static void EndPass()
-        {
-            if (pass != EventType.Repaint) return;
-            last.Clear(); last.AddRange(drawn);
-            clickableLast.Clear(); clickableLast.AddRange(clickable);
         }
 
         internal static void BeginBehaviour()
@@ -281,17 +273,19 @@ namespace UnityEngine.StandIn
         {
             if (pass != EventType.Repaint) return;
             string k = kind + (control && !GUI.enabled ? " (disabled)" : "");
-            if (kind == "texture")
-            {
-                Rect a = Abs(rel);
-                var m = GUI.matrix;
-                var c = GUI.color;
-                drawn.Add(string.Format(CultureInfo.InvariantCulture, "texture: {0},{1},{2},{3} rgba({4:0.##},{5:0.##},{6:0.##},{7:0.##})",
-                    Math.Round(a.x * m.m00), Math.Round(a.y * m.m11), Math.Round(a.width * m.m00), Math.Round(a.height * m.m11), c.r, c.g, c.b, c.a));
-                return;
-            }
             text = (text ?? "").Replace("\r", "").Replace("\n", " / ");
             drawn.Add(kind == "toggle" ? k + " " + text : k + ": " + text);
+        }
+
+        /// Текстура: прямоугольник на экране и оттенок GUI.color.
+        internal static void Texture(Rect rel)
+        {
+            if (pass != EventType.Repaint) return;
+            Rect a = Abs(rel);
+            var m = GUI.matrix;
+            var c = GUI.color;
+            drawn.Add(string.Format(CultureInfo.InvariantCulture, "texture: {0},{1},{2},{3} rgba({4:0.##},{5:0.##},{6:0.##},{7:0.##})",
+                Math.Round(a.x * m.m00), Math.Round(a.y * m.m11), Math.Round(a.width * m.m00), Math.Round(a.height * m.m11), c.r, c.g, c.b, c.a));
         }
 
         /// Нажата ли кнопка с этой надписью в этом проходе (по команде click или мышью).
@@ -338,7 +332,7 @@ namespace UnityEngine.StandIn
 
         internal static void Reset()
         {
-            stack.Clear(); drawn.Clear(); last.Clear(); named.Clear(); clickable.Clear(); clickableLast.Clear();
+            stack.Clear(); drawn.Clear(); named.Clear(); clickable.Clear();
             clickText = null; typeText = null; mouseAt = null; nextName = null;
             GUIUtility.keyboardControl = 0; GUI.skin = new GUISkin();
         }

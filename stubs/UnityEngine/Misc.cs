@@ -119,8 +119,7 @@ namespace UnityEngine
             {
                 // Заглушка модели: коробка единичного размера, вне сцены.
                 var go = Engine.Prefab(stem);
-                go.AddComponent<MeshFilter>().sharedMesh = Mesh.UnitCube();
-                go.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
+                GameObject.AddBox(go);
                 return go;
             }
             return null;
@@ -159,9 +158,9 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         static Texture2D white;
-        Color[] pixels;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
-        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
+        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        // Экран стенда пишет текстуру прямоугольником и оттенком: точки её не хранятся.
+        public void SetPixel(int x, int y, Color c) { }
         public void Apply() { }
         public static Texture2D whiteTexture => white ??= new Texture2D(4, 4) { name = "white" };
     }
@@ -171,15 +170,14 @@ namespace UnityEngine
         public Shader shader;
         public Color color = Color.white;
         public Texture mainTexture;
-        readonly Dictionary<string, object> props = new Dictionary<string, object>();
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? "Default"; }
         public Material(Material m)
         {
             name = m.name; shader = m.shader; color = m.color; mainTexture = m.mainTexture;
-            props = new Dictionary<string, object>(m.props);
         }
-        public void SetFloat(string key, float v) => props[key] = v;
-        public void SetVector(string key, Vector4 v) => props[key] = v;
+        // Свойства шейдера читает только отрисовка, а её у стенда нет.
+        public void SetFloat(string key, float v) { }
+        public void SetVector(string key, Vector4 v) { }
     }
 
     public class Font : Object

@@ -159,10 +159,16 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = Mesh.UnitCube();
-            go.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
+            AddBox(go);
             go.AddComponent<BoxCollider>();
             return go;
+        }
+
+        /// Коробка единичного размера: сетка и отрисовщик.
+        internal static void AddBox(GameObject go)
+        {
+            go.AddComponent<MeshFilter>().sharedMesh = Mesh.UnitCube();
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
         }
     }
 
