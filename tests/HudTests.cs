@@ -35,9 +35,9 @@ public class HudTests : IClassFixture<ServerFixture>
     public void SalvoBoxShowsReloadThenReady()
     {
         // Вспышка борта — текстура между строками; сверяю только надписи.
-        string[] s = string.Join("\n", Sea("hudsalvo", "press space\nwait 0.5\nscreen\nwait 5\nscreen").Split('\n').Where(l => !l.StartsWith("texture: "))).Split("label: Залп");
-        // После залпа оба борта (камера ни в один не смотрит) перезаряжаются, потом готовы.
-        Assert.Matches(@"label: левый\nlabel: 4 пуш.\nlabel: \d[.,]\d с\nlabel: правый\nlabel: 4 пуш.\nlabel: \d[.,]\d с", s[1]);
+        string[] s = string.Join("\n", Sea("hudsalvo", "drag 360 0\nwait 0.3\npress space\nwait 0.5\nscreen\nwait 5\nscreen").Split('\n').Where(l => !l.StartsWith("texture: "))).Split("label: Залп");
+        // Камера смотрит вправо: стреляет правый борт и перезаряжается, левый готов; потом готовы оба.
+        Assert.Matches(@"label: левый\nlabel: 4 пуш.\nlabel: готов\nlabel: правый\nlabel: 4 пуш.\nlabel: \d[.,]\d с", s[1]);
         Assert.Contains("label: левый\nlabel: 4 пуш.\nlabel: готов\nlabel: правый\nlabel: 4 пуш.\nlabel: готов", s[2]);
     }
 
