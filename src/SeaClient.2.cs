@@ -52,7 +52,8 @@ public partial class SeaClient : MonoBehaviour {
         if (cam == null) return;
         // A pointer over the interface clears the hover and never reaches the 3D buildings.
         if (OverUi(pos)) { hoverDoor = ""; return; }
-        if (!Physics.Raycast(cam.ScreenPointToRay(pos), out var hit, 400f)) { hoverDoor = ""; return; }
+        // The pier's middle section stands about 400 m from the town view, so the ray reaches farther.
+        if (!Physics.Raycast(cam.ScreenPointToRay(pos), out var hit, 1000f)) { hoverDoor = ""; return; }
 
         foreach (var d in WorldBuilder.Doors) {
             // Doors of other ports may share the scene, so both port and hit transform must match.

@@ -407,7 +407,11 @@ public partial class SeaClient : MonoBehaviour
                 GUILayout.Label(dlg.nick + (dlg.unread > 0 ? "  (" + dlg.unread + ")" : ""), GUILayout.Width(160));
                 GUILayout.Label(dlg.preview, GUILayout.Width(340));
                 if (GUILayout.Button(talkWith == dlg.id ? "Свернуть" : "Открыть", GUILayout.Width(100)))
+                {
                     talkWith = talkWith == dlg.id ? -1 : dlg.id;
+                    // Открыл непрочитанное — сервер отмечает письма прочитанными.
+                    if (talkWith == dlg.id && dlg.unread > 0) Social(SocialOp_MailRead, dlg.id, "");
+                }
                 GUILayout.EndHorizontal();
                 if (talkWith == dlg.id && dlg.messages != null)
                 {

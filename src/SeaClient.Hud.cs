@@ -97,14 +97,17 @@ public partial class SeaClient : MonoBehaviour
     // Вестник: последние строки Say, новая — внизу.
     void DrawNews()
     {
-        if (hud.news.Empty || log.Count == 0 || (hud.zoneHidesNews && ZoneBannerShown)) return;
+        // Отказ сервера, пока окно порта закрыто, — последней строкой, цветом тревоги.
+        bool refusal = PortErrorShown && !(dockedAt >= 0 && PortOpen);
+        if (hud.news.Empty || (log.Count == 0 && !refusal) || (hud.zoneHidesNews && ZoneBannerShown)) return;
         newsLines.Clear();
-        for (int i = Mathf.Max(0, log.Count - hud.newsMax); i < log.Count; i++) newsLines.Add(log[i]);
+        for (int i = Mathf.Max(0, log.Count - hud.newsMax + (refusal ? 1 : 0)); i < log.Count; i++) newsLines.Add(log[i]);
+        if (refusal) newsLines.Add(portError);
         var r = R(hud.news);
         float y = r.yMax - 3f - newsLines.Count * 18f;
         Fill(new Rect(r.x, y - 3f, r.width, r.yMax - y + 3f), new Color(Ink.r, Ink.g, Ink.b, 0.5f));
         for (int i = 0; i < newsLines.Count; i++, y += 18f)
-            Text(new Rect(r.x + 8, y, r.width - 16, 18), newsLines[i], i == newsLines.Count - 1 ? Color.white : Dim, 12);
+            Text(new Rect(r.x + 8, y, r.width - 16, 18), newsLines[i], i < newsLines.Count - 1 ? Dim : refusal ? Warn : Color.white, 12);
     }
 
     // Награда за вход (N): серия, сегодняшняя награда, вся цепочка и жетоны.

@@ -4,6 +4,8 @@ using UnityEngine;
 public partial class SeaClient : MonoBehaviour
 {
     bool PortOpen => portTab >= 0;
+    /// <summary>Отказ сервера висит несколько секунд.</summary>
+    bool PortErrorShown => portError.Length > 0 && Time.time - portErrorAt < 5f;
 
     /// <summary>Открыть закладку и спросить у сервера её таблицу.</summary>
     void OpenTab(int tab)
@@ -35,8 +37,7 @@ public partial class SeaClient : MonoBehaviour
         GUILayout.EndHorizontal();
         int pick = GUILayout.Toolbar(tab, PortTabNames);
         if (pick != tab) OpenTab(pick);
-        // Отказ сервера висит несколько секунд.
-        if (portError.Length > 0 && Time.time - portErrorAt < 5f)
+        if (PortErrorShown)
         {
             var prev = GUI.color;
             GUI.color = Warn;

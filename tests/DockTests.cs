@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -13,6 +14,7 @@ public class DockTests : IClassFixture<ServerFixture>
         string s = Play.Until(Play.Sea(srv, "dora", "press up\npress up\nwait 2.5\nscreen\npress e"), "WARN: Сервер");
         Assert.Matches(@"button: Сбросьте ход: \d+ из 14", s);
         Assert.Matches(@"WARN: Сервер: Сбросьте ход: \d+ из 14", s);
+        Assert.Matches(@"label: Сбросьте ход: \d+ из 14", Engine.Run("wait 0.1\nscreen"));   // отказ в море — в вестнике
         s = Play.Until(Engine.Run("press down\npress down\nwait 3\nclick Пришвартоваться: Приморск"), "LOG: Пришвартовались") + Engine.Run("wait 0.3\nscreen");
         Assert.Contains("LOG: Пришвартовались: Приморск", s);
         Assert.Contains("label: Гавань: нажмите по зданию. E — отшвартоваться", s);
@@ -20,6 +22,12 @@ public class DockTests : IClassFixture<ServerFixture>
         Assert.Contains("label: Верфь", s);
         Assert.Equal(srv.Game.PlayerOf("dora").DockedAt, Play.Get<int>("dockedAt"));
         Assert.Equal(8, Play.Get<SeaClient.PortStateMsg>("portState").goods.Length);
+        // Средняя секция пирса — дверь «Корабль»: щелчок открывает закладку корабля.
+        var pier = Engine.Run("objects").Split('\n').Where(l => l.StartsWith("PierSection @ ")).ToArray();
+        string[] at = pier[pier.Length / 2].Substring(14).Split(',');
+        Engine.Run($"mouse {at[0]} {at[1]}\nwait 0.3");
+        Assert.Equal(3, Play.Get<int>("portTab"));
+        Engine.Run("press m");
         s = Play.Until(Engine.Run("press e"), "LOG: Отшвартовались") + Engine.Run("wait 0.3\nscreen");
         Assert.Contains("LOG: Отшвартовались", s);
         Assert.Contains("button: Пришвартоваться: Приморск", s);

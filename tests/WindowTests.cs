@@ -1,3 +1,5 @@
+extern alias server;
+using server::SeaServer;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -41,10 +43,17 @@ public class WindowTests : IClassFixture<ServerFixture>
     [Fact]
     public void PeopleRatingFriendAndLetter()
     {
+        Play.Sea(srv, "penpal", "wait 0.1");
+        var pen = srv.Game.PlayerOf("penpal");
         Assert.Contains("label: [ВОЛК] Морские волки", Run("people", "press p; click Братства"));
         string s = Then("click Потопления; click В друзья; click Написать; type 1 Здравствуй; click Отправить");
         Assert.Contains("label: Друзья:\nlabel: Седой Маркус\n", s);
         Assert.Contains("button: Свернуть\nlabel:     Здравствуй\n", s);
+        // Письмо другого капитана по номеру из книги капитана: «(1)», пока переписку не открыли.
+        int me = int.Parse(Then("press p; press c").Split("label: № ")[1].Split('\n')[0]);
+        lock (srv.Game.Gate) srv.Game.OnPacket(pen, pen.Conn, new PacketWriter(37).U8(4).U32((uint)me).Str8("Жду ответа").Done());
+        Assert.Contains("label: Кэп penpal  (1)\n", Then("press c; press p"));
+        Assert.Contains("label: Кэп penpal\nlabel: Жду ответа\nbutton: Свернуть", Then("click Открыть"));
     }
 
     [Fact]
