@@ -17,13 +17,14 @@ public static class Program
         Engine.Run(Console.In, Console.Out);
     }
 
-    /// Регистрирует сцену по аргументам: имя сцены и --host=ХОСТ:ПОРТ.
+    /// Регистрирует сцену по аргументам: имя сцены, --host=ХОСТ:ПОРТ и --wav=ФАЙЛ (куда пишется звук, за звуковое устройство).
     public static void Setup(params string[] args)
     {
         string scene = "game", host = null;
         foreach (var a in args)
         {
             if (a.StartsWith("--host=")) host = a.Substring(7);
+            else if (a.StartsWith("--wav=")) Engine.WavPath = a.Substring(6);
             else if (!a.StartsWith("-")) scene = a;
         }
         Engine.SetScene(scene switch

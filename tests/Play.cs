@@ -46,10 +46,10 @@ public static class Play
     }
 
     /// Капитан, заведённый на сервере, входит с формы; дальше команды — когда сервер принял его в море.
-    public static string Sea(ServerFixture srv, string login, string commands)
+    public static string Sea(ServerFixture srv, string login, string commands, params string[] args)
     {
         srv.Captain(login);
-        string s = Game($"wait 0.3\ntype 2 {login}\ntype 3 secret1\nwait 0.1\nclick Войти", srv.Host);
+        string s = Game($"wait 0.3\ntype 2 {login}\ntype 3 secret1\nwait 0.1\nclick Войти", srv.Host, args);
         s = Until(s, _ => Get<uint>("myId") != 0, 10);
         return s + Engine.Run("wait 0.3\n" + commands);
     }

@@ -2,6 +2,7 @@ extern alias server;
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using server::SeaServer;
 using UnityEngine.StandIn;
 using Xunit;
@@ -25,14 +26,21 @@ public class SessionTests : IClassFixture<ServerFixture>
     {
         try
         {
-            string s = Play.Sea(srv, "sven", "click Пропустить\npress f1\nwait 0.2\nclick Сверху\nclick Показывать миникарту\nwait 0.2\n"
-                + "press f3\npress f4\nwait 0.2\nscreen\nclick Пройти обучение заново\nwait 0.2\nscreen\nquit");
+            string s = Play.Sea(srv, "sven", "click Пропустить\npress f1\nwait 0.2\nclick Сверху\nclick Показывать миникарту\nslide 1 0.3\nwait 0.2\n"
+                + "press f3\nwait 1.1\nscreen\npress f4\nwait 2.2\nscreen\nclick Пройти обучение заново\nwait 0.2\nscreen\nquit");
             Assert.True(Perf.Shown && Perf.Uncapped);
             Assert.Contains("toggle [x]   без ограничения кадров (F4)", s);
             Assert.Contains("label: 1 / 9", s.Split("button: Пройти обучение заново")[^1]);
+            // Метр кадров: без ограничения цикл идёт чаще, чем 60 кадров в секунду с vSync.
+            var fps = Regex.Matches(s, @"label: \[(.+?)\] FPS (\d+)").Select(m => (m.Groups[1].Value, int.Parse(m.Groups[2].Value))).ToArray();
+            Assert.Equal("с синхр.", fps[0].Item1);
+            Assert.Equal("без огранич.", fps[^1].Item1);
+            Assert.True(fps[0].Item2 <= 62 && fps[^1].Item2 > 2 * fps[0].Item2, string.Join(", ", fps));
             s = Play.Again("wait 1.5\npress f1\nwait 0.2\nscreen", srv.Host);
             Assert.Contains("toolbar: Ближний | Обычный | [Сверху]", s);
             Assert.Contains("toggle [ ] Показывать миникарту", s);
+            Assert.Contains("label: Громкость: 30%", s);
+            Assert.Contains("slider 1: 0.30", s);
         }
         finally { Perf.Shown = Perf.Uncapped = false; }
     }
@@ -40,15 +48,15 @@ public class SessionTests : IClassFixture<ServerFixture>
     [Fact]
     public void SoundIsNotSilent()
     {
-        Engine.WavPath = Path.GetTempFileName();
+        string file = Path.GetTempFileName();
         try
         {
-            Play.Sea(srv, "sonya", "press space\nwait 1");
-            byte[] wav = File.ReadAllBytes(Engine.WavPath);
+            Play.Sea(srv, "sonya", "press space\nwait 1", "--wav=" + file);
+            byte[] wav = File.ReadAllBytes(file);
             int loud = Enumerable.Range(0, (wav.Length - 44) / 2).Max(i => Math.Abs((int)BitConverter.ToInt16(wav, 44 + i * 2)));
             Assert.True(loud > 1000, "peak " + loud);
         }
-        finally { File.Delete(Engine.WavPath); Engine.WavPath = null; }
+        finally { File.Delete(file); Engine.WavPath = null; }
     }
 
     [Fact]

@@ -157,11 +157,7 @@ namespace UnityEngine
             Gui.Record("toolbar", sb.ToString(), r, true);
             return selected;
         }
-        public static float HorizontalSlider(float value, float lo, float hi, params GUILayoutOption[] o)
-        {
-            Gui.Record("slider", value.ToString("0.00", CultureInfo.InvariantCulture), Gui.Place("", GUI.skin.label, o), true);
-            return value;
-        }
+        public static float HorizontalSlider(float value, float lo, float hi, params GUILayoutOption[] o) => Gui.Slider(value, lo, hi, Gui.Place("", GUI.skin.label, o));
     }
 
     public static partial class GUILayoutUtility
@@ -188,12 +184,13 @@ namespace UnityEngine.StandIn
         internal static readonly List<(string text, bool enabled)> clickable = new List<(string, bool)>();
         internal static string nextName;
 
-        // Ожидающие нажатия: по надписи (n-я по счёту), поле по номеру, мышь в точке.
+        // Ожидающие нажатия: по надписи (n-я по счёту), поле или ползунок (typeSlider) по номеру, мышь в точке.
         internal static string clickText;
         internal static int clickNth, typeField;
         internal static string typeText;
+        internal static bool typeSlider;
         internal static Vector2? mouseAt;
-        static int seen, fields;
+        static int seen, fields, sliders;
         static EventType pass;
 
         internal static Vector2 Offset
@@ -207,7 +204,7 @@ namespace UnityEngine.StandIn
 
         internal static void BeginPass()
         {
-            seen = 0; fields = 0;
+            seen = 0; fields = 0; sliders = 0;
             pass = Event.current.type;
             if (pass == EventType.Repaint) { drawn.Clear(); clickable.Clear(); }
         }
@@ -319,7 +316,7 @@ namespace UnityEngine.StandIn
         {
             int n = ++fields;
             if (nextName != null) { named[nextName] = 1000 + n; nextName = null; }
-            if (typeField == n && typeText != null && GUI.enabled)
+            if (!typeSlider && typeField == n && typeText != null && GUI.enabled)
             {
                 text = maxLength > 0 && typeText.Length > maxLength ? typeText.Substring(0, maxLength) : typeText;
                 typeText = null;
@@ -328,6 +325,19 @@ namespace UnityEngine.StandIn
             text ??= "";
             Record(mask != '\0' ? "password " + n : "field " + n, mask != '\0' ? new string(mask, text.Length) : text, r, true);
             return text;
+        }
+
+        /// Ползунок: значение из команды slide (в пределах lo..hi), на экране с номером.
+        internal static float Slider(float value, float lo, float hi, Rect r)
+        {
+            int n = ++sliders;
+            if (typeSlider && typeField == n && typeText != null && GUI.enabled && float.TryParse(typeText, NumberStyles.Float, CultureInfo.InvariantCulture, out float v))
+            {
+                value = Math.Clamp(v, lo, hi);
+                typeText = null;
+            }
+            Record("slider " + n, value.ToString("0.00", CultureInfo.InvariantCulture), r, true);
+            return value;
         }
 
         internal static void Reset()
