@@ -16,7 +16,7 @@ public class CombatTests : IClassFixture<ServerFixture>
         Assert.Contains("Ядро", s);                                            // balls in flight
         Assert.Equal(1, Play.Get<int>("lastSalvoSide"));
         Assert.Matches(@"label: Потопили Санта-Мария: приз \d+ золота", s);
-        Assert.Contains("label: Опыт +50", s);
+        Assert.Contains("label: Опыт +100", s);                               // the sinking and the first victory
         Assert.True(Play.Get<Tutorial>("tutorial").ctx.firedStarboard && Play.Get<Tutorial>("tutorial").ctx.sank);
         Assert.NotEmpty(Play.Get<System.Collections.IDictionary>("wreckViews"));
         Assert.True(Play.Get<int>("reloadStarboard") > 0);

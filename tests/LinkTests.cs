@@ -75,9 +75,22 @@ public class LinkTests : IClassFixture<ServerFixture>
         Assert.Contains("Связь восстановлена", s);
         Assert.NotSame(first, p.Conn);
         Assert.Equal(first.Token, p.Conn.Token);
-        srv.Game.Logout(new() { ["token"] = p.Conn.Token });
-        s = Engine.Run("wait 1\nscreen");
+        // A login from elsewhere: the older game goes to the login form and stays there, its token revoked.
+        object login = srv.Game.Login(new() { ["login"] = "lena", ["password"] = "secret1" });
+        string token = (string)login.GetType().GetProperty("token").GetValue(login);
+        var other = new NativeWebSocket.WebSocket($"wss://{srv.Host}/ws?t={token}&v=1");
+        int closed = 0;
+        other.OnClose += c => closed = (int)c;
+        _ = other.Connect();
+        s = Play.Until("", "код: 4001") + Engine.Run("wait 2\nscreen");
         Assert.Contains("label: Сеанс истёк — войдите снова.", s);
+        Assert.DoesNotContain("Связь восстановлена", s);
+        Assert.False(srv.Game.Tokens.ContainsKey(first.Token));
+        Assert.Equal(token, p.Conn.Token);
+        // A revoked token closes its live link with the same code.
+        srv.Game.Logout(new() { ["token"] = token });
+        Play.Until("", _ => closed != 0);
+        Assert.Equal(4001, closed);
     }
 
     [Fact]

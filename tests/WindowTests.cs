@@ -28,6 +28,15 @@ public class WindowTests : IClassFixture<ServerFixture>
         Assert.Contains("label: Канонир\nlabel: 1/5", s);
         Assert.Contains("label: Новый Нед\nlabel: № ", s);
         Assert.Contains("label: Свободных очков: 1", s);
+        // Потопление доводит опыт до нужного: уровень 2, первое достижение платит, очко прибавилось.
+        lock (srv.Game.Gate) srv.Game.Sink(srv.Game.Bots[0], srv.Game.PlayerOf("book"));
+        s = Play.Until("", "Уровень 2!") + Then("wait 0.1");
+        Assert.Contains("label: Уровень 2/30", s);
+        Assert.Contains("LOG: Достижение: Первая победа (+50 опыта, +100 золота)", s);
+        Assert.Contains("label: Свободных очков: 2", s);
+        // Второе потопление — только опыт: достижение уже оплачено.
+        lock (srv.Game.Gate) srv.Game.Sink(srv.Game.Bots[0], srv.Game.PlayerOf("book"));
+        Assert.DoesNotContain("Достижение", Play.Until("", "Опыт \\+50") + Then("wait 0.1"));
     }
 
     [Fact]
@@ -41,7 +50,8 @@ public class WindowTests : IClassFixture<ServerFixture>
     [Fact]
     public void PeopleRatingFriendAndLetter()
     {
-        Assert.Contains("label: [ВОЛК] Морские волки", Run("people", "press p; click Братства"));
+        Assert.Contains("label: [ВОЛК] Морские волки", Run("people", "press e; wait 1.5; press m; click +10; press p; click Братства"));
+        Assert.Contains("label: Кэп people\nlabel: 10\n", Then("click Торговля"));
         string s = Then("click Потопления; click В друзья; click Написать; type 1 Здравствуй; click Отправить");
         Assert.Contains("label: Друзья:\nlabel: Седой Маркус\n", s);
         Assert.Contains("button: Свернуть\nlabel:     Здравствуй\n", s);

@@ -107,10 +107,9 @@ public partial class Game
         if (killer is Player k)
         {
             var c = C(k.Account);
-            c.Xp += 50; c.Kills++;   // для книги капитана и рейтинга
+            c.Kills++;   // для книги капитана и рейтинга
             k.Gold += prize;
-            Purse(k);
-            Send(k, new PacketWriter(17).Json(new { xp = 50, levelUp = 0 }).Done());
+            Award(k, 50);
         }
     }
 

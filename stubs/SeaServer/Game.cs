@@ -185,7 +185,9 @@ public partial class Game
                 acc.Player = p = new Player { Id = nextId++, Account = acc, Nick = acc.Nick };
                 Afloat(p);
             }
-            p.Conn?.Close(1000, "Вход с другого места");
+            // Вход с другим пропуском: старая связь закрывается кодом 4001 и её пропуск гаснет, чтобы старая игра не входила снова.
+            if (p.Conn != null && p.Conn.Token != token) { Tokens.Remove(p.Conn.Token); p.Conn.Close(4001, "Вход с другого места"); }
+            p.Conn?.Close(1000, "Вход с другого места");   // та же игра с тем же пропуском: просто новая связь
             p.Conn = conn;
             conn.Token = token;
             p.LastSeq = 0;
@@ -411,6 +413,7 @@ public partial class Game
             b.Heading = NormAngle(a + MathF.PI / 2);
         }
         CombatTick(now);
+        foreach (var p in Online) Award(p, 0);   // достижение платит, как только достигнуто
     }
 
     void Snapshots()

@@ -130,6 +130,7 @@ public partial class Game
         else p.Gold += SellPrice(port, good) * -qty;
         Stock[(port.Id, good)] -= qty;
         Add(p.Hold, good, qty);
+        C(p.Account).Traded += Math.Abs(qty);   // «товара» в книге капитана и рейтинг «Торговля»
         return null;
     }
 

@@ -123,7 +123,7 @@ public class Server
         {
             while (ws.State == WebSocketState.Open || ws.State == WebSocketState.CloseSent)
             {
-                var r = await ws.ReceiveAsync(buf, CancellationToken.None);
+                var r = await ws.ReceiveAsync(buf, app.Lifetime.ApplicationStopping);   // Ctrl+C обрывает приём сразу
                 if (r.MessageType == WebSocketMessageType.Close) break;
                 msg.Write(buf, 0, r.Count);
                 if (!r.EndOfMessage) continue;

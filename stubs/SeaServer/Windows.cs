@@ -14,6 +14,7 @@ public partial class Game
         public double Since;
         public int[] Skills = new int[SkillT.Length];
         public HashSet<int> Seen = new HashSet<int>();
+        public HashSet<string> Paid = new HashSet<string>();   // достижения, за которые уже заплачено
         public Bh Bh, Invite;
         public List<Note> Notes = new List<Note>();
         public DateTime Claimed = DateTime.MinValue;
@@ -139,26 +140,45 @@ public partial class Game
         return null;
     }
 
+    (string, string, int, int, bool)[] Achievements(Player p, Cap c) => new (string, string, int, int, bool)[]
+    {
+        ("Первый выход", "выйти в море", 10, 0, true), ("Первая победа", "потопить судно", 50, 100, c.Kills > 0),
+        ("Под флагом", "вступить в братство", 30, 0, c.Bh != null), ("Верный друг", "завести друга", 20, 0, asks.Any(x => x.Item1 == c && asks.Contains((x.Item2, c)))),
+        ("Завсегдатай", "забрать награду за вход", 10, 0, c.Streak > 0), ("Богач", "скопить 10000 золота", 100, 0, p.Gold + p.Bank >= 10000),
+    };
+    static object AchRow((string, string, int, int, bool) a) => new { name = a.Item1, desc = a.Item2, got = a.Item5, xp = a.Item3, gold = a.Item4 };
+    /// <summary>Опыт, с которого начинается уровень: на уровень L нужно L * 100 сверх прошлых.</summary>
+    static int XpFloor(int level) => 50 * level * (level - 1);
+
+    /// <summary>Награда (op 17): опыт, достигнутые достижения платят один раз, уровень растёт, пока опыт не ниже нужного.</summary>
+    void Award(Player p, int xp)
+    {
+        var c = C(p.Account);
+        var got = Achievements(p, c).Where(a => a.Item5 && c.Paid.Add(a.Item1)).ToList();
+        if (xp == 0 && got.Count == 0) return;
+        xp += got.Sum(a => a.Item3);
+        p.Gold += got.Sum(a => a.Item4);
+        c.Xp += xp;
+        int was = c.Level;
+        while (c.Level < MaxLevel && c.Xp >= XpFloor(c.Level + 1)) c.Level++;
+        Purse(p);
+        Send(p, new PacketWriter(17).Json(new { xp, levelUp = c.Level > was ? c.Level : 0, achievements = got.Select(AchRow) }).Done());
+    }
+
     object CaptainState(Player p, Cap c)
     {
         var cls = ShipT[p.Cls];
-        int need = c.Level * 100;
-        var ach = new (string, string, int, int, bool)[]
-        {
-            ("Первый выход", "выйти в море", 10, 0, true), ("Первая победа", "потопить судно", 50, 100, c.Kills > 0),
-            ("Под флагом", "вступить в братство", 30, 0, c.Bh != null), ("Верный друг", "завести друга", 20, 0, asks.Any(x => x.Item1 == c && asks.Contains((x.Item2, c)))),
-            ("Завсегдатай", "забрать награду за вход", 10, 0, c.Streak > 0), ("Богач", "скопить 10000 золота", 100, 0, p.Gold + p.Bank >= 10000),
-        };
+        int need = c.Level * 100, cur = c.Xp - XpFloor(c.Level);
         return new
         {
             nick = p.Nick, ship = cls.Name, paint = p.Paint, accountId = c.Id, level = c.Level, maxLevel = MaxLevel, xp = c.Xp,
-            xpCur = c.Xp, xpNeed = need, xpRatio = c.Xp / (float)need, gold = p.Gold, goldEarned = p.Gold + p.Bank, tokens = p.Tokens,
+            xpCur = cur, xpNeed = need, xpRatio = cur / (float)need, gold = p.Gold, goldEarned = p.Gold + p.Bank, tokens = p.Tokens,
             shipClass = p.Cls, hp = p.Hp, maxHp = p.MaxHp, kills = c.Kills, deaths = c.Deaths, streak = c.Streak, goodsTraded = c.Traded,
             portsVisited = c.Seen.Count, portsTotal = World.Ports.Count, hours = ((Now - c.Since) / 3600).ToString("0.0"),
             brotherhood = c.Bh == null ? "" : $"[{c.Bh.Tag}] {c.Bh.Name}", bhId = c.Bh?.Id ?? 0, renameCost = RenameCost,
             skillPoints = Points(c), spent = c.Skills.Sum(),
             skills = SkillT.Select((s, i) => new { id = i, branch = s.Branch, rank = c.Skills[i], maxRank = SkillMax, bonus = c.Skills[i] * s.Per, name = s.Name, desc = s.Desc }),
-            achievements = ach.Select(a => new { name = a.Item1, desc = a.Item2, got = a.Item5, xp = a.Item3, gold = a.Item4 }),
+            achievements = Achievements(p, c).Select(AchRow),
             reputation = Enumerable.Range(1, 6).Select(n =>
             {
                 int v = Rep(T(p), n);
