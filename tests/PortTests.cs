@@ -21,6 +21,9 @@ public class PortTests : IClassFixture<ServerFixture>
     /// Окно порта: от строки с именем порта.
     static string Window(string s) => s.Substring(s.LastIndexOf("label: Приморск   золото"));
 
+    /// Окно порта на предпоследнем и на последнем screen.
+    static (string, string) TwoWindows(string s) => (Window(s.Substring(0, s.LastIndexOf("label: Приморск   золото"))), Window(s));
+
     [Fact]
     public void MarketBuysIntoHold()
     {
@@ -51,11 +54,20 @@ public class PortTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void ShipMovesCrew()
+    public void ShipMovesCrewAndMendsWreck()
     {
-        string s = Window(Docked("ship", "click Корабль; click Передать 10"));
-        Assert.Contains("label: Экипаж 10 из 20", s);
-        Assert.Contains("label: экипаж 10 из 40", s);
+        // Свой корабль, потопленный в море, ждёт разбитым в родном порту; в море выходят на даровом шлюпе.
+        Play.Sea(srv, "ship", "");
+        lock (srv.Game.Gate) srv.Game.Sink(srv.Game.PlayerOf("ship"), srv.Game.Bots[1]);
+        Play.Until("", "LOG: Наш корабль потоплен");
+        Engine.Run("click Выйти в море\nwait 0.3");
+        string s = Docked("ship", "click Корабль; click Передать 10; screen; click Рынок; click +10 #6; click Корабль; click Капитальный ремонт");
+        var (wrecked, mended) = TwoWindows(s);
+        Assert.Contains("label: Экипаж 10 из 20", wrecked);
+        Assert.Contains("label: экипаж 10 из 40", wrecked);
+        Assert.Contains("label: Корабль разбит. Капитальный ремонт — 200 зол., Доски 0/10", wrecked);
+        Assert.Contains("label: Приморск   золото 650", mended);
+        Assert.DoesNotContain("Корабль разбит", mended);
     }
 
     [Fact]
@@ -101,8 +113,10 @@ public class PortTests : IClassFixture<ServerFixture>
     [Fact]
     public void ResidenceChangesFlag()
     {
-        string s = Window(Docked("residence", "click Резиденция; click Торговый"));
-        Assert.Contains("toolbar: Свой | [Торговый] | Нейтральный", s);
+        var (flag, market) = TwoWindows(Docked("residence", "click Резиденция; click Торговый; screen; click Поступить на службу; click Рынок"));
+        Assert.Contains("toolbar: Свой | [Торговый] | Нейтральный", flag);
+        // На службе рынок считает скидку губернатора: ром 30 → 27, берут 24 → 25.
+        Assert.Contains("label: Ром\nlabel: \nlabel: цена 27\nlabel: берут 25", market);
     }
 
     [Fact]
@@ -123,7 +137,7 @@ public class PortTests : IClassFixture<ServerFixture>
     public void DyeworksShowsDraftPriceAndPaints()
     {
         string s = Docked("dyer", "click Красильня; click Кровавый\nwait 0.3\nscreen; click Покрасить");
-        string draft = Window(s.Substring(0, s.LastIndexOf("label: Приморск   золото"))), paid = Window(s);
+        var (draft, paid) = TwoWindows(s);
         Assert.Contains("toolbar: Смоляной | [Кровавый]", draft);
         Assert.Contains("label: Цена 208 зол., у вас 1000", draft);
         Assert.Contains("toolbar: Смоляной | [Кровавый]", paid);

@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -21,6 +23,14 @@ public class WindowTests : IClassFixture<ServerFixture>
     static string Cmd(string commands) => commands.Replace("; ", "\nwait 1\n") + "\nwait 1\nscreen";
     static string Last(string s) => s.Substring(s.LastIndexOf("label: Enter — чат"));
 
+    /// Ждёт, пока окно не покажет pattern (оно меняется от того, что шлёт сервер).
+    static string Shown(string pattern)
+    {
+        string o = "";
+        Play.Until(o, _ => Regex.IsMatch(o = Engine.Run("wait 0.1\nscreen"), pattern), 10);
+        return Last(o);
+    }
+
     [Fact]
     public void CaptainBookSpendsPointAndRenames()
     {
@@ -34,7 +44,12 @@ public class WindowTests : IClassFixture<ServerFixture>
     public void BrotherhoodFoundedFilledJoinedLeft()
     {
         Assert.Contains("label: Казна: 100      Своё золото: 100", Run("brother", string.Format(Found, "Братья", "БР") + "type 1 100; click Внести"));
-        Assert.Contains("label: Состав: 2 из 20", Then("click Состав; type 1 Седой Маркус; click Пригласить"));
+        // Вольный бот-капитан просится в новое братство: принятая заявка — новый член.
+        string s = Then("click Состав; click Принять");
+        Assert.Contains("label: Состав: 2 из 20\nlabel: Кэп brother\nlabel: Глава", s);
+        Assert.Contains("label: Седой Маркус\nlabel: Матрос", s);
+        Assert.DoesNotContain("label: Заявки:", s);
+        Assert.Contains("label: Состав: 2 из 20", Then("click Исключить; type 1 Седой Маркус; click Пригласить"));
         Assert.Contains("label: Основать своё братство — 800 золота (у вас 100)", Then("click Главное; click Покинуть братство"));
     }
 
@@ -60,6 +75,29 @@ public class WindowTests : IClassFixture<ServerFixture>
         string s = Run("besieger", string.Format(Found, "Осадники", "ОС") + "type 1 200; click Внести; press b; press o; click Объявить осаду");
         Assert.Contains("label: Идут сейчас:\nlabel:     Солнечный — [ОС] Осадники, штурм, осталось", s);
         Assert.Contains("label: Объявление — 200 золота из казны (в ней 0).", s);
+        // Шлюпки идут не дальше радиуса высадки: издалека — отказ сервера.
+        Then("click Высадить десант");
+        Assert.Equal("До Солнечный далеко: шлюпки идут не дальше 300", Play.Get<string>("portError"));
+        var sun = srv.Game.World.Ports.First(x => x.Name == "Солнечный");
+        var me = srv.Game.PlayerOf("besieger");
+        lock (srv.Game.Gate) { me.X = sun.DockX; me.Y = sun.DockY; srv.Game.LandSeconds = 6; }
+        Assert.Matches("button \\(disabled\\): Шлюпки [3-5] с", Then("click Высадить десант"));
+        // Часов у окна нет: обратный счёт приходит с сервера, окно не переоткрывается.
+        Assert.Matches("button \\(disabled\\): Шлюпки [0-2] с", Shown("Шлюпки [0-2] с"));
+        Shown("button: Высадить десант");
+        // Вторая высадка кладёт гарнизон: порт взят, победителю — награда на выбор.
+        s = Then("click Высадить десант");
+        Assert.Contains("label:     Солнечный — [ОС] Осадники, взят, осталось 9 мин", s);
+        Assert.Contains("label:         победа! выбрать награду — 9 мин\nbutton: 400 зол. в казну\nbutton: 5 жетонов себе", s);
+        Assert.Contains("label: Объявление — 200 золота из казны (в ней 400).", Then("click 400 зол. в казну"));
+        // Торг во взятом порту платит пошлину в его казну, обоз переносит её в казну братства.
+        lock (srv.Game.Gate) me.Gold = 1000;
+        Play.Until(Engine.Run("press e"), _ => Play.Get<int>("dockedAt") >= 0);
+        s = Then("press m; click +10; press o; press o");
+        Assert.Contains("button: Забрать 15", s);
+        s = Then("click Забрать 15");
+        Assert.Contains("label: Объявление — 200 золота из казны (в ней 415).", s);
+        Assert.Contains("button (disabled): Обоз 29 мин", s);
     }
 
     [Fact]

@@ -117,6 +117,7 @@ public partial class Game
     void Respawn(Player p)
     {
         if (!p.Sunk) return;
+        LoseShip(p);
         Afloat(p);
         p.ReadyPort = p.ReadyStar = 0;
     }

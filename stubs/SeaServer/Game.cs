@@ -393,6 +393,7 @@ public partial class Game
     void Tick(float dt)
     {
         double now = Now;
+        SiegeTick(now);
         foreach (var b in Bots)
         {
             if (b.Sunk)
@@ -470,12 +471,16 @@ public partial class Game
             port = new { id = port.Id, name = port.Name, nation = port.NationName, shipyard = port.Shipyard },
             goods = Goods.Select(g => new
             {
-                id = g.Id, name = g.Name, buy = SellPrice(port, g.Id), sell = BuyPrice(port, g.Id), stock = Stock[(port.Id, g.Id)],
+                id = g.Id, name = g.Name, buy = Sell(p, port, g.Id), sell = Buy(p, port, g.Id), stock = Stock[(port.Id, g.Id)],
                 held = p.Hold.GetValueOrDefault(g.Id), kind = g.Kind,
                 role = g.Id == Surplus(port) ? "производит" : g.Id == Deficit(port) ? "требует" : "",
             }),
             gold = p.Gold, cargoUsed = p.CargoUsed, cargoCap = cls.Cargo, owner = "",
-            hp = p.Hp, maxHp = p.MaxHp, repair = new { hp = p.MaxHp - p.Hp, cost = RepairCost(p) }, wrecked = false,
+            hp = p.Hp, maxHp = p.MaxHp, repair = new { hp = p.MaxHp - p.Hp, cost = RepairCost(p) }, wrecked = Lost(t, port.Id) != null,
+            capitalRepair = Lost(t, port.Id) is Spare w ? new
+            {
+                gold = MendCost(w.Cls).Gold, parts = new[] { new { name = "Доски", need = MendCost(w.Cls).Boards, have = p.Hold.GetValueOrDefault(5) } },
+            } : null,
             crew = p.Crew, crewMax = p.CrewMax, ammoType = p.AmmoType, ammoTotal = p.Ammo.Values.Sum(), ammoCap = AmmoCap,
             ammo = AmmoT.Select((a, i) => new { type = i, name = a.Name, price = a.Price, held = p.Ammo.GetValueOrDefault(i), note = a.Note }),
             guns = p.GunsPort + p.GunsStar, gunSlots = cls.Guns * 2, gunsPort = p.GunsPort, gunsStarboard = p.GunsStar,

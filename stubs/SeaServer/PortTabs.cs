@@ -4,8 +4,8 @@ namespace SeaServer;
 
 public partial class Game
 {
-    /// <summary>Судно флота, что стоит в порту.</summary>
-    class Spare { public int Id, Cls, Port, Hp, Crew, GunsPort, GunsStar, Cannon; public bool Wrecked; }
+    /// <summary>Судно флота, что стоит в порту; Lost — свой корабль, потопленный в море (ждёт капитального ремонта).</summary>
+    class Spare { public int Id, Cls, Port, Hp, Crew, GunsPort, GunsStar, Cannon; public bool Wrecked, Lost; }
     class ShipOrder { public int Id, Cls, Port; public double ReadyAt; }
     class Stash { public int Level = 1; public Dictionary<int, int> Goods = new(), Guns = new(); }
     class Works { public int Id, Good, Port, Level = 1; }
@@ -26,6 +26,8 @@ public partial class Game
     List<LotRec> lots;
     int nextTabId = 1;
     const int StorePrice = 500, StoreMax = 3, HirePrice = 10, LicencePrice = 500, WorksPrice = 300, Fee = 5, AmmoCap = 200;
+    /// <summary>Служба губернатору: скидка на покупку и надбавка к продаже, в процентах.</summary>
+    const int ServeDiscount = 10, ServeBonus = 5;
     // Передел на складе: выход, его число, сырьё (товар, сколько), работа.
     static readonly (int Out, int Count, (int Good, int Need)[] From, int Gold)[] Recipes =
     {
@@ -62,6 +64,12 @@ public partial class Game
     /// <summary>Пушки встают по бортам поровну.</summary>
     static void Mount(Player p, int n) { for (int i = 0; i < n; i++) if (p.GunsPort <= p.GunsStar) p.GunsPort++; else p.GunsStar++; }
     int Rep(Tabs t, int nation) => t.Rep.GetValueOrDefault(nation, 20);
+    /// <summary>Цены рынка для капитана: на службе у державы порта — со скидкой и надбавкой губернатора.</summary>
+    int Buy(Player p, Port port, int good) => BuyPrice(port, good) * (100 - (T(p).Serve == port.Nation ? ServeDiscount : 0)) / 100;
+    int Sell(Player p, Port port, int good) => SellPrice(port, good) * (100 + (T(p).Serve == port.Nation ? ServeBonus : 0)) / 100;
+    /// <summary>Свой разбитый корабль у этого причала и его капитальный ремонт: золото и доски из трюма.</summary>
+    static Spare Lost(Tabs t, int port) => t.Fleet.LastOrDefault(x => x.Port == port && x.Lost);
+    static (int Gold, int Boards) MendCost(int cls) => (ShipT[cls].Hp * 2, Boards(cls) / 2);
 
     private partial bool OnPortPacket(Player p, byte op, PacketReader r)
     {
@@ -74,7 +82,7 @@ public partial class Game
         {
             7 => Trade(p, port, r.U16(), r.I32()),
             8 => Short(RepairCost(p), p) ?? (p.Hp >= p.MaxHp ? "Корпус цел" : Do(() => { p.Gold -= RepairCost(p); p.Hp = p.MaxHp; })),
-            19 => "Капитальный ремонт нужен только разбитому кораблю",
+            19 => Mend(p, t),
             10 => Cannon(p, r.U8(), r.U8() == 1),
             29 => Ammo(p, r.U8(), r.U16()),
             30 => SetAmmo(p, r.U8()),
@@ -107,6 +115,34 @@ public partial class Game
     static string Do(Action a) { a(); return null; }
     string SetAmmo(Player p, int type) => p.Ammo.GetValueOrDefault(type) > 0 ? Do(() => p.AmmoType = type) : "Таких ядер нет";
 
+    string Mend(Player p, Tabs t)
+    {
+        var w = Lost(t, p.DockedAt);
+        if (w == null) return "Капитальный ремонт нужен только разбитому кораблю";
+        var (gold, boards) = MendCost(w.Cls);
+        if (p.Hold.GetValueOrDefault(5) < boards) return $"Нужно досок: {boards}";
+        if (Short(gold, p) is string e) return e;
+        p.Gold -= gold; Add(p.Hold, 5, -boards);
+        w.Wrecked = w.Lost = false; w.Hp = ShipT[w.Cls].Hp;
+        return null;
+    }
+
+    /// <summary>Потопленный корабль ложится разбитым у причала родного порта, в море выходят на даровом шлюпе (так пишет игра).</summary>
+    void LoseShip(Player p)
+    {
+        T(p).Fleet.Add(new Spare { Id = nextTabId++, Cls = p.Cls, Port = home.Id, Wrecked = true, Lost = true });
+        var s = ShipT[0];
+        p.Cls = 0; p.CrewMax = s.Crew; p.Crew = Math.Min(p.Crew, s.Crew);
+        p.GunsPort = Math.Min(p.GunsPort, s.Guns); p.GunsStar = Math.Min(p.GunsStar, s.Guns);
+    }
+
+    /// <summary>Пошлина с торга в порту братства — в казну порта.</summary>
+    void Duty(Port port, int sum)
+    {
+        SeedWindows();
+        if (holds.GetValueOrDefault(port.Id) is Hold h) h.Treasury += sum * h.Tax / 100;
+    }
+
     string Scrap(Player p, Tabs t, int id)
     {
         var w = Berthed(t, p.DockedAt, id, true);
@@ -118,16 +154,17 @@ public partial class Game
     string Trade(Player p, Port port, int good, int qty)
     {
         if (good >= Goods.Length || qty == 0) return "Нет такого товара";
+        int sum = qty > 0 ? Buy(p, port, good) * qty : Sell(p, port, good) * -qty;
         if (qty > 0)
         {
-            int cost = BuyPrice(port, good) * qty;
             if (Stock[(port.Id, good)] < qty) return "В порту столько нет";
             if (p.CargoUsed + qty > ShipT[p.Cls].Cargo) return "Трюм полон";
-            if (Short(cost, p) is string e) return e;
-            p.Gold -= cost;
+            if (Short(sum, p) is string e) return e;
+            p.Gold -= sum;
         }
         else if (p.Hold.GetValueOrDefault(good) < -qty) return "Столько нет в трюме";
-        else p.Gold += SellPrice(port, good) * -qty;
+        else p.Gold += sum;
+        Duty(port, sum);
         Stock[(port.Id, good)] -= qty;
         Add(p.Hold, good, qty);
         return null;
@@ -437,6 +474,13 @@ public partial class Game
                 if (t.Pirate) return "Чёрный флаг уже поднят";
                 t.Pirate = true; t.Serve = -1; p.Nation = 5; t.Rep[port.Nation] = -100;
                 SendAll(Names(AllShips())); return null;
+            case 5:
+            case 6:
+                var c = C(p.Account);
+                if (c.Bh == null) break;
+                if (c.Rank < 2) return "Службу братства решает глава";
+                if ((c.Bh.Serve == port.Nation) == (sub == 5)) return sub == 5 ? "Братство уже на службе" : "Братство здесь не служит";
+                c.Bh.Serve = sub == 5 ? port.Nation : -1; return null;
         }
         return "Братства у вас нет";
     }
@@ -452,7 +496,8 @@ public partial class Game
             nationName = port.NationName, rep, repLabel = rep >= 50 ? "почёт" : rep >= 10 ? "приязнь" : rep >= -10 ? "безразличие" : "вражда",
             need = 10, canEnlist = rep >= 10 && t.Serve != port.Nation, serving = t.Serve == port.Nation,
             servingOther = t.Serve >= 0 && t.Serve != port.Nation ? World.NationNames[t.Serve] : "",
-            discount = t.Serve == port.Nation ? 10 : 0, sellBonus = t.Serve == port.Nation ? 0.05f : 0f,
+            discount = t.Serve == port.Nation ? ServeDiscount : 0, sellBonus = t.Serve == port.Nation ? ServeBonus / 100f : 0f,
+            bh = C(p.Account).Bh is Bh b ? new { name = b.Name, tag = b.Tag, nationName = b.Serve >= 0 ? World.NationNames[b.Serve] : "", mine = b.Serve == port.Nation } : null,
             contract = t.GovTask ? GovJob(p.Hold.GetValueOrDefault(2) >= 10) : null,
             offer = t.GovTask ? null : GovJob(false),
         };

@@ -20,11 +20,13 @@ public partial class Game
         public string Nick => Acc?.Nick ?? BotNick;
         public Player P => Acc?.Player;
     }
-    class Bh { public int Id, Treasury, Nation, Sieges; public string Name, Tag; public Cap Founder; public List<Cap> Members = new List<Cap>(); }
+    /// <summary>Братство; Serve — держава, которой оно служит (-1 — никому), Apps — заявки капитанов.</summary>
+    class Bh { public int Id, Treasury, Nation, Sieges, Serve = -1; public string Name, Tag; public Cap Founder; public List<Cap> Members = new List<Cap>(), Apps = new List<Cap>(); }
     class Note { public int Id; public string Text; public long At; public bool Read; }
     class Letter { public int Id; public Cap From, To; public string Text; public long At; public bool Read; }
-    /// <summary>Порт, что держит братство.</summary>
-    class Hold { public Bh Owner; public int Level = 1, Tax = 5; }
+    /// <summary>Порт, что держит братство: Treasury — пошлина с торга в нём, её обоз можно забрать после CollectAt.</summary>
+    class Hold { public Bh Owner; public int Level = 1, Tax = 5, Treasury; public double CollectAt; }
+    /// <summary>Осада; гарнизон кончился (Men 0) — порт взят, до Ends победитель выбирает награду.</summary>
     class SiegeRec { public Port Port; public Bh By; public double Ends, LandAt; public int Men, MenMax; public HashSet<Cap> Joined = new HashSet<Cap>(); }
 
     record SkillDef(int Branch, string Name, string Desc, int Per);
@@ -41,6 +43,10 @@ public partial class Game
     /// <summary>Державы между собой: (a, b, отношение); пираты воюют со всеми.</summary>
     static readonly (int, int, int)[] NationSeed = { (1, 2, -60), (1, 3, 20), (1, 6, 50), (2, 3, -20), (2, 4, 60), (3, 4, 10) };
     const int SkillMax = 5, MaxLevel = 30, RenameCost = 300, BhCost = 800, MaxMembers = 20, SiegeCost = 200, MinRank = 1, MaxFort = 5, TaxMax = 15;
+    const float LandingRadius = 300f;
+    const double ClaimSeconds = 600, CollectSeconds = 1800;
+    /// <summary>Секунд, пока шлюпки готовятся к новой высадке.</summary>
+    public double LandSeconds = 30;
 
     readonly Dictionary<Account, Cap> caps = new Dictionary<Account, Cap>();
     readonly List<Cap> botCaps = new List<Cap>();
@@ -53,6 +59,7 @@ public partial class Game
     readonly List<SiegeRec> sieges = new List<SiegeRec>();
     Cap bot;
     int nextCap = 1, nextBh = 1, nextNote = 1;
+    double siegePush;
 
     /// <summary>Запрос окна капитана; false — такого запроса здесь нет.</summary>
     private partial bool OnWindowPacket(Player p, byte op, PacketReader r)
@@ -175,6 +182,7 @@ public partial class Game
         var b = c.Bh;
         var touched = new List<Cap>(b?.Members ?? new List<Cap>());
         var t = sub is 6 or 7 ? b?.Members.FirstOrDefault(x => x.Id == Int(a, "id")) : null;
+        var app = sub is 11 or 12 ? b?.Apps.FirstOrDefault(x => x.Id == Int(a, "captainId")) : null;
         int amount = Int(a, "amount");
         string err = sub switch
         {
@@ -189,6 +197,10 @@ public partial class Game
             8 => b == null ? "Вы не в братстве" : amount <= 0 ? "Укажите сумму" : Short(amount, p) ?? Do(() => { p.Gold -= amount; b.Treasury += amount; }),
             9 => b == null || c.Rank < 1 ? "Снимать из казны может помощник и выше" : amount <= 0 ? "Укажите сумму"
                 : b.Treasury < amount ? $"В казне столько нет: {b.Treasury}" : Do(() => { p.Gold += amount; b.Treasury -= amount; }),
+            11 or 12 when b == null || c.Rank < 1 => "Заявки разбирает помощник и выше",
+            11 or 12 when app == null => "Такой заявки нет",
+            11 => b.Members.Count >= MaxMembers ? "Мест в братстве нет" : Enlist(app, b, 0),
+            12 => Do(() => b.Apps.Remove(app)),
             _ => "Не знаю такого действия",
         };
         if (sub != 0) Send(p, new PacketWriter(15).Json(new { ok = err == null, error = err ?? "" }).Done());
@@ -208,6 +220,7 @@ public partial class Game
         p.Gold -= BhCost;
         var b = new Bh { Id = nextBh++, Name = name, Tag = tag, Founder = c, Nation = p.Nation };
         bhs.Add(b);
+        b.Apps.AddRange(botCaps.Where(x => x.Bh == null));   // вольные капитаны-боты просятся в новое братство
         return Enlist(c, b, 2);
     }
 
@@ -229,6 +242,7 @@ public partial class Game
     {
         c.Bh = b; c.Rank = rank; c.Invite = null;
         b.Members.Add(c);
+        foreach (var x in bhs) x.Apps.Remove(c);
         Tag(c, b.Tag);
         return null;
     }
@@ -271,8 +285,8 @@ public partial class Game
             name = b.Name, tag = b.Tag, founder = b.Founder.Nick, nationName = World.NationNames[b.Nation],
             members = b.Members.Select(m => new { id = m.Id, nick = m.Nick, rank = m.Rank, rankName = RankNames[m.Rank] }),
             deputies = b.Members.Where(m => m.Rank == 1).Select(m => m.Nick),
-            ports = holds.Where(h => h.Value.Owner == b).Select(h => new { name = World.PortById(h.Key)?.Name, level = h.Value.Level, treasury = 0 }),
-            applications = new object[0],
+            ports = holds.Where(h => h.Value.Owner == b).Select(h => new { name = World.PortById(h.Key)?.Name, level = h.Value.Level, treasury = h.Value.Treasury }),
+            applications = b.Apps.Select(x => new { captainId = x.Id, nick = x.Nick }),
         };
     }
 
@@ -427,8 +441,11 @@ public partial class Game
             0 => null,
             1 => Declare(c, port),
             2 => sieges.FirstOrDefault(s => s.Port == port) is SiegeRec s2 ? (Side(s2, c) != 0 ? "Вы уже в этой осаде" : Do(() => s2.Joined.Add(c))) : "Здесь осады нет",
+            3 => Spoil(p, c, Int(a, "spoil")),
             5 => !mine || c.Rank < MinRank ? "Укреплять может помощник братства-хозяина" : h.Level >= MaxFort ? "Укреплено до предела"
                 : b.Treasury < 300 * h.Level ? $"В казне мало золота: нужно {300 * h.Level}, есть {b.Treasury}" : Do(() => { b.Treasury -= 300 * h.Level; h.Level++; }),
+            6 => !mine || c.Rank < MinRank ? "Обоз забирает помощник братства-хозяина" : h.Treasury <= 0 ? "В казне порта пусто"
+                : Now < h.CollectAt ? "Обоз ещё не собран" : Do(() => { b.Treasury += h.Treasury; h.Treasury = 0; h.CollectAt = Now + CollectSeconds; }),
             7 => !mine || c.Rank < MinRank ? "Пошлину назначает помощник братства-хозяина" : Do(() => h.Tax = Math.Clamp(Int(a, "percent"), 0, TaxMax)),
             8 => LandParty(p, c),
             _ => "Не знаю такого действия",
@@ -460,17 +477,44 @@ public partial class Game
 
     string LandParty(Player p, Cap c)
     {
-        var s = sieges.FirstOrDefault(x => Side(x, c) == 1);
+        var s = sieges.FirstOrDefault(x => Side(x, c) == 1 && x.Men > 0);
         if (s == null) return "Вы не осаждаете ни один порт";
+        if (Dist(p.X, p.Y, s.Port.X, s.Port.Y) > LandingRadius) return $"До {s.Port.Name} далеко: шлюпки идут не дальше {LandingRadius:0}";
         if (Now < s.LandAt) return "Шлюпки ещё не готовы";
         s.Men = Math.Max(0, s.Men - p.Crew);
-        s.LandAt = Now + 30;
+        s.LandAt = Now + LandSeconds;
         if (s.Men > 0) return null;
-        // Гарнизон кончился — порт за осаждающими.
+        // Гарнизон кончился — порт за осаждающими; осада висит, пока победитель выбирает награду.
         holds[s.Port.Id] = new Hold { Owner = s.By };
-        sieges.Remove(s);
+        s.Ends = Now + ClaimSeconds;
         foreach (var m in s.By.Members) Tell(m, $"{s.Port.Name} взят братством [{s.By.Tag}]");
         return null;
+    }
+
+    /// <summary>Награды за взятый порт — по числу побеждённой пехоты: золото в казну братства или жетоны себе.</summary>
+    static (string Name, int Gold, int Tokens)[] Spoils(SiegeRec s) =>
+        new[] { ($"{s.MenMax * 10} зол. в казну", s.MenMax * 10, 0), ($"{s.MenMax / 8} жетонов себе", 0, s.MenMax / 8) };
+
+    SiegeRec Won(Bh b) => sieges.FirstOrDefault(s => s.Men == 0 && s.By == b && s.Ends > Now);
+
+    string Spoil(Player p, Cap c, int i)
+    {
+        var s = Won(c.Bh);
+        if (s == null) return "Выбирать нечего";
+        if (i < 0 || i >= Spoils(s).Length) return "Нет такой награды";
+        c.Bh.Treasury += Spoils(s)[i].Gold;
+        p.Tokens += Spoils(s)[i].Tokens;
+        sieges.Remove(s);
+        Purse(p);
+        return null;
+    }
+
+    /// <summary>Раз в секунду — свежее состояние осады её сторонам: своих часов у окна нет.</summary>
+    void SiegeTick(double now)
+    {
+        if (sieges.Count == 0 || now < siegePush) return;
+        siegePush = now + 1;
+        foreach (var c in AllCaps().Where(c => sieges.Any(s => Side(s, c) != 0)).ToList()) Push(c, 20, SiegeState(c));
     }
 
     object SiegeState(Cap c)
@@ -482,7 +526,7 @@ public partial class Game
         return new
         {
             cost = SiegeCost, treasury = b?.Treasury ?? 0, myBh = b?.Id ?? 0, myRank = c.Rank, minRank = MinRank, maxLevel = MaxFort,
-            myPorts, upkeep = 50 * myPorts, income = 0, landingRadius = 300f,
+            myPorts, upkeep = 50 * myPorts, income = 0, landingRadius = LandingRadius, spoils = Won(b) is SiegeRec w ? Spoils(w).Select(x => x.Name) : null,
             ports = World.Ports.Select(x =>
             {
                 var h = holds.GetValueOrDefault(x.Id);
@@ -493,8 +537,8 @@ public partial class Game
                 return new
                 {
                     id = x.Id, name = x.Name, owner = h == null ? x.NationName : $"[{h.Owner.Tag}] {h.Owner.Name}", mine, underSiege = s != null, level,
-                    garrison, garrisonHp = garrison.Length * 130, garrisonNpc = h == null, treasury = 0,
-                    taxPercent = h?.Tax ?? 0, taxMax = TaxMax, collectInMs = 0L, windowOpen = true, windowMsLeft = 0L, immuneMsLeft = 0L,
+                    garrison, garrisonHp = garrison.Length * 130, garrisonNpc = h == null, treasury = h?.Treasury ?? 0,
+                    taxPercent = h?.Tax ?? 0, taxMax = TaxMax, collectInMs = (long)Math.Max(0, ((h?.CollectAt ?? 0) - Now) * 1000), windowOpen = true, windowMsLeft = 0L, immuneMsLeft = 0L,
                     why = mine ? "" : Why(x, s), nextLevel = level < MaxFort ? level + 1 : 0, fortifyCost = 300 * level,
                 };
             }),
@@ -504,11 +548,11 @@ public partial class Game
                 int g = Garrison(h).Length;
                 return new
                 {
-                    portId = s.Port.Id, portName = s.Port.Name, tag = s.By.Tag, name = s.By.Name, phase = 1, phaseName = "штурм",
+                    portId = s.Port.Id, portName = s.Port.Name, tag = s.By.Tag, name = s.By.Name, phase = s.Men > 0 ? 1 : 2, phaseName = s.Men > 0 ? "штурм" : "взят",
                     msLeft = (long)((s.Ends - Now) * 1000), level = h?.Level ?? 1, garrisonLeft = s.Men > 0 ? g : 0, garrisonTotal = g,
                     fortHp = 1000, fortMaxHp = 1000, landingPct = 100 - 100 * s.Men / s.MenMax, garrisonMen = s.Men, garrisonMenMax = s.MenMax,
                     landReadyInMs = (long)Math.Max(0, (s.LandAt - Now) * 1000), myParty = c.P?.Crew ?? 0, mySide = Side(s, c),
-                    mine = s.By == b, outcome = 0, claimMsLeft = 0L,
+                    mine = s.By == b, outcome = s.Men > 0 ? 0 : 1, claimMsLeft = s.Men > 0 ? 0L : (long)((s.Ends - Now) * 1000),
                 };
             }),
         };
