@@ -185,9 +185,11 @@ public partial class Game
                 acc.Player = p = new Player { Id = nextId++, Account = acc, Nick = acc.Nick };
                 Afloat(p);
             }
-            // Вход с другим пропуском: старая связь закрывается кодом 4001 и её пропуск гаснет, чтобы старая игра не входила снова.
-            if (p.Conn != null && p.Conn.Token != token) { Tokens.Remove(p.Conn.Token); p.Conn.Close(4001, "Вход с другого места"); }
-            p.Conn?.Close(1000, "Вход с другого места");   // та же игра с тем же пропуском: просто новая связь
+            // Та же игра с тем же пропуском — просто новая связь; вход с другим пропуском закрывает старую кодом 4001
+            // и гасит её пропуск, чтобы старая игра не входила снова.
+            bool elsewhere = p.Conn != null && p.Conn.Token != token;
+            if (elsewhere) Tokens.Remove(p.Conn.Token);
+            p.Conn?.Close(elsewhere ? 4001 : 1000, "Вход с другого места");
             p.Conn = conn;
             conn.Token = token;
             p.LastSeq = 0;
@@ -463,6 +465,8 @@ public partial class Game
         var cls = ShipT[p.Cls];
         var st = t.Stores.GetValueOrDefault(port.Id);
         int Have(int good) => st?.Goods.GetValueOrDefault(good) ?? 0;
+        var lost = Lost(t, port.Id);
+        var (mendGold, mendBoards) = lost == null ? (0, 0) : MendCost(lost.Cls);
         object Fleet(Spare s) => new
         {
             id = s.Id, cls = s.Cls, name = ShipT[s.Cls].Name, portName = World.PortById(s.Port)?.Name, here = s.Port == port.Id,
@@ -479,11 +483,11 @@ public partial class Game
                 role = g.Id == Surplus(port) ? "производит" : g.Id == Deficit(port) ? "требует" : "",
             }),
             gold = p.Gold, cargoUsed = p.CargoUsed, cargoCap = cls.Cargo, owner = "",
-            hp = p.Hp, maxHp = p.MaxHp, repair = new { hp = p.MaxHp - p.Hp, cost = RepairCost(p) }, wrecked = Lost(t, port.Id) != null,
-            capitalRepair = Lost(t, port.Id) is Spare w ? new
+            hp = p.Hp, maxHp = p.MaxHp, repair = new { hp = p.MaxHp - p.Hp, cost = RepairCost(p) }, wrecked = lost != null,
+            capitalRepair = lost == null ? null : new
             {
-                gold = MendCost(w.Cls).Gold, parts = new[] { new { name = "Доски", need = MendCost(w.Cls).Boards, have = p.Hold.GetValueOrDefault(5) } },
-            } : null,
+                gold = mendGold, parts = new[] { new { name = "Доски", need = mendBoards, have = p.Hold.GetValueOrDefault(5) } },
+            },
             crew = p.Crew, crewMax = p.CrewMax, ammoType = p.AmmoType, ammoTotal = p.Ammo.Values.Sum(), ammoCap = AmmoCap,
             ammo = AmmoT.Select((a, i) => new { type = i, name = a.Name, price = a.Price, held = p.Ammo.GetValueOrDefault(i), note = a.Note }),
             guns = p.GunsPort + p.GunsStar, gunSlots = cls.Guns * 2, gunsPort = p.GunsPort, gunsStarboard = p.GunsStar,

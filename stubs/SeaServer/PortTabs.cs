@@ -50,6 +50,14 @@ public partial class Game
 
     static void Add(Dictionary<int, int> d, int k, int n) { n += d.GetValueOrDefault(k); if (n == 0) d.Remove(k); else d[k] = n; }
     static string Short(int need, Player p) => p.Gold < need ? $"Не хватает золота: нужно {need}, есть {p.Gold}" : null;
+    /// <summary>Плата золотом и досками из трюма (верфь, капитальный ремонт): отказ или null, когда уплачено.</summary>
+    static string PayWithBoards(Player p, int gold, int boards)
+    {
+        if (p.Hold.GetValueOrDefault(5) < boards) return $"Нужно досок: {boards}";
+        if (Short(gold, p) is string e) return e;
+        p.Gold -= gold; Add(p.Hold, 5, -boards);
+        return null;
+    }
     static int RepairCost(Player p) => (p.MaxHp - p.Hp) * 2;
     static int Boards(int cls) => 20 * (cls + 1);
     static int BuildMinutes(int cls) => 10 + cls * 10;
@@ -120,9 +128,7 @@ public partial class Game
         var w = Lost(t, p.DockedAt);
         if (w == null) return "Капитальный ремонт нужен только разбитому кораблю";
         var (gold, boards) = MendCost(w.Cls);
-        if (p.Hold.GetValueOrDefault(5) < boards) return $"Нужно досок: {boards}";
-        if (Short(gold, p) is string e) return e;
-        p.Gold -= gold; Add(p.Hold, 5, -boards);
+        if (PayWithBoards(p, gold, boards) is string e) return e;
         w.Wrecked = w.Lost = false; w.Hp = ShipT[w.Cls].Hp;
         return null;
     }
@@ -212,10 +218,7 @@ public partial class Game
     {
         if (!port.Shipyard) return "Верфи здесь нет";
         if (cls < 1 || cls >= ShipT.Length) return "Такого судна не строят";
-        int boards = Boards(cls);
-        if (p.Hold.GetValueOrDefault(5) < boards) return $"Нужно досок: {boards}";
-        if (Short(ShipT[cls].Price, p) is string e) return e;
-        p.Gold -= ShipT[cls].Price; Add(p.Hold, 5, -boards);
+        if (PayWithBoards(p, ShipT[cls].Price, Boards(cls)) is string e) return e;
         t.Orders.Add(new ShipOrder { Id = nextTabId++, Cls = cls, Port = port.Id, ReadyAt = Now + BuildMinutes(cls) * 60 });
         return null;
     }

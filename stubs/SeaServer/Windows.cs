@@ -522,9 +522,10 @@ public partial class Game
     {
         var s = Won(c.Bh);
         if (s == null) return "Выбирать нечего";
-        if (i < 0 || i >= Spoils(s).Length) return "Нет такой награды";
-        c.Bh.Treasury += Spoils(s)[i].Gold;
-        p.Tokens += Spoils(s)[i].Tokens;
+        var spoils = Spoils(s);
+        if (i < 0 || i >= spoils.Length) return "Нет такой награды";
+        c.Bh.Treasury += spoils[i].Gold;
+        p.Tokens += spoils[i].Tokens;
         sieges.Remove(s);
         Purse(p);
         return null;
