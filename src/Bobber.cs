@@ -59,8 +59,8 @@ public class Bobber : MonoBehaviour
         // 0.55 ≈ 24.75°.
         float sideways  = Mathf.Atan(gz) * Mathf.Rad2Deg * tilt;
         float endways   = Mathf.Atan(gx) * Mathf.Rad2Deg * tilt;
-        // The wave tilt is applied on top of the resting rotation, so the prefab's own turn is
-        // kept.
-        transform.rotation = rest * Quaternion.Euler(sideways, 0.0f, -endways);
+        // The wave tilt is in world axes, so it turns the resting rotation from outside and the
+        // prefab's own turn is kept.
+        transform.rotation = Quaternion.Euler(sideways, 0.0f, -endways) * rest;
     }
 }

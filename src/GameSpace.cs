@@ -189,6 +189,7 @@ public static class Harbour
         {
             ddx *= maxLen / dist; ddy *= maxLen / dist;
             dist = maxLen;
+            fromX = dockX - ddx; fromY = dockY - ddy;
         }
         // At least two sections so the lerp below never divides by zero; the middle section
         // carries the ship tab.

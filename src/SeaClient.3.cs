@@ -290,7 +290,7 @@ public partial class SeaClient : MonoBehaviour
         Material mat;
         if (flagMats.TryGetValue(key, out mat)) return mat;
 
-        mat = new Material(template);
+        mat = new Material(template) { name = template.name };   // re-dress finds the flag by its 'Flag' name
         mat.color = Color.white;                 // pure ensign colours, not darkened
         mat.mainTexture = flag;
         flagMats[key] = mat;

@@ -253,7 +253,7 @@ public partial class SeaClient : MonoBehaviour
     IEnumerator ResetRequest()
     {
         resetBusy = true; authError = "";
-        var req = JsonPost("/api/reset/request", "{\"login\":\"" + Esc(resetWho.Trim()) + "\"}");
+        using var req = JsonPost("/api/reset/request", "{\"login\":\"" + Esc(resetWho.Trim()) + "\"}");
         yield return req.SendWebRequest();
         resetBusy = false;
         // A transport failure leaves r null. The message then falls back to req.error, while a
@@ -275,7 +275,7 @@ public partial class SeaClient : MonoBehaviour
     IEnumerator ResetConfirm()
     {
         resetBusy = true; authError = "";
-        var req = JsonPost("/api/reset/confirm",
+        using var req = JsonPost("/api/reset/confirm",
             "{\"code\":\"" + Esc(resetCode.Trim()) + "\",\"password\":\"" + Esc(resetNewPass) + "\"}");
         yield return req.SendWebRequest();
         resetBusy = false;
@@ -315,7 +315,7 @@ public partial class SeaClient : MonoBehaviour
         var p = R(hud.tutorial);
         float bw = p.width;
         Panel(p);
-        Text(new Rect(p.x + 12, p.y + 8, FortStrikeRadius, 20), $"{tutorial.Number} / {tutorial.Total}", Gold, 13);
+        Text(new Rect(p.x + 12, p.y + 8, 78, 20), $"{tutorial.Number} / {tutorial.Total}", Gold, 13);
         Text(new Rect(p.x + 90, p.y + 6, bw - 200, 24), step.text, Color.white, 15);
         Text(new Rect(p.x + 90, p.y + 30, bw - 200, 40), step.hint, Dim, 12);
         if (GUI.Button(new Rect(p.x + bw - 100, p.y + 24, 88, 26), "Пропустить"))

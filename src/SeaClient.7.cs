@@ -378,7 +378,7 @@ public partial class SeaClient : MonoBehaviour {
         // With an empty token there is nothing to revoke on the server, so the request is skipped
         // and only the socket close and scene reload run.
         if (!string.IsNullOrEmpty(token)) {
-            var req = new UnityWebRequest("https://" + host + "/api/logout", "POST");
+            using var req = new UnityWebRequest("https://" + host + "/api/logout", "POST");
             // The token is passed through Esc before being placed inside the hand-built JSON
             // string literal.
             req.uploadHandler = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes("{\"token\":\"" + Esc(token) + "\"}"));

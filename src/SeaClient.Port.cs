@@ -407,7 +407,8 @@ public partial class SeaClient : MonoBehaviour
         for (int i = 0; i < Paint.Parts; i++)
         {
             GUILayout.Label(Paint.PartNames[i] + " — " + Paint.PartHints[i]);
-            parts[i] = GUILayout.Toolbar(Paint.At(paintDraft, i), Paint.ColorNames);
+            // 0 — как построен, цвет k — строка k − 1, как в Livery.
+            parts[i] = GUILayout.Toolbar(Paint.At(paintDraft, i) - 1, Paint.ColorNames) + 1;
         }
         GUILayout.Label("Рисунок на парусах");
         int pattern = GUILayout.Toolbar(Paint.PatternOf(paintDraft), Paint.PatternNames);

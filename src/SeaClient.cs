@@ -314,7 +314,7 @@ public partial class SeaClient : MonoBehaviour
         sb.Append('}');
 
         string url = "https://" + host + (signup ? "/api/register" : "/api/login");
-        var req = new UnityWebRequest(url, "POST");
+        using var req = new UnityWebRequest(url, "POST");
         req.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(sb.ToString()));
         req.downloadHandler = new DownloadHandlerBuffer();
         req.SetRequestHeader("Content-Type", "application/json");
@@ -329,7 +329,10 @@ public partial class SeaClient : MonoBehaviour
             Debug.LogError(authError);
             yield break;
         }
-        var resp = JsonUtility.FromJson<AuthMsg>(req.downloadHandler.text);
+        AuthMsg resp = null;
+        // Не JSON (страница ошибки прокси) читается как ответ без пропуска.
+        try { resp = JsonUtility.FromJson<AuthMsg>(req.downloadHandler.text); }
+        catch (System.ArgumentException) { }
 
         // A reply without a token is treated as a failure even when ok is true.
         if (resp == null || !resp.ok || string.IsNullOrEmpty(resp.token))

@@ -25,14 +25,15 @@ public static class SoundGen
     {
         var d = Buffer(0.9f);
         var rng = new Noise(20250914);
-        double smooth = 0;
+        double smooth = 0, phase = 0;
         for (int i = 0; i < d.Length; i++)
         {
             double t = (double)i / Rate;
             // Pitch falls linearly from 90 to 38 Hz over the first 0.5 s, then stays at 38 Hz.
             double drop = 90 + (-52) * Math.Min(1, t / 0.5);
 
-            double body = Math.Sin(2 * Math.PI * drop * t) * Math.Exp(-t * 5.5);
+            double body = Math.Sin(phase) * Math.Exp(-t * 5.5);
+            phase += 2 * Math.PI * drop / Rate;   // фаза копит частоту, а не частота × время
 
             double n = rng.Next();
             // One-pole low-pass with factor 0.25 damps the white noise into a dull rumble.

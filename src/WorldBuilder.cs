@@ -484,6 +484,9 @@ public class WorldBuilder : MonoBehaviour
         {
             return;
         }
+        // Габариты меряем без поворота: так оси границ — оси модели.
+        Quaternion turn = obj.transform.rotation;
+        obj.transform.rotation = Quaternion.identity;
         Bounds b = rs[0].bounds;
         for (int i = 1; i < rs.Length; ++i)
         {
@@ -492,10 +495,11 @@ public class WorldBuilder : MonoBehaviour
 
         BoxCollider box = obj.AddComponent<BoxCollider>();
         box.center = obj.transform.InverseTransformPoint(b.center);
-        // The bounds are in world space; dividing by townScale gives local size for uniform scale
+        // The bounds are taken unturned; dividing by townScale gives local size for uniform scale
         // only, plus a 15% margin.
         box.size = new Vector3(b.size.x, b.size.y, b.size.z)
                    / townScale * 1.15f; // чуть больше модели
+        obj.transform.rotation = turn;
 
         Door d = new Door();
         d.portId = portId;

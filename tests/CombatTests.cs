@@ -1,4 +1,5 @@
 using System.Linq;
+using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -18,7 +19,16 @@ public class CombatTests : IClassFixture<ServerFixture>
         Assert.Matches(@"label: Потопили Санта-Мария: приз \d+ золота", s);
         Assert.Contains("label: Опыт +100", s);                               // the sinking and the first victory
         Assert.True(Play.Get<Tutorial>("tutorial").ctx.firedStarboard && Play.Get<Tutorial>("tutorial").ctx.sank);
-        Assert.NotEmpty(Play.Get<System.Collections.IDictionary>("wreckViews"));
+        var wrecks = Play.Get<System.Collections.IDictionary>("wreckViews");
+        Assert.NotEmpty(wrecks);
+        // Обломки кренятся по склону волны под собой, как бы ни были повёрнуты.
+        foreach (Transform w in wrecks.Values)
+        {
+            SeaMesh.SlopeAt(w.position.x, w.position.z, out float gx, out float gz);
+            Vector3 up = w.rotation * Vector3.up;
+            double lean = System.Math.Abs(System.Math.Atan2(up.x * gz - up.z * gx, up.x * gx + up.z * gz)) * 180 / System.Math.PI;
+            Assert.True(gx * gx + gz * gz > 1e-4f && lean < 15, $"{w.name}: {lean:F0}°");
+        }
         Assert.True(Play.Get<int>("reloadStarboard") > 0);
         Assert.Equal(srv.Game.PlayerOf("hugo").Gold, Play.Get<int>("myGold"));
     }

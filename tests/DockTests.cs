@@ -1,4 +1,5 @@
 using System.Linq;
+using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -27,6 +28,13 @@ public class DockTests : IClassFixture<ServerFixture>
         string[] at = pier[pier.Length / 2].Substring(14).Split(',');
         Engine.Run($"mouse {at[0]} {at[1]}\nwait 0.3");
         Assert.Equal(3, Play.Get<int>("portTab"));
+        // Пирс доходит до пристани: его середина ближе к ней, чем длина пирса.
+        foreach (var port in WorldBuilder.Ports)
+        {
+            var door = WorldBuilder.Doors.Single(d => d.portId == port.id && d.tab == 3);
+            Vector3 off = door.tr.position - GameSpace.Point(port.dockX, port.dockY, door.tr.position.y);
+            Assert.True(off.magnitude < Harbour.PierMax * Harbour.PierStep * door.tr.localScale.x, port.name + ": " + off.magnitude);
+        }
         Engine.Run("press m");
         s = Play.Until(Engine.Run("press e"), "LOG: Отшвартовались") + Engine.Run("wait 0.3\nscreen");
         Assert.Contains("LOG: Отшвартовались", s);

@@ -1,6 +1,13 @@
+extern alias server;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+using server::SeaServer;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -21,6 +28,22 @@ public class LinkTests : IClassFixture<ServerFixture>
         Assert.Contains("label: Неверный логин или пароль", shots[2]);
         Assert.Contains("label: Кэп anna", shots.Last());
         Assert.Equal(srv.Game.PlayerOf("anna").Id, Play.Get<uint>("myId"));
+        // Страница ошибки вместо JSON (прокси): форма входа с ошибкой, а не вечное соединение.
+        using var proxy = ErrorPage();
+        s = Play.Game("wait 0.3\ntype 2 anna\ntype 3 secret1\nwait 0.1\nclick Войти\nwait 1\nscreen", "127.0.0.1:" + new System.Uri(proxy.Urls.First()).Port);
+        Assert.Contains("label: Сервер не дал пропуск", s);
+        Assert.Contains("button: Войти", s);
+    }
+
+    static WebApplication ErrorPage()
+    {
+        var b = WebApplication.CreateSlimBuilder();
+        b.Logging.ClearProviders();
+        b.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, o => o.UseHttps(Server.MakeCertificate())));
+        var app = b.Build();
+        app.MapPost("/api/login", () => Results.Content("<html><body>502 Bad Gateway</body></html>", "text/html", null, 502));
+        app.StartAsync().GetAwaiter().GetResult();
+        return app;
     }
 
     [Fact]

@@ -142,5 +142,6 @@ public class PortTests : IClassFixture<ServerFixture>
         Assert.Contains("label: Цена 208 зол., у вас 1000", draft);
         Assert.Contains("toolbar: Смоляной | [Кровавый]", paid);
         Assert.Contains("label: Цена 0 зол., у вас 792", paid);
+        Assert.Equal("2000000", srv.Game.PlayerOf("dyer").Paint);   // Кровавый — второй цвет, 0 — как построен
     }
 }

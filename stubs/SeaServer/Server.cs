@@ -72,7 +72,7 @@ public class Server
         app.DisposeAsync().AsTask().GetAwaiter().GetResult();
     }
 
-    static X509Certificate2 MakeCertificate()
+    public static X509Certificate2 MakeCertificate()
     {
         using var key = RSA.Create(2048);
         var req = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);

@@ -135,7 +135,12 @@ namespace UnityEngine
     public static class JsonUtility
     {
         static readonly JsonSerializerOptions opts = new JsonSerializerOptions { IncludeFields = true };
-        public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, opts);
+        // Не JSON — ArgumentException, как у Unity.
+        public static T FromJson<T>(string json)
+        {
+            try { return JsonSerializer.Deserialize<T>(json, opts); }
+            catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
+        }
     }
 
     public class TextAsset : Object

@@ -30,7 +30,7 @@ namespace UnityEngine.Networking
         public bool isDone => done;
     }
 
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
@@ -51,6 +51,9 @@ namespace UnityEngine.Networking
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
+
+        // У стенда нет своей памяти запроса: клиент общий, ответ закрыт в SendWebRequest.
+        public void Dispose() { }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
