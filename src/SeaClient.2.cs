@@ -52,7 +52,7 @@ public partial class SeaClient : MonoBehaviour {
         if (cam == null) return;
         // A pointer over the interface clears the hover and never reaches the 3D buildings.
         if (OverUi(pos)) { hoverDoor = ""; return; }
-        // The pier's middle section stands about 400 m from the town view, so the ray reaches farther.
+        // The pier's middle section stands about 440 m from the town view, so the ray reaches farther.
         if (!Physics.Raycast(cam.ScreenPointToRay(pos), out var hit, 1000f)) { hoverDoor = ""; return; }
 
         foreach (var d in WorldBuilder.Doors) {
