@@ -501,9 +501,9 @@ public partial class SeaClient : MonoBehaviour {
         float moveY = Mathf.Sin(heading) * speed * dt;
         // Суша останавливает корабль.
         var resolved = Land.MoveWithLand(x, y, moveX, moveY, s.radius);
-        // Шли, а не сдвинулись — упёрлись в берег, теряем ход.
-        bool hitX = Mathf.Abs(moveX) > 1e-6f && resolved.x == x;
-        bool hitY = Mathf.Abs(moveY) > 1e-6f && resolved.y == y;
+        // Шаг упёрся в сушу — берег, теряем ход.
+        bool hitX = Mathf.Abs(moveX) > 1e-6f && Land.IsLand(x + moveX, y, s.radius);
+        bool hitY = Mathf.Abs(moveY) > 1e-6f && Land.IsLand(resolved.x, y + moveY, s.radius);
         x = Mathf.Clamp(resolved.x, 0f, worldSize);
         y = Mathf.Clamp(resolved.y, 0f, worldSize);
         if (hitX || hitY) speed *= 0.55f;
@@ -671,6 +671,7 @@ public partial class SeaClient : MonoBehaviour {
                 if (!ships.TryGetValue(id, out var view)) view = MakeShip(id, cls);
                 if (view.cls != cls) {   // сменился класс корабля — пересоздаём модель
                     Destroy(view.tr.gameObject);
+                    if (view.label != null) Destroy(view.label.gameObject);   // подпись — отдельный объект
                     view = MakeShip(id, cls);
                 }
                 // The first snapshot uses the same point as both ends, dated 0.1 s back, so the

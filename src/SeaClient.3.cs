@@ -246,7 +246,9 @@ public partial class SeaClient : MonoBehaviour
                 {
                     int colour = Paint.At(livery, part);
                     Texture tex = part == 5 ? sail : null;    // part 5 is the sailcloth
-                    // Colour 0 with no texture leaves the part as authored.
+                    // A livery copy from an earlier dressing goes back to the prefab's own material,
+                    // so colour 0 with no texture leaves the part as authored.
+                    if (liveryBase.TryGetValue(m, out Material own)) { mats[i] = m = own; touched = true; }
                     if (colour != 0 || tex != null) { mats[i] = Livery(colour, tex, m); touched = true; }
                 }
             }
@@ -281,6 +283,7 @@ public partial class SeaClient : MonoBehaviour
         }
         if (tex != null) mat.mainTexture = tex;
         liveryMats[key] = mat;
+        liveryBase[mat] = template;
         return mat;
     }
 

@@ -51,6 +51,7 @@ public partial class SeaClient : MonoBehaviour {
     readonly Dictionary<long, Material> hullMats = new Dictionary<long, Material>();
     readonly Dictionary<int, Texture> sailTex = new Dictionary<int, Texture>();
     readonly Dictionary<long, Material> liveryMats = new Dictionary<long, Material>();
+    readonly Dictionary<Material, Material> liveryBase = new Dictionary<Material, Material>();   // копия → материал префаба
     readonly Dictionary<long, Material> flagMats = new Dictionary<long, Material>();
     readonly List<Volley> volleys = new List<Volley>();
     float lastHitAt = -99f;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -27,6 +28,10 @@ public class SailTests : IClassFixture<ServerFixture>
         s = Engine.Run("wait 12");
         Assert.Contains("ОПАСНЫЕ ВОДЫ — вас могут потопить и забрать груз", s);
         Assert.True(Math.Abs(p.Speed) < 5f, "на берегу ход " + p.Speed);   // the coast stopped it under full sail
+        // In open sea with the bow a hair off an axis, a step below float precision is no coast.
+        object[] at = { 6000f, 6000f, Mathf.PI / 2 + 0.01f, 0f, 1f, 0f, 0.02f };
+        for (int i = 0; i < 150; i++) typeof(SeaClient).GetMethod("StepShip", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Play.Client, at);
+        Assert.True((float)at[3] > 10f, "ход " + at[3]);
     }
 
     [Fact]
@@ -55,6 +60,10 @@ public class SailTests : IClassFixture<ServerFixture>
         Assert.Equal("Санта-Мария\nТорговец", View(ships[900u], "text") is TextMesh t ? t.text : null);
         float[] at = Enumerable.Range(0, 6).Select(_ => { Engine.Run("wait 0.02"); return (float)View(ships[901u], "atX"); }).ToArray();
         Assert.True(at.Distinct().Count() > 2);   // the circler glides between snapshots, which come at most twice in this time
+        var caption = (Transform)View(ships[901u], "label");
+        lock (srv.Game.Gate) srv.Game.Bots.Find(b => b.Id == 901).Cls = 1;
+        Engine.Run("wait 0.5");
+        Assert.True(caption == null);   // a new class's model takes a new caption, and the old one goes with the old model
         lock (srv.Game.Gate) srv.Game.Bots.RemoveAll(b => b.Id == 901);
         Engine.Run("wait 0.5");
         Assert.False(ships.Contains(901u));

@@ -126,7 +126,7 @@ public partial class Game
             far = MathF.Max(0f, MathF.Min(1880f, Dist(home.DockX, home.DockY, 6000f, 6000f) - 150f));
         }
         (StartX, StartY) = Water(6000f + MathF.Cos(sh) * far, 6000f + MathF.Sin(sh) * far, 40f);
-        // Не вдоль оси: у игры шаг меньше доли точности float читается как берег, и судно не набирает ход.
+        // Нос на 20° в сторону от пристани.
         sh += 0.35f;
         StartHeading = NormAngle(sh);
         // Мишень стоит по правому борту, второй бот ходит кругом за кормой.
@@ -352,8 +352,8 @@ public partial class Game
         float moveX = Mathf.Cos(heading) * speed * dt;
         float moveY = Mathf.Sin(heading) * speed * dt;
         var resolved = Land.MoveWithLand(x, y, moveX, moveY, s.Radius);   // суша останавливает, как у Land игры
-        bool hitX = Mathf.Abs(moveX) > 1e-6f && resolved.x == x;
-        bool hitY = Mathf.Abs(moveY) > 1e-6f && resolved.y == y;
+        bool hitX = Mathf.Abs(moveX) > 1e-6f && Land.IsLand(x + moveX, y, s.Radius);
+        bool hitY = Mathf.Abs(moveY) > 1e-6f && Land.IsLand(resolved.x, y + moveY, s.Radius);
         sh.X = Mathf.Clamp(resolved.x, 0f, World.Size);
         sh.Y = Mathf.Clamp(resolved.y, 0f, World.Size);
         if (hitX || hitY) speed *= 0.55f;
