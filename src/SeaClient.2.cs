@@ -501,9 +501,9 @@ public partial class SeaClient : MonoBehaviour {
         float moveY = Mathf.Sin(heading) * speed * dt;
         // Суша останавливает корабль.
         var resolved = Land.MoveWithLand(x, y, moveX, moveY, s.radius);
-        // Шаг упёрся в сушу — берег, теряем ход.
-        bool hitX = Mathf.Abs(moveX) > 1e-6f && Land.IsLand(x + moveX, y, s.radius);
-        bool hitY = Mathf.Abs(moveY) > 1e-6f && Land.IsLand(resolved.x, y + moveY, s.radius);
+        // Шаг не дошёл, куда шёл, — упёрлись в берег, теряем ход.
+        bool hitX = Mathf.Abs(moveX) > 1e-6f && resolved.x != x + moveX;
+        bool hitY = Mathf.Abs(moveY) > 1e-6f && resolved.y != y + moveY;
         x = Mathf.Clamp(resolved.x, 0f, worldSize);
         y = Mathf.Clamp(resolved.y, 0f, worldSize);
         if (hitX || hitY) speed *= 0.55f;

@@ -30,7 +30,8 @@ public class SailTests : IClassFixture<ServerFixture>
         Assert.True(Math.Abs(p.Speed) < 5f, "на берегу ход " + p.Speed);   // the coast stopped it under full sail
         // In open sea with the bow a hair off an axis, a step below float precision is no coast.
         object[] at = { 6000f, 6000f, Mathf.PI / 2 + 0.01f, 0f, 1f, 0f, 0.02f };
-        for (int i = 0; i < 150; i++) typeof(SeaClient).GetMethod("StepShip", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Play.Client, at);
+        var step = typeof(SeaClient).GetMethod("StepShip", BindingFlags.NonPublic | BindingFlags.Instance);
+        for (int i = 0; i < 150; i++) step.Invoke(Play.Client, at);
         Assert.True((float)at[3] > 10f, "ход " + at[3]);
     }
 

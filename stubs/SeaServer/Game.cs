@@ -352,8 +352,8 @@ public partial class Game
         float moveX = Mathf.Cos(heading) * speed * dt;
         float moveY = Mathf.Sin(heading) * speed * dt;
         var resolved = Land.MoveWithLand(x, y, moveX, moveY, s.Radius);   // суша останавливает, как у Land игры
-        bool hitX = Mathf.Abs(moveX) > 1e-6f && Land.IsLand(x + moveX, y, s.Radius);
-        bool hitY = Mathf.Abs(moveY) > 1e-6f && Land.IsLand(resolved.x, y + moveY, s.Radius);
+        bool hitX = Mathf.Abs(moveX) > 1e-6f && resolved.x != x + moveX;
+        bool hitY = Mathf.Abs(moveY) > 1e-6f && resolved.y != y + moveY;
         sh.X = Mathf.Clamp(resolved.x, 0f, World.Size);
         sh.Y = Mathf.Clamp(resolved.y, 0f, World.Size);
         if (hitX || hitY) speed *= 0.55f;
