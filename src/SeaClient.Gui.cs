@@ -12,13 +12,13 @@ public partial class SeaClient : MonoBehaviour
     {
         // The style is built lazily because GUI.skin is only readable inside OnGUI.
         if (topStyle == null)
-            topStyle = new GUIStyle(GUI.skin.button) { fontSize = 13,
+            topStyle = new GUIStyle(GUI.skin.button) { fontSize = HudLayout.TopFont,
                 padding = new RectOffset(4, 4, 2, 2) };
         // Самая широкая подпись полки. По ней считается ширина КАЖДОЙ полки.
         if (barLabelW < 0f)
             foreach (var s in HudLayout.BarLabels)
                 barLabelW = Mathf.Max(barLabelW, topStyle.CalcSize(new GUIContent(s)).x - topStyle.padding.horizontal);
-        var s0 = new HudState
+        var state = new HudState
         {
             touch = Touch,
             minimap = showMinimap,
@@ -29,7 +29,7 @@ public partial class SeaClient : MonoBehaviour
             barLabelW = barLabelW,
             mmPerUnit = Touch && Screen.dpi > 1f ? uiScale / Screen.dpi * 25.4f : 0f,
         };
-        HudLayout.Compute(hud, Vw, Vh, s0);
+        HudLayout.Compute(hud, Vw, Vh, state);
     }
 
     // Размер UI-холста в UI-пикселях с учётом масштаба.
@@ -319,7 +319,7 @@ public partial class SeaClient : MonoBehaviour
         Text(new Rect(p.x + 90, p.y + 6, bw - 200, 24), step.text, Color.white, 15);
         Text(new Rect(p.x + 90, p.y + 30, bw - 200, 40), step.hint, Dim, 12);
         if (GUI.Button(new Rect(p.x + bw - 100, p.y + 24, 88, 26), "Пропустить"))
-            if (tutorial.Finish()) Send(new byte[] { 12 }, "обучение пройдено");
+            if (tutorial.Finish()) Send(new byte[] { C2S_TutorialDone }, "обучение пройдено");
     }
 
     // Баннер порт↔море. Касание не перехватывает и в uiAreas не кладётся: это лишь подпись зоны.
@@ -368,8 +368,7 @@ public partial class SeaClient : MonoBehaviour
         if (!string.IsNullOrEmpty(c.brotherhood)) GUILayout.Label(c.brotherhood);
         GUILayout.EndHorizontal();
 
-        var bar = GUILayoutUtility.GetRect(r.width - 40, 10);
-        Bar(bar, c.xpRatio, Gold);
+        Bar(GUILayoutUtility.GetRect(r.width - 40, 10), c.xpRatio, Gold);
         GUILayout.Space(6);
 
         int prevTab = captainTab;
@@ -476,7 +475,7 @@ public partial class SeaClient : MonoBehaviour
         // it arrives.
         GUI.enabled = renameText != null && renameText.Trim().Length >= 3 && c.renameCost > 0 && myGold >= c.renameCost;
         if (GUILayout.Button(c.renameCost > 0 ? $"за {c.renameCost} зол." : "цена неизвестна", GUILayout.Width(160)))
-        { SendText(27, renameText, 24, "смена имени"); renameText = ""; }
+        { SendText(C2S_Rename, renameText, 24, "смена имени"); renameText = ""; }
         GUI.enabled = true;
         if (c.renameCost > 0 && myGold < c.renameCost)
         {

@@ -23,20 +23,20 @@ public partial class SeaClient : MonoBehaviour
                 // Fortify is greyed out at max level (nextLevel 0) or when the brotherhood
                 // treasury is short; the label then reads "предел" instead of the cost.
                 GUI.enabled = p.nextLevel > 0 && s.treasury >= p.fortifyCost;
-                if (GUILayout.Button(p.nextLevel > 0 ? "Укрепить " + p.fortifyCost : "предел", GUILayout.Width(130))) Siege(5, "{\"portId\":" + p.id + "}");
+                if (GUILayout.Button(p.nextLevel > 0 ? "Укрепить " + p.fortifyCost : "предел", GUILayout.Width(130))) Siege(SiegeOp_Fortify, "{\"portId\":" + p.id + "}");
                 // GUI.enabled is global IMGUI state, so it is reset after each gated button or
                 // every later control in the frame would stay disabled.
                 GUI.enabled = true;
                 // Collection opens only once the timer has run out and the port bank holds
                 // something; until then the button shows the countdown.
                 GUI.enabled = p.collectInMs <= 0 && p.treasury > 0;
-                if (GUILayout.Button(p.collectInMs > 0 ? "Обоз " + Left((int)p.collectInMs) : "Забрать " + p.treasury, GUILayout.Width(140))) Siege(6, "{\"portId\":" + p.id + "}");
+                if (GUILayout.Button(p.collectInMs > 0 ? "Обоз " + Left((int)p.collectInMs) : "Забрать " + p.treasury, GUILayout.Width(140))) Siege(SiegeOp_Collect, "{\"portId\":" + p.id + "}");
                 GUI.enabled = true;
             }
             else
             {
                 GUI.enabled = canDeclare && string.IsNullOrEmpty(p.why);
-                if (GUILayout.Button("Объявить осаду", GUILayout.Width(150))) Siege(1, "{\"portId\":" + p.id + "}");
+                if (GUILayout.Button("Объявить осаду", GUILayout.Width(150))) Siege(SiegeOp_Declare, "{\"portId\":" + p.id + "}");
                 GUI.enabled = true;
             }
             GUILayout.EndHorizontal();
@@ -48,7 +48,7 @@ public partial class SeaClient : MonoBehaviour
                 // The tax input is capped at 3 characters, and Amount converts it before it is put
                 // into the JSON unquoted.
                 taxPercent = GUILayout.TextField(taxPercent, 3, GUILayout.Width(50));
-                if (GUILayout.Button("Назначить", GUILayout.Width(110))) Siege(7, "{\"portId\":" + p.id + ",\"percent\":" + Amount(taxPercent) + "}");
+                if (GUILayout.Button("Назначить", GUILayout.Width(110))) Siege(SiegeOp_SetTax, "{\"portId\":" + p.id + ",\"percent\":" + Amount(taxPercent) + "}");
                 GUILayout.EndHorizontal();
             }
             else if (!string.IsNullOrEmpty(p.why))
@@ -71,7 +71,7 @@ public partial class SeaClient : MonoBehaviour
             GUILayout.Label("        высадка " + c.landingPct + "%, " + "в десант уйдёт " + c.myParty + " чел.", GUILayout.Width(320));
             if (c.mySide == 0)
             {
-                if (GUILayout.Button("Вступить", GUILayout.Width(120))) Siege(2, "{\"portId\":" + c.portId + "}");
+                if (GUILayout.Button("Вступить", GUILayout.Width(120))) Siege(SiegeOp_Join, "{\"portId\":" + c.portId + "}");
             }
             else
             {
@@ -80,7 +80,7 @@ public partial class SeaClient : MonoBehaviour
                 GUI.enabled = c.landReadyInMs <= 0;
                 // The landing request carries no port id, so it applies to the siege the player
                 // has joined, not to the row it was pressed in.
-                if (GUILayout.Button(c.landReadyInMs > 0 ? "Шлюпки " + Left((int)c.landReadyInMs) : "Высадить десант", GUILayout.Width(150))) Siege(8, "{}");
+                if (GUILayout.Button(c.landReadyInMs > 0 ? "Шлюпки " + Left((int)c.landReadyInMs) : "Высадить десант", GUILayout.Width(150))) Siege(SiegeOp_Land, "{}");
                 GUI.enabled = true;
             }
             GUILayout.EndHorizontal();
@@ -91,7 +91,7 @@ public partial class SeaClient : MonoBehaviour
                 GUILayout.BeginHorizontal();
                 GUILayout.Space(24);
                 for (int i = 0; i < s.spoils.Length; i++)
-                    if (GUILayout.Button(s.spoils[i], GUILayout.Width(150))) Siege(3, "{\"spoil\":" + i + "}");
+                    if (GUILayout.Button(s.spoils[i], GUILayout.Width(150))) Siege(SiegeOp_Claim, "{\"spoil\":" + i + "}");
                 GUILayout.EndHorizontal();
             }
         }
@@ -143,8 +143,8 @@ public partial class SeaClient : MonoBehaviour
         {
             GUILayout.Label("Приглашение в «" + bhState.invite.name + "» от " + bhState.invite.from);
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button("Принять", GUILayout.Width(120))) Bh(3, "{}");
-            if (GUILayout.Button("Отказаться", GUILayout.Width(120))) Bh(4, "{}");
+            if (GUILayout.Button("Принять", GUILayout.Width(120))) Bh(BhOp_Accept, "{}");
+            if (GUILayout.Button("Отказаться", GUILayout.Width(120))) Bh(BhOp_Decline, "{}");
             GUILayout.EndHorizontal();
             GUILayout.Space(10);
         }
@@ -159,13 +159,13 @@ public partial class SeaClient : MonoBehaviour
         GUILayout.Label("Название 3–24 знака, тег 2–5 — буквы и цифры");
         GUI.enabled = bhState.gold >= bhState.cost;
         if (GUILayout.Button("Основать", GUILayout.Width(160)))
-            Bh(1, "{\"name\":\"" + Esc(bhName) + "\",\"tag\":\"" + Esc(bhTag) + "\"}");
+            Bh(BhOp_Create, "{\"name\":\"" + Esc(bhName) + "\",\"tag\":\"" + Esc(bhTag) + "\"}");
         GUI.enabled = true;
     }
 
     private void DrawBhMain()
     {
-        bool boss = bhState.myRank >= 1;
+        bool officer = bhState.myRank >= 1;
         GUILayout.Label("Основатель: " + bhState.founder
             + (bhState.nationName != null ? "   ·   " + bhState.nationName : ""));
         if (!string.IsNullOrEmpty(bhState.description))
@@ -177,10 +177,10 @@ public partial class SeaClient : MonoBehaviour
         bhAmount = GUILayout.TextField(bhAmount, 9, GUILayout.Width(90));
         // Num turns empty, non-numeric, zero or negative input into "0", so the JSON always gets a
         // plain positive integer or zero.
-        if (GUILayout.Button("Внести", GUILayout.Width(90))) Bh(8, "{\"amount\":" + Num(bhAmount) + "}");
-        GUI.enabled = boss;
+        if (GUILayout.Button("Внести", GUILayout.Width(90))) Bh(BhOp_Deposit, "{\"amount\":" + Num(bhAmount) + "}");
+        GUI.enabled = officer;
         // Withdrawing is greyed out below rank 1; depositing is open to everyone.
-        if (GUILayout.Button("Снять", GUILayout.Width(90))) Bh(9, "{\"amount\":" + Num(bhAmount) + "}");
+        if (GUILayout.Button("Снять", GUILayout.Width(90))) Bh(BhOp_Withdraw, "{\"amount\":" + Num(bhAmount) + "}");
         GUI.enabled = true;
         GUILayout.EndHorizontal();
         if (bhState.ports != null && bhState.ports.Length > 0)
@@ -191,7 +191,7 @@ public partial class SeaClient : MonoBehaviour
                 GUILayout.Label("    " + p.name + " — укрепления " + p.level + ", банк " + p.treasury);
         }
         GUILayout.Space(10);
-        if (GUILayout.Button("Покинуть братство", GUILayout.Width(180))) Bh(5, "{}");
+        if (GUILayout.Button("Покинуть братство", GUILayout.Width(180))) Bh(BhOp_Leave, "{}");
     }
 
     private void DrawBhCrew()
@@ -207,11 +207,11 @@ public partial class SeaClient : MonoBehaviour
             // Кнопка неверного уровня горит серым — сервер и так отказал бы.
             GUI.enabled = bhState.myRank >= 2 && m.rank < 2;
             if (GUILayout.Button(m.rank >= 1 ? "Разжаловать" : "В помощники",
-                GUILayout.Width(120))) Bh(7, "{\"id\":" + m.id + ",\"rank\":" + (m.rank >= 1 ? 0 : 1) + "}");
+                GUILayout.Width(120))) Bh(BhOp_SetRank, "{\"id\":" + m.id + ",\"rank\":" + (m.rank >= 1 ? 0 : 1) + "}");
             // Expelling requires officer rank and a strictly lower target rank, so equals cannot
             // remove each other.
             GUI.enabled = officer && m.rank < bhState.myRank;
-            if (GUILayout.Button("Исключить", GUILayout.Width(100))) Bh(6, "{\"id\":" + m.id + "}");
+            if (GUILayout.Button("Исключить", GUILayout.Width(100))) Bh(BhOp_Kick, "{\"id\":" + m.id + "}");
             GUI.enabled = true;
             GUILayout.EndHorizontal();
         }
@@ -222,7 +222,7 @@ public partial class SeaClient : MonoBehaviour
             GUILayout.Label("Позвать", GUILayout.Width(60));
             bhInviteNick = GUILayout.TextField(bhInviteNick, 32, GUILayout.Width(200));
             if (GUILayout.Button("Пригласить", GUILayout.Width(120)))
-                Bh(2, "{\"nick\":\"" + Esc(bhInviteNick) + "\"}");
+                Bh(BhOp_Invite, "{\"nick\":\"" + Esc(bhInviteNick) + "\"}");
             GUILayout.EndHorizontal();
             if (bhState.applications != null && bhState.applications.Length > 0)
             {
@@ -232,7 +232,7 @@ public partial class SeaClient : MonoBehaviour
                     GUILayout.BeginHorizontal();
                     GUILayout.Label(a.nick, GUILayout.Width(200));
                     if (GUILayout.Button("Принять", GUILayout.Width(100))) Bh(BhOp_Approve, "{\"captainId\":" + a.captainId + "}");
-                    if (GUILayout.Button("Отклонить", GUILayout.Width(100))) Bh(12, "{\"captainId\":" + a.captainId + "}");
+                    if (GUILayout.Button("Отклонить", GUILayout.Width(100))) Bh(BhOp_Reject, "{\"captainId\":" + a.captainId + "}");
                     GUILayout.EndHorizontal();
                 }
             }
@@ -380,16 +380,16 @@ public partial class SeaClient : MonoBehaviour
     private void Toggle(KeyCode key)
     {
         // Each window asks the server for fresh data only when it opens, never when it closes.
-        if (key == KeyCode.K) { mapOpen = !mapOpen; if (mapOpen) Send(new byte[] { 36 }, "карта мира"); }
-        else if (key == KeyCode.C) { captainOpen = !captainOpen; if (captainOpen) Send(new byte[] { 13 }, "состояние капитана"); }
-        else if (key == KeyCode.B) { bhOpen = !bhOpen; if (bhOpen) Bh(0, "{}"); }
+        if (key == KeyCode.K) { mapOpen = !mapOpen; if (mapOpen) Send(new byte[] { C2S_WorldMap }, "карта мира"); }
+        else if (key == KeyCode.C) { captainOpen = !captainOpen; if (captainOpen) Send(new byte[] { C2S_Captain }, "состояние капитана"); }
+        else if (key == KeyCode.B) { bhOpen = !bhOpen; if (bhOpen) Bh(BhOp_State, "{}"); }
         else if (key == KeyCode.P)
         {
             peopleOpen = !peopleOpen;
-            if (peopleOpen) { Send(new byte[] { 17 }, "рейтинг"); Social(0, 0, ""); }
+            if (peopleOpen) { Send(new byte[] { C2S_Rating }, "рейтинг"); Social(SocialOp_State, 0, ""); }
         }
-        else if (key == KeyCode.L) { diploOpen = !diploOpen; if (diploOpen) Diplomacy(0, 0); }
-        else if (key == KeyCode.O) { siegeOpen = !siegeOpen; if (siegeOpen) Siege(0, "{}"); }
+        else if (key == KeyCode.L) { diploOpen = !diploOpen; if (diploOpen) Diplomacy(DiploOp_State, 0); }
+        else if (key == KeyCode.O) { siegeOpen = !siegeOpen; if (siegeOpen) Siege(SiegeOp_State, "{}"); }
         else if (key == KeyCode.N) { dailyOpen = !dailyOpen; if (dailyOpen) Daily(0); }
         else if (key == KeyCode.F1)
         {
@@ -432,8 +432,7 @@ public partial class SeaClient : MonoBehaviour
     private void DrawStatusField(int field, float x, float y, float w, bool compact)
     {
         // На телефоне строки плотнее
-        float off = compact ? 3f : 5f;
-        float lblY = y + off;
+        float lblY = y + (compact ? 3f : 5f);
         float valY = y + (compact ? 16f : 20f);
         var lbl = new Rect(x, lblY, w, 16);
         var val = new Rect(x, valY, w, 18);
@@ -464,10 +463,10 @@ public partial class SeaClient : MonoBehaviour
                 if (!windDir.HasValue) Text(val, "—", Dim, 13);
                 else
                 {
-                    float speed = WindMult(myHeading, windDir.Value);
+                    float mult = WindMult(myHeading, windDir.Value);
                     // The wind multiplier is shown as a percent offset from 1: 1.15 gives "+15%",
                     // 0.8 gives "−20%".
-                    int pct = Mathf.RoundToInt((speed - 1f) * 100f);
+                    int pct = Mathf.RoundToInt((mult - 1f) * 100f);
                     Text(val, WindLabel(windDir.Value) + "  " + (pct >= 0 ? "+" : "−") + Mathf.Abs(pct) + "%",
                         pct >= 0 ? Good : Warn, 13);
                 }

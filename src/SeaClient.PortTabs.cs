@@ -21,7 +21,7 @@ public partial class SeaClient : MonoBehaviour {
     string authError = "";
     string formLogin = "", formPass = "", formNick = "", formMail = "";
     bool remember = true;
-    float staleLimit = 6f;
+    float staleLimit = StaleSeconds;
     float reconnectAt = -1f;
     string sessionToken = "";
     int myHullCls = -1;
@@ -62,7 +62,7 @@ public partial class SeaClient : MonoBehaviour {
     readonly Stack<GameObject> ballPool = new Stack<GameObject>(); // свободные ядра для повторного использования
     string portError = "";
     float portErrorAt = -99f;
-    readonly Dictionary<int, PortBrief2> overview = new Dictionary<int, PortBrief2>();
+    readonly Dictionary<int, PortOverview> overview = new Dictionary<int, PortOverview>();
     readonly Dictionary<int, MapPort> mapPorts = new Dictionary<int, MapPort>();
     readonly Dictionary<int, FortInfo> forts = new Dictionary<int, FortInfo>();
     readonly Dictionary<int, string> goodNames = new Dictionary<int, string>();
@@ -88,7 +88,7 @@ public partial class SeaClient : MonoBehaviour {
     readonly List<string> newsLines = new List<string>(8);
     int portTab = -1; // -1: закрыто
     string bankAmount = "1000";
-    string myPaint = "0000000", paintDraft = "0000000";
+    string myPaint = Paint.None, paintDraft = Paint.None;
 
     void DrawListing(AuctionMsg a) {
         // Lots are listed from this port's store, never from the hold. Without a store, only the
@@ -101,15 +101,15 @@ public partial class SeaClient : MonoBehaviour {
             GUILayout.BeginHorizontal();
             GUILayout.Label("Сколько", GUILayout.Width(60));
             lotQty = GUILayout.TextField(lotQty, 6, GUILayout.Width(70));
-            GUILayout.Label("Цена за лот", GUILayout.Width(FortStrikeRadius));
-            lotPrice = GUILayout.TextField(lotPrice, 9, GUILayout.Width(FortStrikeRadius));
+            GUILayout.Label("Цена за лот", GUILayout.Width(90));
+            lotPrice = GUILayout.TextField(lotPrice, 9, GUILayout.Width(90));
             GUILayout.EndHorizontal();
             foreach (var item in a.cargo) {
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(item.name, GUILayout.Width(170));
                 GUILayout.Label("на складе " + item.qty, GUILayout.Width(120));
                 if (GUILayout.Button("Выставить", GUILayout.Width(110)))
-                    Auction(1, item.good, Amount(lotQty), Amount(lotPrice));
+                    Auction(AuctionOp_ListGoods, item.good, Amount(lotQty), Amount(lotPrice));
                 GUILayout.EndHorizontal();
             }
         }
@@ -126,7 +126,7 @@ public partial class SeaClient : MonoBehaviour {
             GUILayout.Label(ship.name, GUILayout.Width(170));
             GUILayout.Label(ship.detail, GUILayout.Width(230));
             if (GUILayout.Button("Выставить", GUILayout.Width(110)))
-                Auction(2, ship.id, 0, Amount(lotPrice));
+                Auction(AuctionOp_ListShip, ship.id, 0, Amount(lotPrice));
             GUILayout.EndHorizontal();
         }
     }
@@ -136,7 +136,7 @@ public partial class SeaClient : MonoBehaviour {
         GUILayout.Label("Сколько", GUILayout.Width(60));
         lotQty = GUILayout.TextField(lotQty, 6, GUILayout.Width(70));
         GUILayout.Label("Плачу", GUILayout.Width(50));
-        lotPrice = GUILayout.TextField(lotPrice, 9, GUILayout.Width(FortStrikeRadius));
+        lotPrice = GUILayout.TextField(lotPrice, 9, GUILayout.Width(90));
         GUILayout.Label("вперёд, из своего золота", GUILayout.Width(200));
         GUILayout.EndHorizontal();
         // Each order group (goods, guns, ships) is drawn only when its array is non-null. Goods
@@ -149,7 +149,7 @@ public partial class SeaClient : MonoBehaviour {
                 GUILayout.Label(good.name, GUILayout.Width(170));
                 GUILayout.Label("не ниже " + good.min, GUILayout.Width(120));
                 if (GUILayout.Button("Заказать", GUILayout.Width(110)))
-                    Auction(5, good.good, Amount(lotQty), Amount(lotPrice));
+                    Auction(AuctionOp_OrderGoods, good.good, Amount(lotQty), Amount(lotPrice));
                 GUILayout.EndHorizontal();
             }
         }
@@ -161,7 +161,7 @@ public partial class SeaClient : MonoBehaviour {
                 GUILayout.Label(gun.name, GUILayout.Width(170));
                 GUILayout.Label("не ниже " + gun.min, GUILayout.Width(120));
                 if (GUILayout.Button("Заказать", GUILayout.Width(110)))
-                    Auction(6, gun.cannon, 0, Amount(lotPrice));
+                    Auction(AuctionOp_OrderGun, gun.cannon, 0, Amount(lotPrice));
                 GUILayout.EndHorizontal();
             }
         }
@@ -173,7 +173,7 @@ public partial class SeaClient : MonoBehaviour {
                 GUILayout.Label(row.name, GUILayout.Width(170));
                 GUILayout.Label("не ниже " + row.min, GUILayout.Width(120));
                 if (GUILayout.Button("Заказать", GUILayout.Width(110)))
-                    Auction(7, row.cls, 0, Amount(lotPrice));
+                    Auction(AuctionOp_OrderShip, row.cls, 0, Amount(lotPrice));
                 GUILayout.EndHorizontal();
             }
         }
@@ -205,11 +205,11 @@ public partial class SeaClient : MonoBehaviour {
                 // is not restored, every control drawn after this row stays disabled.
                 GUI.enabled = c.can > 0;
                 if (GUILayout.Button("×1", GUILayout.Width(44)))
-                    Make(26, c.index, 1, "передел");
+                    Make(C2S_Craft, c.index, 1, "передел");
                 // "всё" sends the full c.can amount in one request, so the count comes from the
                 // last state received from the server.
                 if (GUILayout.Button("всё " + c.can, GUILayout.Width(80)))
-                    Make(26, c.index, c.can, "передел");
+                    Make(C2S_Craft, c.index, c.can, "передел");
                 GUI.enabled = true;
                 GUILayout.EndHorizontal();
             }
@@ -226,8 +226,8 @@ public partial class SeaClient : MonoBehaviour {
                 GUILayout.Label($"железо {gun.iron}, доски {gun.boards}", GUILayout.Width(180));
                 GUILayout.Label($"{gun.gold} зол. (в лавке {gun.buyPrice})", GUILayout.Width(180));
                 GUI.enabled = gun.can > 0;
-                if (GUILayout.Button("Отлить", GUILayout.Width(FortStrikeRadius)))
-                    Make(38, gun.cannon, 1, "отливка орудия");
+                if (GUILayout.Button("Отлить", GUILayout.Width(90)))
+                    Make(C2S_CastGun, gun.cannon, 1, "отливка орудия");
                 GUI.enabled = true;
                 GUILayout.EndHorizontal();
             }
@@ -239,8 +239,8 @@ public partial class SeaClient : MonoBehaviour {
                 GUILayout.Label($"железо {shot.iron}, порох {shot.powder}", GUILayout.Width(180));
                 GUILayout.Label($"{shot.gold} зол. (в лавке {shot.buyPrice})", GUILayout.Width(180));
                 GUI.enabled = shot.can > 0;
-                if (GUILayout.Button("Отлить", GUILayout.Width(FortStrikeRadius)))
-                    Make(39, shot.ammo, 1, "отливка ядер");
+                if (GUILayout.Button("Отлить", GUILayout.Width(90)))
+                    Make(C2S_CastAmmo, shot.ammo, 1, "отливка ядер");
                 GUI.enabled = true;
                 GUILayout.EndHorizontal();
             }
@@ -248,12 +248,12 @@ public partial class SeaClient : MonoBehaviour {
     }
 
     void DrawStoreTab() {
-        // Until the first store state arrives, a manual request, Store(0, 0, 0), can be sent to
+        // Until the first store state arrives, a manual request, Store(StoreOp_State, 0, 0), can be sent to
         // fetch it.
         if (storeState == null) {
             GUILayout.Label("Состояние склада ещё не пришло");
             if (GUILayout.Button("Спросить", GUILayout.Width(120)))
-                Store(0, 0, 0);
+                Store(StoreOp_State, 0, 0);
             return;
         }
         var s = storeState;
@@ -264,7 +264,7 @@ public partial class SeaClient : MonoBehaviour {
             // storeState received, and the server still decides.
             GUI.enabled = s.canBuild && s.gold >= s.price;
             if (GUILayout.Button("Построить склад", GUILayout.Width(180)))
-                Store(1, 0, 0);
+                Store(StoreOp_Build, 0, 0);
             GUI.enabled = true;
             if (!s.canBuild)
                 GUILayout.Label("    больше складов держать нельзя");
@@ -275,7 +275,7 @@ public partial class SeaClient : MonoBehaviour {
         if (s.upgrade != null) {
             GUI.enabled = s.gold >= s.upgrade.price;
             if (GUILayout.Button($"Расширить до {s.upgrade.cap} — {s.upgrade.price} золота", GUILayout.Width(300)))
-                Store(1, 0, 0);
+                Store(StoreOp_Build, 0, 0);
             GUI.enabled = true;
         }
         GUILayout.Space(6);
@@ -292,14 +292,14 @@ public partial class SeaClient : MonoBehaviour {
                 // when less is available.
                 GUI.enabled = g.held > 0;
                 if (GUILayout.Button("положить всё", GUILayout.Width(110)))
-                    Store(2, g.id, g.held);
+                    Store(StoreOp_Put, g.id, g.held);
                 if (GUILayout.Button("+10", GUILayout.Width(44)))
-                    Store(2, g.id, 10);
+                    Store(StoreOp_Put, g.id, 10);
                 GUI.enabled = g.stored > 0;
                 if (GUILayout.Button("−10", GUILayout.Width(44)))
-                    Store(3, g.id, 10);
+                    Store(StoreOp_Take, g.id, 10);
                 if (GUILayout.Button("забрать всё", GUILayout.Width(110)))
-                    Store(3, g.id, g.stored);
+                    Store(StoreOp_Take, g.id, g.stored);
                 GUI.enabled = true;
                 GUILayout.EndHorizontal();
             }
@@ -310,7 +310,7 @@ public partial class SeaClient : MonoBehaviour {
             GUILayout.Label($"На корабле: {s.onShip.name} — {s.onShip.guns} из {s.onShip.slots}", GUILayout.Width(320));
             GUI.enabled = s.onShip.guns > 0;
             if (GUILayout.Button("Снять орудия", GUILayout.Width(140)))
-                Store(4, s.onShip.type, 0);
+                Store(StoreOp_PutGuns, s.onShip.type, 0);
             GUI.enabled = true;
             GUILayout.EndHorizontal();
         }
@@ -319,7 +319,7 @@ public partial class SeaClient : MonoBehaviour {
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(gun.name + " — " + gun.stored + " шт.", GUILayout.Width(320));
                 if (GUILayout.Button("Поставить на корабль", GUILayout.Width(180)))
-                    Store(5, gun.type, 0);
+                    Store(StoreOp_TakeGuns, gun.type, 0);
                 GUILayout.EndHorizontal();
             }
         }

@@ -89,28 +89,28 @@ public partial class SeaClient
         // uses it to mark the tutorial step.
         tradeWaiting = qty;
         byte[] b = new byte[7];
-        b[0] = 7; b[1] = (byte)(good & 0xFF); b[2] = (byte)(good >> 8);
+        b[0] = C2S_Trade; b[1] = (byte)(good & 0xFF); b[2] = (byte)(good >> 8);
         // BitConverter writes in the machine's byte order, little-endian on the platforms Unity
         // targets, matching the hand-split low-then-high ids.
         BitConverter.GetBytes(qty).CopyTo(b, 3);
         Send(b, "торговля");
     }
 
-    void Repair() { Send(new byte[] { 8 }, "ремонт"); }
+    void Repair() { Send(new byte[] { C2S_Repair }, "ремонт"); }
 
-    void CapitalRepair() { Send(new byte[] { 19 }, "капитальный ремонт"); }
+    void CapitalRepair() { Send(new byte[] { C2S_CapitalRepair }, "капитальный ремонт"); }
 
     void SpendSkill(int skill)
     {
         byte[] b = new byte[2];
-        b[0] = 14; b[1] = (byte)skill;
+        b[0] = C2S_SpendSkill; b[1] = (byte)skill;
         Send(b, "вложить очко");
     }
 
     void MoveCrew(int fleetId, int count)
     {
         byte[] b = new byte[5];
-        b[0] = 25; b[1] = (byte)(fleetId & 0xFF); b[2] = (byte)(fleetId >> 8);
+        b[0] = C2S_MoveCrew; b[1] = (byte)(fleetId & 0xFF); b[2] = (byte)(fleetId >> 8);
         BitConverter.GetBytes((short)count).CopyTo(b, 3);
         Send(b, "перевод экипажа");
     }
@@ -125,7 +125,7 @@ public partial class SeaClient
     void Bank(int amount)
     {
         byte[] b = new byte[5];
-        b[0] = 28;
+        b[0] = C2S_Bank;
         BitConverter.GetBytes(amount).CopyTo(b, 1);
         Send(b, "банк");
     }
@@ -140,7 +140,7 @@ public partial class SeaClient
     void BuyAmmo(int type, int count)
     {
         byte[] b = new byte[4];
-        b[0] = 29; b[1] = (byte)type; b[2] = (byte)(count & 0xFF); b[3] = (byte)(count >> 8);
+        b[0] = C2S_BuyAmmo; b[1] = (byte)type; b[2] = (byte)(count & 0xFF); b[3] = (byte)(count >> 8);
         Send(b, "покупка ядер");
     }
 
@@ -148,14 +148,14 @@ public partial class SeaClient
     {
         byte[] b = new byte[4];
         // Bytes 2 and 3 stay zero; the packet is four bytes long with padding.
-        b[0] = 30; b[1] = (byte)type;
+        b[0] = C2S_SetAmmo; b[1] = (byte)type;
         Send(b, "выбор ядер");
     }
 
     void BuyCannon(int type, bool rearm)
     {
         byte[] b = new byte[3];
-        b[0] = 10; b[1] = (byte)type; b[2] = (byte)(rearm ? 1 : 0);
+        b[0] = C2S_BuyCannon; b[1] = (byte)type; b[2] = (byte)(rearm ? 1 : 0);
         Send(b, rearm ? "перевооружение" : "покупка орудия");
     }
 
@@ -167,7 +167,7 @@ public partial class SeaClient
     void Store(int op, int a, int n)
     {
         byte[] b = new byte[6];
-        b[0] = 24; b[1] = (byte)op; b[2] = (byte)(a & 0xFF); b[3] = (byte)(a >> 8);
+        b[0] = C2S_Store; b[1] = (byte)op; b[2] = (byte)(a & 0xFF); b[3] = (byte)(a >> 8);
         b[4] = (byte)(n & 0xFF); b[5] = (byte)(n >> 8);
         Send(b, "склад");
     }
@@ -187,7 +187,7 @@ public partial class SeaClient
             }
         }
         // Earning experience or a level asks the server for a fresh captain state.
-        if (a.levelUp > 0 || a.xp > 0) Send(new byte[] { 13 }, "состояние капитана");
+        if (a.levelUp > 0 || a.xp > 0) Send(new byte[] { C2S_Captain }, "состояние капитана");
     }
 
     void ReadOverview(byte[] d, ref int p)
@@ -198,7 +198,7 @@ public partial class SeaClient
         OverviewWrap w = JsonUtility.FromJson<OverviewWrap>("{\"items\":" + json + "}");
         if (w == null || w.items == null) return;
         overview.Clear();
-        foreach (PortBrief2 x in w.items) overview[x.id] = x;
+        foreach (PortOverview x in w.items) overview[x.id] = x;
     }
 
     void ReadWorldMap(byte[] d, ref int p)
@@ -237,7 +237,7 @@ public partial class SeaClient
             if (forts.TryGetValue(g.Key, out f))
             {
                 // Battle Brothers before nations: a club's holding shows the club colours.
-                nation = f.ownerBh != 0 ? 5 : f.nation;
+                nation = f.ownerBh != 0 ? Flags.Pirates : f.nation;
             }
             Dress(g.Value, nation);
         }
@@ -347,7 +347,7 @@ public partial class SeaClient
     void Daily(int op)
     {
         byte[] b = new byte[2];
-        b[0] = 41; b[1] = (byte)op;
+        b[0] = C2S_Daily; b[1] = (byte)op;
         Send(b, "награда за вход");
     }
 
@@ -359,7 +359,7 @@ public partial class SeaClient
     void Production(int op, int arg)
     {
         byte[] b = new byte[4];
-        b[0] = 40; b[1] = (byte)op; b[2] = (byte)(arg & 0xFF); b[3] = (byte)(arg >> 8);
+        b[0] = C2S_Production; b[1] = (byte)op; b[2] = (byte)(arg & 0xFF); b[3] = (byte)(arg >> 8);
         Send(b, "производство");
     }
 
@@ -371,7 +371,7 @@ public partial class SeaClient
     void Diplomacy(int op, int targetId)
     {
         byte[] b = new byte[4];
-        b[0] = 32; b[1] = (byte)op; b[2] = (byte)(targetId & 0xFF); b[3] = (byte)(targetId >> 8);
+        b[0] = C2S_Diplomacy; b[1] = (byte)op; b[2] = (byte)(targetId & 0xFF); b[3] = (byte)(targetId >> 8);
         Send(b, "дипломатия");
     }
 
@@ -383,14 +383,14 @@ public partial class SeaClient
     void Governor(int op)
     {
         byte[] b = new byte[2];
-        b[0] = 31; b[1] = (byte)op;
+        b[0] = C2S_Governor; b[1] = (byte)op;
         Send(b, "губернатор");
     }
 
     void GovernorArg(int op, int arg)
     {
         byte[] b = new byte[3];
-        b[0] = 31; b[1] = (byte)op; b[2] = (byte)arg;
+        b[0] = C2S_Governor; b[1] = (byte)op; b[2] = (byte)arg;
         Send(b, "губернатор");
     }
 
@@ -410,7 +410,7 @@ public partial class SeaClient
         // This cut is by bytes and can split a multi-byte character at the end, unlike SendText.
         if (t.Length > 200) System.Array.Resize(ref t, 200);
         byte[] b = new byte[7 + t.Length];
-        b[0] = 37; b[1] = (byte)op;
+        b[0] = C2S_Social; b[1] = (byte)op;
         BitConverter.GetBytes((uint)targetId).CopyTo(b, 2);
         // Body length is at most 200 after the resize above, so it fits in the single length byte.
         b[6] = (byte)t.Length;
@@ -438,7 +438,7 @@ public partial class SeaClient
     {
         byte[] body = Encoding.UTF8.GetBytes(json ?? "{}");
         byte[] b = new byte[4 + body.Length];
-        b[0] = 16; b[1] = (byte)sub;
+        b[0] = C2S_Siege; b[1] = (byte)sub;
         // The body length travels as 16 bits little-endian; a body over 65535 bytes would wrap the
         // prefix.
         b[2] = (byte)(body.Length & 0xFF); b[3] = (byte)(body.Length >> 8);
@@ -454,7 +454,7 @@ public partial class SeaClient
     void Auction(int op, int a, int n, int price)
     {
         byte[] b = new byte[10];
-        b[0] = 35; b[1] = (byte)op;
+        b[0] = C2S_Auction; b[1] = (byte)op;
         b[2] = (byte)(a & 0xFF); b[3] = (byte)(a >> 8);
         b[4] = (byte)(n & 0xFF); b[5] = (byte)(n >> 8);
         // Negative prices are sent as 0 instead of wrapping to a huge unsigned value.
@@ -470,7 +470,7 @@ public partial class SeaClient
     void Tavern(int op, int arg)
     {
         byte[] b = new byte[4];
-        b[0] = 18; b[1] = (byte)op; b[2] = (byte)(arg & 0xFF); b[3] = (byte)(arg >> 8);
+        b[0] = C2S_Tavern; b[1] = (byte)op; b[2] = (byte)(arg & 0xFF); b[3] = (byte)(arg >> 8);
         Send(b, "таверна");
     }
 
@@ -516,7 +516,7 @@ public partial class SeaClient
         if (c.guns != null) { myGuns = c.guns.now; myGunSlots = c.guns.max; }
         myPaint = Paint.Clean(c.paint);
         // While the paint tab (12) is open the draft being edited is left alone.
-        if (portTab != 12) paintDraft = myPaint;
+        if (portTab != TabPaint) paintDraft = myPaint;
         DressMyShip();
     }
 
@@ -538,7 +538,7 @@ public partial class SeaClient
     {
         byte[] body = Encoding.UTF8.GetBytes(json ?? "{}");
         byte[] b = new byte[4 + body.Length];
-        b[0] = BhOp_Approve; b[1] = (byte)sub;
+        b[0] = C2S_Brotherhood; b[1] = (byte)sub;
         b[2] = (byte)(body.Length & 0xFF); b[3] = (byte)(body.Length >> 8);
         body.CopyTo(b, 4);
         Send(b, "братство");
@@ -559,7 +559,7 @@ public partial class SeaClient
         // so 2.5 s sent and 2.58 s received gives 80 ms.
         pingStamp = (uint)(Time.unscaledTime * 1000);
         byte[] b = new byte[5];
-        b[0] = 3;
+        b[0] = C2S_Ping;
         BitConverter.GetBytes(pingStamp).CopyTo(b, 1);
         Send(b, "отклик");
     }
@@ -592,8 +592,8 @@ public partial class SeaClient
             ShipView v;
             if (ships.TryGetValue(victim, out v) && v.tr != null)
             {
-                Vector2 ge = GameSpace.ToGame(v.tr.position);
-                PlayAt(SeaSound.Splash, ge.x, ge.y, 1f);
+                Vector2 at = GameSpace.ToGame(v.tr.position);
+                PlayAt(SeaSound.Splash, at.x, at.y, 1f);
             }
         }
         if (killer == myId)
@@ -624,7 +624,7 @@ public partial class SeaClient
     void SendChat(string text)
     {
         if ((text ?? "").Trim().Length == 0) return;
-        SendText(2, text, 200, "сообщение в чат");
+        SendText(C2S_Chat, text, 200, "сообщение в чат");
     }
 
     // UTF-8, cut on a character boundary.
@@ -646,7 +646,7 @@ public partial class SeaClient
 
     void Respawn()
     {
-        Send(new byte[] { 4 }, "возрождение");
+        Send(new byte[] { C2S_Respawn }, "возрождение");
     }
 
     void ReadServerError(byte[] d, ref int p)

@@ -71,11 +71,11 @@ public partial class SeaClient : MonoBehaviour {
     /// <summary>Запрос таблицы здания у сервера.</summary>
     void AskTab(int tab) {
         switch (tab) {
-            case 4: Store(0, 0, 0); break;
-            case 7: Tavern(0, 0); break;
-            case 8: Auction(0, 0, 0, 0); break;
-            case 9: Governor(0); break;
-            case 10: Production(0, 0); break;
+            case 4: Store(StoreOp_State, 0, 0); break;
+            case 7: Tavern(TavernOp_State, 0); break;
+            case 8: Auction(AuctionOp_State, 0, 0, 0); break;
+            case 9: Governor(GovOp_State); break;
+            case 10: Production(ProdOp_State, 0); break;
         }
     }
 
@@ -102,7 +102,7 @@ public partial class SeaClient : MonoBehaviour {
             Text(r, d.name, d.name == hoverDoor ? Gold : Dim, 13, TextAnchor.MiddleCenter);
         }
         if (hud.hint.Empty) return;
-        Text(new Rect(hud.hint.x - 20f, hud.hint.y, hud.hint.w + GoodsGaps, 20f),
+        Text(new Rect(hud.hint.x - 20f, hud.hint.y, hud.hint.w + 40f, 20f),
             Touch ? "Гавань: нажмите по зданию" : "Гавань: нажмите по зданию. E — отшвартоваться",
             Dim, 12, TextAnchor.MiddleCenter);
     }
@@ -133,7 +133,7 @@ public partial class SeaClient : MonoBehaviour {
         // Sail steps are limited to 0–4.
         if (GUI.Button(up, "▲")) sailWanted = Mathf.Min(sailWanted + 1, 4);
         if (GUI.Button(down, "▼")) sailWanted = Mathf.Max(sailWanted - 1, 0);
-        Text(new Rect(up.x - 20f, hud.sailLabel.y, up.width + GoodsGaps, 18f), SailNames[sail], Dim, 13, TextAnchor.MiddleCenter);
+        Text(new Rect(up.x - 20f, hud.sailLabel.y, up.width + 40f, 18f), SailNames[sail], Dim, 13, TextAnchor.MiddleCenter);
     }
 
     /// <summary>
@@ -172,7 +172,7 @@ public partial class SeaClient : MonoBehaviour {
         if (mouse.rightButton.isPressed) {
             Vector2 d = mouse.delta.ReadValue();
             cameraFollow.turn += d.x * 0.25f;
-            cameraFollow.pitch = Mathf.Clamp(cameraFollow.pitch - d.y * 0.15f, 8f, 85f);
+            cameraFollow.pitch = Mathf.Clamp(cameraFollow.pitch - d.y * 0.15f, CameraFollow.MinPitch, CameraFollow.MaxPitch);
         }
         // Двойное нажатие правой кнопки — вернуть вид за кормой.
         if (mouse.rightButton.wasPressedThisFrame) {
@@ -251,7 +251,7 @@ public partial class SeaClient : MonoBehaviour {
         musicGen = new MusicGen();
         // 441000 samples at 44100 Hz is a 10-second mono looping stream; true makes Unity pull
         // data through OnMusicRead.
-        var clip = AudioClip.Create("sea-music", 441000, 1, 44100, true, OnMusicRead);
+        var clip = AudioClip.Create("sea-music", 441000, 1, MusicGen.Rate, true, OnMusicRead);
         music = gameObject.AddComponent<AudioSource>();
         music.clip = clip;
         music.loop = true;
@@ -276,8 +276,8 @@ public partial class SeaClient : MonoBehaviour {
     /// </summary>
     void UpdateMusic() {
         if (music == null) return;
-        float target = volume * 0.34f;
-        if (inCombat) target *= 0.34f;
+        float target = volume * MusicVolume;
+        if (inCombat) target *= MusicInFight;
         // Volume changes at most 0.6 per second on unscaled time, so fades keep running while game
         // time is paused.
         musicGain = Mathf.MoveTowards(musicGain, target, Time.unscaledDeltaTime * 0.6f);
@@ -291,7 +291,7 @@ public partial class SeaClient : MonoBehaviour {
         float d = Mathf.Sqrt(dx * dx + dy * dy);
         // Volume falls linearly to zero at 2000 units and is then squared; at 1000 units k = 0.5,
         // giving a quarter of the gain.
-        float k = 1f - d / 2000f;
+        float k = 1f - d / SoundRange;
         // Sounds quieter than 0.02² of the gain are skipped.
         if (k <= 0.02f) return;
         sfx.PlayOneShot(clip, k * k * volume * gain);
@@ -317,7 +317,7 @@ public partial class SeaClient : MonoBehaviour {
         if (arcParts.Count > 0) return;
         arcMatPort = IslandMesh.Paint(new Color(0.45f, 0.9f, 0.55f, 1f));
         arcMatStar = IslandMesh.Paint(new Color(0.45f, 0.8f, 0.95f, 1f));
-        arcMatDim = IslandMesh.Paint(new Color(0.55f, 0.55f, WindHead, 1f));
+        arcMatDim = IslandMesh.Paint(new Color(0.55f, 0.55f, 0.58f, 1f));
         for (int i = 0; i < ArcParts; i++) {
             var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
             go.name = "Сектор " + i;
@@ -351,26 +351,26 @@ public partial class SeaClient : MonoBehaviour {
             float near = Me.radius + 4f;
             // The range is divided by 8 although each ray has 8 segments starting at near; with
             // segments 0.5 to 7.5 the last centre sits at near + 7.5/8 of (range − near).
-            float segmentLen = (range - near) / 8f;
-            for (int seg = 0; seg < 5; seg++) {
+            float segmentLen = (range - near) / ArcSegs;
+            for (int ray = 0; ray < ArcRays; ray++) {
                 // t runs -1, -0.5, 0, 0.5, 1 over the five rays, spreading them evenly across
                 // ±broadsideArc around the beam.
-                float t = seg / 4f * 2f - 1f;
-                float base_ = facing + t * broadsideArc;
-                float across = seg == 0 || seg == 4 ? 2.2f : 0.9f;
+                float t = ray / 4f * 2f - 1f;
+                float rayAngle = facing + t * broadsideArc;
+                float across = ray == 0 || ray == 4 ? 2.2f : 0.9f;
                 bool landAhead = false;
-                float cos = Mathf.Cos(base_), sin = Mathf.Sin(base_);
-                var style = GameSpace.Facing(base_);
-                for (int s2 = 0; s2 < 8; s2++) {
+                float cos = Mathf.Cos(rayAngle), sin = Mathf.Sin(rayAngle);
+                var rayFacing = GameSpace.Facing(rayAngle);
+                for (int seg = 0; seg < ArcSegs; seg++) {
                     // Index layout is side × 5 rays × 8 segments, so ArcParts must be at least 80
                     // or this lookup goes out of range.
-                    int part = (s * 5 + seg) * 8 + s2;
+                    int part = (s * ArcRays + ray) * ArcSegs + seg;
                     var go = arcParts[part];
                     if (go == null) continue;
                     // Once land is found along a ray, every farther segment of that ray stays
                     // hidden.
                     if (landAhead) { go.SetActive(false); continue; }
-                    float d = near + segmentLen * (s2 + 0.5f);
+                    float d = near + segmentLen * (seg + 0.5f);
                     float px = myX + cos * d, py = myY + sin * d;
                     // Земля срезает сектор — иначе он просвечивает сквозь остров.
                     if (Land.IsLand(px, py, 0f)) { landAhead = true; go.SetActive(false); continue; }
@@ -379,7 +379,7 @@ public partial class SeaClient : MonoBehaviour {
                     go.SetActive(true);
                     arcSkins[part].sharedMaterial = mat;   // материал общий на все сегменты
                     go.transform.position = at;
-                    go.transform.rotation = style;
+                    go.transform.rotation = rayFacing;
                     // Длинная ось — вдоль луча: сегменты стыкуются в линию.
                     go.transform.localScale = new Vector3(across, 0.2f, segmentLen * 0.7f * 0.82f);
                 }
@@ -413,7 +413,7 @@ public partial class SeaClient : MonoBehaviour {
     /// Учебные воды — круг радиусом 2 км.
     /// </summary>
     static bool InSafeWaters(float x, float y) {
-        float dx = x - 6000f, dy = y - 6000f;
+        float dx = x - SafeCenterX, dy = y - SafeCenterY;
         // 4e6 is 2000², the 2 km radius around (6000, 6000).
         return dx * dx + dy * dy <= 4e6f;
     }
@@ -429,7 +429,7 @@ public partial class SeaClient : MonoBehaviour {
         ctx.waypoint = autoOn;
         ctx.dockedAt = dockedAt;
         if (tutorial.Update()) {
-            Send(new byte[] { 12 }, "обучение пройдено");
+            Send(new byte[] { C2S_TutorialDone }, "обучение пройдено");
             Say("Обучение пройдено. Доброй охоты");
         }
 
@@ -453,7 +453,7 @@ public partial class SeaClient : MonoBehaviour {
         if (dist < ArriveRadius) {
             // Inside the arrival radius the autopilot brakes with light reverse only while faster
             // than 2.5; the rudder is centred.
-            throttle = Mathf.Abs(speed) > 2.5f ? -0.3f : 0f;
+            throttle = Mathf.Abs(speed) > StopSpeed ? -0.3f : 0f;
             rudder = 0f;
             return;
         }
@@ -565,7 +565,7 @@ public partial class SeaClient : MonoBehaviour {
         if (errX == 0f && errY == 0f && errH == 0f) return;
         // Exponential approach that does not depend on frame rate: at dt = 0.016 about 3.2% of the
         // remaining error is applied per frame, roughly 86% after one second.
-        float f = 1f - Mathf.Exp(-2f * dt);
+        float f = 1f - Mathf.Exp(-ErrRate * dt);
         float dx = errX * f, dy = errY * f, dh = errH * f;
         myX += dx; myY += dy; myHeading += dh;
         errX -= dx; errY -= dy; errH -= dh;
@@ -603,7 +603,7 @@ public partial class SeaClient : MonoBehaviour {
             else if (op == 22) ReadOverview(data, ref p);
             else if (op == 33) ReadWorldMap(data, ref p);
             else if (op == 21) ReadSiegeEvent(data, ref p);
-            else if (op == BhOp_Approve) ReadPortState(data, ref p);
+            else if (op == 11) ReadPortState(data, ref p);
             else if (op == 12) ReadPortResult(data, ref p);
             else if (op == 13) ReadDocked(data, ref p);
             else if (op == 19) ReadWind(data, ref p);
@@ -642,7 +642,7 @@ public partial class SeaClient : MonoBehaviour {
             string.Format("положение {0:0}, {1:0}, мир {2:0}", x, y, worldSize));
         if (cameraFollow != null && myShip != null) cameraFollow.target = myShip;
         else Debug.LogWarning("Не назначен myShip или cameraFollow в инспекторе");
-        Send(new byte[] { 13 }, "состояние капитана");
+        Send(new byte[] { C2S_Captain }, "состояние капитана");
     }
 
     void ReadSnapshot(byte[] d, ref int p) {
@@ -662,8 +662,8 @@ public partial class SeaClient : MonoBehaviour {
             if (id == myId) {
                 myHp = hp; myMaxHp = maxHp; myClass = cls;
                 // Живой и без флага потопления — значит, не потоплен.
-                if (hp > 0 && (flags & 2) == 0) amSunk = false;
-                inCombat = (flags & 1) != 0;
+                if (hp > 0 && (flags & FlagSinking) == 0) amSunk = false;
+                inCombat = (flags & FlagInCombat) != 0;
                 Reconcile(x, y, heading, speed, tick);
             }
             else {

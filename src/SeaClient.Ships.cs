@@ -45,10 +45,10 @@ public partial class SeaClient : MonoBehaviour
             // LerpAngle takes the short way round, so a heading passing through ±180 degrees does
             // not spin the long way. It works in degrees, hence the conversions on both sides.
             float h = Mathf.LerpAngle(v.fromH * Mathf.Rad2Deg, v.toH * Mathf.Rad2Deg, t) * Mathf.Deg2Rad;
-            Quaternion upright;
+            Quaternion rock;
             // The class is clamped so that an id beyond the Ships table still finds a radius.
-            v.tr.position = Afloat(GameSpace.Point(x, y, 0f), GameSpace.Facing(h), Ships[Mathf.Clamp(v.cls, 0, Ships.Length - 1)].radius, out upright);
-            v.tr.rotation = upright;
+            v.tr.position = Afloat(GameSpace.Point(x, y, 0f), GameSpace.Facing(h), Ships[Mathf.Clamp(v.cls, 0, Ships.Length - 1)].radius, out rock);
+            v.tr.rotation = rock;
             // The drawn position is stored here, and BlockOnHulls later tests against these values
             // rather than the raw snapshot.
             v.atX = x; v.atY = y; v.atH = h;
@@ -90,7 +90,7 @@ public partial class SeaClient : MonoBehaviour
             float inward = (Mathf.Cos(myHeading) * dx + Mathf.Sin(myHeading) * dy) / d * mySpeed;
             // Removing 0.8 of the inward part leaves a little way on. Max(0) keeps the speed from
             // going negative. For example, speed 10 straight in becomes 10 - 8 = 2.
-            if (inward > 0f) mySpeed = Mathf.Max(0f, mySpeed - inward * 0.8f);
+            if (inward > 0f) mySpeed = Mathf.Max(0f, mySpeed - inward * Collide.RamDamping);
         }
     }
 
@@ -147,8 +147,8 @@ public partial class SeaClient : MonoBehaviour
     // dressed again only when the name, the own-ship flag or the off-deck flag changed
     void DressShip(uint id, ShipView v, int flags)
     {
-        bool mine = (flags & 8) != 0;
-        bool offDeck = (flags & 2) != 0;
+        bool mine = (flags & FlagAlly) != 0;
+        bool offDeck = (flags & FlagSinking) != 0;
         NameInfo n;
         shipNames.TryGetValue(id, out n);
         // every dressing input is in the revision: the name's own revision, mine, off deck
@@ -168,7 +168,7 @@ public partial class SeaClient : MonoBehaviour
         if (offDeck) c *= 0.45f;       // dimmed so the ships on the water read first
         v.text.color = c;
         // The "0000000" livery is the default when no name has arrived yet.
-        PaintShip(v, c, n != null ? n.nation : 0, n != null ? n.paint : "0000000");
+        PaintShip(v, c, n != null ? n.nation : 0, n != null ? n.paint : Paint.None);
     }
 
     // The ensign texture of each nation, loaded once. No texture means no overlay at all:
@@ -245,7 +245,7 @@ public partial class SeaClient : MonoBehaviour
                 else if (part >= 0)
                 {
                     int colour = Paint.At(livery, part);
-                    Texture tex = part == 5 ? sail : null;    // part 5 is the sailcloth
+                    Texture tex = part == Paint.Sail ? sail : null;    // part 5 is the sailcloth
                     // A livery copy from an earlier dressing goes back to the prefab's own material,
                     // so colour 0 with no texture leaves the part as authored.
                     if (liveryBase.TryGetValue(m, out Material own)) { mats[i] = m = own; touched = true; }
@@ -329,7 +329,7 @@ public partial class SeaClient : MonoBehaviour
             info.tag = f.Length > 0 ? f[0] : "";
             info.nation = f.Length > 1 ? ParseInt(f[1]) : 0;
             info.role = f.Length > 2 ? ParseInt(f[2]) : 0;
-            info.paint = f.Length > 3 ? Paint.Clean(f[3]) : "0000000";
+            info.paint = f.Length > 3 ? Paint.Clean(f[3]) : Paint.None;
             // Everything from the fifth field on is joined back, so a U+0001 inside the nick
             // survives.
             info.nick = f.Length > 4 ? string.Join("\u0001", f, 4, f.Length - 4) : "";   // kept whole even if it ever contains one
@@ -348,7 +348,7 @@ public partial class SeaClient : MonoBehaviour
     // How heavy a gun's strike reads, from its range
     static float PowerOf(float range) { return Mathf.Clamp01((range - 330f) / 390f); }
     // and a hit's, from its damage
-    static float HitPower(int dmg) { return Mathf.Clamp01(dmg / GoodsGaps); }
+    static float HitPower(int dmg) { return Mathf.Clamp01(dmg / 40f); }
 
     // --- tables from the server -------------------------------------------------
 
@@ -435,9 +435,9 @@ public partial class SeaClient : MonoBehaviour
         if (tb.dockRadius > 0f) dockRadius = tb.dockRadius;
 
         TablesFromServer = shipsOk > 0 || cannonsOk > 0;
-        if (tb.v != 2)
-            Debug.LogWarning(string.Format("Набор таблиц v{0}, клиент знает v{1}. ", tb.v, 2) +
-                (tb.v > 2 ? "Сервер новее: беру, что понимаю, остальное своё."
+        if (tb.v != TablesVersion)
+            Debug.LogWarning(string.Format("Набор таблиц v{0}, клиент знает v{1}. ", tb.v, TablesVersion) +
+                (tb.v > TablesVersion ? "Сервер новее: беру, что понимаю, остальное своё."
                           : "Сервер старее: недостающие числа остаются своими."));
         Debug.Log("Таблицы с сервера: корпусов " + shipsOk + ", орудий " + cannonsOk + ", набор v" + tb.v);
     }
@@ -536,7 +536,7 @@ public partial class SeaClient : MonoBehaviour
             float hx = F32(d, ref p), hy = F32(d, ref p);
             int dmg = U16(d, ref p);
             // Kind 1 always means a ship hit, so the effect does not check for land.
-            Impact(GameSpace.Point(hx, hy, 3f), 1, HitPower(dmg));
+            Impact(GameSpace.Point(hx, hy, 3f), StrikeShip, HitPower(dmg));
             if (struck < 2) { PlayAt(SeaSound.Hit, hx, hy, 0.9f); struck++; }
             for (int j = 0; j < volleys.Count; j++)
             {
@@ -618,8 +618,8 @@ public partial class SeaClient : MonoBehaviour
     /// 0 open water, 2 land with no fort near it, 3 land with a fort.
     int StrikeAt(float gx, float gy, Vector3 world)
     {
-        if (!Land.IsLand(gx, gy, 0f)) return 0;
-        return WorldBuilder.NearFort(world, FortStrikeRadius) ? 3 : 2;
+        if (!Land.IsLand(gx, gy, 0f)) return StrikeWater;
+        return WorldBuilder.NearFort(world, FortStrikeRadius) ? StrikeFort : StrikeLand;
     }
 
     // Scatter from an own xorshift, apart from Unity's global random state
@@ -632,9 +632,9 @@ public partial class SeaClient : MonoBehaviour
 
     Vector3 Scatter(float side, float up)
     {
-        // The outward distance starts at DelayMax plus up to 0.6. The up part is scaled from 0.5
+        // The outward distance starts at 0.4 plus up to 0.6. The up part is scaled from 0.5
         // to 1.3.
-        float a = Spark() * Mathf.PI * 2f, far = DelayMax + Spark() * 0.6f;
+        float a = Spark() * Mathf.PI * 2f, far = 0.4f + Spark() * 0.6f;
         return new Vector3(Mathf.Cos(a) * side * far, up * (0.5f + Spark() * 0.8f), Mathf.Sin(a) * side * far);
     }
 
@@ -644,29 +644,29 @@ public partial class SeaClient : MonoBehaviour
         EnsurePuffTextures();
         switch (kind)
         {
-            case 1:   // ship: flash, smoke for a while, a few splinters of its own
+            case StrikeShip:   // ship: flash, smoke for a while, a few splinters of its own
                 AddPuff(at, 5f + 4f * hard, 0.12f, 1f, FlashColor);
                 AddPuff(at, 9f + 7f * hard, 0.75f, 9f, SootColor, Vector3.zero, 0f, puffSmoke);
                 int splinters = 4 + Mathf.RoundToInt(hard * 3f);                     // a harder hit, more splinters
                 for (int i = 0; i < splinters; i++)
-                    AddPuff(at, 2.4f, 0.5f + Spark() * 0.3f, 0f, WoodColor, Scatter(26f, 22f), ArriveRadius);
+                    AddPuff(at, 2.4f, 0.5f + Spark() * 0.3f, 0f, WoodColor, Scatter(26f, 22f), 34f);
                 break;
-            case 2:   // land, no fort: dust
+            case StrikeLand:   // land, no fort: dust
                 AddPuff(at, 8f + 6f * hard, 0.8f, 7f, DustColor, Vector3.zero, 0f, puffSmoke);
                 for (int i = 0; i < 4; i++)
-                    AddPuff(at, 2.2f, 0.45f + Spark() * 0.3f, 0f, DustColor, Scatter(20f, 20f), ArriveRadius);
+                    AddPuff(at, 2.2f, 0.45f + Spark() * 0.3f, 0f, DustColor, Scatter(20f, 20f), 34f);
                 break;
-            case 3:   // fort: flash, stone dust and chips of stone
+            case StrikeFort:   // fort: flash, stone dust and chips of stone
                 AddPuff(at, 5f + 3f * hard, 0.1f, 1f, FlashColor);
                 AddPuff(at, 10f + 7f * hard, 1f, 8f, StoneColor, Vector3.zero, 0f, puffSmoke);
                 for (int i = 0; i < 5; i++)
-                    AddPuff(at, 2.6f, 0.55f + Spark() * 0.3f, 0f, StoneColor, Scatter(24f, 24f), ArriveRadius);
+                    AddPuff(at, 2.6f, 0.55f + Spark() * 0.3f, 0f, StoneColor, Scatter(24f, 24f), 34f);
                 break;
             default:  // water: a column of foam and a wider splash
-                AddPuff(at, 6f + 5f * hard, 0.55f, 26f + DockMaxSpeed * hard, FoamColor, Vector3.zero, 0f, puffFoam);
+                AddPuff(at, 6f + 5f * hard, 0.55f, 26f + 14f * hard, FoamColor, Vector3.zero, 0f, puffFoam);
                 AddPuff(at, 10f + 6f * hard, 0.45f, 5f, SplashColor, Vector3.zero, 0f, puffFoam);
                 for (int i = 0; i < 5; i++)
-                    AddPuff(at, 2f, 0.5f + Spark() * 0.25f, 0f, FoamColor, Scatter(16f, 26f), ArriveRadius);
+                    AddPuff(at, 2f, 0.5f + Spark() * 0.25f, 0f, FoamColor, Scatter(16f, 26f), 34f);
                 break;
         }
     }

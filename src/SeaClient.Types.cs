@@ -17,7 +17,7 @@ public partial class SeaClient : MonoBehaviour
         new ShipDef { name = "Линейный корабль", maxSpeed = 34f, accel =  6f, decel = 11f, maxTurnRate = 0.34f, radius = 36f, gunsPerSide = 40, cargoCap = 200 },
     };
 
-    static float dockRadius = 520f;
+    static float dockRadius = DockRange;
     /// <summary>
     /// The broadside sector is PI / 4.5 radians, which is 40 degrees. For example, 3.14159 / 4.5 ≈
     /// 0.698 rad. The TablesMsg field of the same name carries a value of this kind from the
@@ -29,7 +29,7 @@ public partial class SeaClient : MonoBehaviour
     /// the wind moves 18% faster, and with 0.58 it keeps only 58% sailing into the wind. The
     /// server's TablesMsg supplies the same three fields.
     /// </summary>
-    static float windTail = 1.18f, windHead = 0.58f, windBeam = 1f;
+    static float windTail = WindTail, windHead = WindHead, windBeam = WindBeam;
 
     /// <summary>
     /// Sail positions map one to one onto SailNames by index, so both arrays must keep the same
@@ -201,7 +201,7 @@ public partial class SeaClient : MonoBehaviour
         public string nick = "";
         public int nation;
         public int role;
-        public string paint = "0000000";
+        public string paint = Paint.None;
         /// версия строки: по ней клиент узнаёт, что её нужно перерисовать
         public int rev;
     }
@@ -399,7 +399,7 @@ public partial class SeaClient : MonoBehaviour
     [System.Serializable] public class AwardMsg { public int xp, levelUp; public AchRow[] achievements; }
 
     /// Нехватка и избыток товаров порта.
-    [System.Serializable] public class PortBrief2
+    [System.Serializable] public class PortOverview
     {
         public int id;
         /// товары с нехваткой (порт берёт)
@@ -409,7 +409,7 @@ public partial class SeaClient : MonoBehaviour
         /// хозяин порта: пустая строка значит порт ничей
         public string owner;
     }
-    [System.Serializable] public class OverviewWrap { public PortBrief2[] items; }
+    [System.Serializable] public class OverviewWrap { public PortOverview[] items; }
 
     /// порт на карте мира: позиция, нация и что в нём есть
     [System.Serializable] public class MapPort

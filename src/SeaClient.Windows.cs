@@ -213,17 +213,17 @@ public partial class SeaClient : MonoBehaviour
             // incoming offer replaces the propose buttons with accept buttons.
             if (b.stance == 1)
             {
-                if (b.offerFromThem == 0) { if (GUILayout.Button("Предложить мир", GUILayout.Width(150))) Diplomacy(2, b.id); }
-                else { if (GUILayout.Button("Принять мир", GUILayout.Width(150))) Diplomacy(3, b.id); }
+                if (b.offerFromThem == 0) { if (GUILayout.Button("Предложить мир", GUILayout.Width(150))) Diplomacy(DiploOp_OfferPeace, b.id); }
+                else { if (GUILayout.Button("Принять мир", GUILayout.Width(150))) Diplomacy(DiploOp_AcceptPeace, b.id); }
             }
-            else if (b.stance == 2) { if (GUILayout.Button("Разорвать союз", GUILayout.Width(150))) Diplomacy(6, b.id); }
+            else if (b.stance == 2) { if (GUILayout.Button("Разорвать союз", GUILayout.Width(150))) Diplomacy(DiploOp_BreakAlly, b.id); }
             else
             {
-                if (b.offerFromThem != 0) { if (GUILayout.Button("Принять союз", GUILayout.Width(150))) Diplomacy(5, b.id); }
+                if (b.offerFromThem != 0) { if (GUILayout.Button("Принять союз", GUILayout.Width(150))) Diplomacy(DiploOp_AcceptAlly, b.id); }
                 else
                 {
-                    if (GUILayout.Button("Союз", GUILayout.Width(80))) Diplomacy(4, b.id);
-                    if (GUILayout.Button("Война", GUILayout.Width(80))) Diplomacy(1, b.id);
+                    if (GUILayout.Button("Союз", GUILayout.Width(80))) Diplomacy(DiploOp_OfferAlly, b.id);
+                    if (GUILayout.Button("Война", GUILayout.Width(80))) Diplomacy(DiploOp_DeclareWar, b.id);
                 }
             }
             GUI.enabled = true;
@@ -278,7 +278,7 @@ public partial class SeaClient : MonoBehaviour
         peopleTab = GUILayout.Toolbar(peopleTab, PeopleTabs);
         // Switching onto the mail tab (index 5) requests fresh social state once, on the change
         // only, not every frame.
-        if (peopleTab != prevTab && peopleTab == 5) Social(0, 0, "");
+        if (peopleTab != prevTab && peopleTab == 5) Social(SocialOp_State, 0, "");
         peopleScroll = GUILayout.BeginScrollView(peopleScroll);
         // Tabs 0 to 4 all go to DrawRating, which picks a table by the tab index.
         if (peopleTab == 5) DrawMail(); else DrawRating();
@@ -291,7 +291,7 @@ public partial class SeaClient : MonoBehaviour
         {
             GUILayout.Label("Таблицы ещё не пришли");
             // Asks the server for rating tables with a single-byte request.
-            if (GUILayout.Button("Спросить", GUILayout.Width(120))) Send(new byte[] { 17 }, "рейтинг");
+            if (GUILayout.Button("Спросить", GUILayout.Width(120))) Send(new byte[] { C2S_Rating }, "рейтинг");
             return;
         }
         if (peopleTab == 4)
@@ -354,11 +354,11 @@ public partial class SeaClient : MonoBehaviour
                     // for fresh mail in one click.
                     peopleTab = 5;
                     talkWith = p.id;
-                    Social(0, 0, "");
+                    Social(SocialOp_State, 0, "");
                 }
-                if (GUILayout.Button("В друзья", GUILayout.Width(100))) Social(1, p.id, "");
+                if (GUILayout.Button("В друзья", GUILayout.Width(100))) Social(SocialOp_FriendAdd, p.id, "");
                 if (GUILayout.Button("В братство", GUILayout.Width(110)))
-                    Bh(2, "{\"nick\":\"" + Esc(p.nick) + "\"}");
+                    Bh(BhOp_Invite, "{\"nick\":\"" + Esc(p.nick) + "\"}");
             }
             GUILayout.EndHorizontal();
         }
@@ -368,7 +368,7 @@ public partial class SeaClient : MonoBehaviour
         if (socialState == null)
         {
             GUILayout.Label("Почта ещё не пришла");
-            if (GUILayout.Button("Спросить", GUILayout.Width(120))) Social(0, 0, "");
+            if (GUILayout.Button("Спросить", GUILayout.Width(120))) Social(SocialOp_State, 0, "");
             return;
         }
         var s = socialState;
@@ -379,8 +379,8 @@ public partial class SeaClient : MonoBehaviour
             {
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(f.nick, GUILayout.Width(200));
-                if (GUILayout.Button("Принять", GUILayout.Width(100))) Social(2, f.id, "");
-                if (GUILayout.Button("Отказать", GUILayout.Width(100))) Social(3, f.id, "");
+                if (GUILayout.Button("Принять", GUILayout.Width(100))) Social(SocialOp_FriendAccept, f.id, "");
+                if (GUILayout.Button("Отказать", GUILayout.Width(100))) Social(SocialOp_FriendRemove, f.id, "");
                 GUILayout.EndHorizontal();
             }
             GUILayout.Space(6);
@@ -393,7 +393,7 @@ public partial class SeaClient : MonoBehaviour
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(f.nick + (f.waiting ? " (ждём ответа)" : ""), GUILayout.Width(200));
                 if (GUILayout.Button("Написать", GUILayout.Width(100))) talkWith = f.id;
-                if (GUILayout.Button("Убрать", GUILayout.Width(100))) Social(3, f.id, "");
+                if (GUILayout.Button("Убрать", GUILayout.Width(100))) Social(SocialOp_FriendRemove, f.id, "");
                 GUILayout.EndHorizontal();
             }
             GUILayout.Space(6);
@@ -442,7 +442,7 @@ public partial class SeaClient : MonoBehaviour
             {
                 GUILayout.BeginHorizontal();
                 GUILayout.Label((notice.read ? "    " : "  • ") + notice.text, GUILayout.Width(520));
-                if (GUILayout.Button("Убрать", GUILayout.Width(90))) Social(6, notice.id, "");
+                if (GUILayout.Button("Убрать", GUILayout.Width(90))) Social(SocialOp_MailDelete, notice.id, "");
                 GUILayout.EndHorizontal();
             }
         }
@@ -456,7 +456,7 @@ public partial class SeaClient : MonoBehaviour
             mailText = GUILayout.TextField(mailText, 200, GUILayout.Width(420));
             if (GUILayout.Button("Отправить", GUILayout.Width(110)))
             {
-                Social(4, talkWith, mailText);
+                Social(SocialOp_MailSend, talkWith, mailText);
                 // The field is cleared right after sending, whatever the server replies.
                 mailText = "";
             }
