@@ -53,9 +53,9 @@ public class CameraFollow : MonoBehaviour
         Vector3 back = Quaternion.Euler(0.0f, turn, 0.0f) * -fwd;
 
         float up = Mathf.Clamp(pitch, MinPitch, MaxPitch) * Mathf.Deg2Rad;
-        Vector3 sideway = back * Mathf.Cos(up) + Vector3.up * Mathf.Sin(up);
+        Vector3 away = back * Mathf.Cos(up) + Vector3.up * Mathf.Sin(up);
 
-        return Aim() + sideway * distance;
+        return Aim() + away * distance;
     }
 
     private void LateUpdate()

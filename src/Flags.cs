@@ -6,9 +6,6 @@ public static class Flags
     public const int None  = 2;
     public const int Kinds = 3;
 
-    /// <summary>
-    /// These constants are not referenced in the code shown here.
-    /// </summary>
     public const int TradeFlag = 7;
 
     public const int PirateRep = -100;

@@ -349,7 +349,7 @@ public static class HudLayout
         h.items.Clear();
         bool touch = s.touch;
         bool sea = !s.docked;
-        float edge = touch ? 18f : 20f;
+        float edge = touch ? ScreenFit.TouchEdge : 20f;
 
         h.card = new HudBox(M, M, touch ? 210f : 250f, 78f);
 
@@ -363,7 +363,7 @@ public static class HudLayout
         float chatTop, cornersTop, rightEdge, rightLimit;
         if (touch)
         {
-            float pBtn = Phys(ChatButtonW, 9f, mpu), sBtn = Phys(SailButton, 9f, mpu), cs = Phys(SalvoTouch, 9f, mpu), ch = Phys(ChatButtonH, 5f, mpu);
+            float pBtn = Phys(ChatButtonW, MainMm, mpu), sBtn = Phys(SailButton, MainMm, mpu), cs = Phys(SalvoTouch, MainMm, mpu), ch = Phys(ChatButtonH, SmallMm, mpu);
             h.salvo = new HudBox(vw - edge - cs, vh - edge - cs, cs, cs);
             h.chat = new HudBox(edge, vh - edge - pBtn - 8f - ch, Math.Max(ChatButtonW, pBtn), ch);
 
@@ -404,7 +404,7 @@ public static class HudLayout
         h.dock = default(HudBox);
         if (s.nearPort || s.docked)
         {
-            float dh = touch ? Phys(ChatButtonH, 5f, mpu) : ChatButtonH;
+            float dh = touch ? Phys(ChatButtonH, SmallMm, mpu) : ChatButtonH;
             bool single = h.statusPerRow == 1;
             // A one-column status strip occupies the left edge, so the dock button goes above the
             // corner controls instead.
@@ -442,7 +442,7 @@ public static class HudLayout
         if (s.minimap)
         {
             float size = touch ? Clamp(Math.Min(vw, vh) * 0.36f, 110f, 250f) : 250f;
-            float bw = barBottom + 8f;
+            float mapTop = barBottom + 8f;
             float below = vh;
             below = Below(below, h.chat, M, M + size);
             below = Below(below, h.status, M, M + size);
@@ -450,8 +450,8 @@ public static class HudLayout
             below = Below(below, h.rudderL, M, M + size);
             // Minimap must fit between the window bar and the first lower element spanning its
             // column; below 80 units it is dropped.
-            size = Math.Min(size, below - 8f - bw);
-            if (size >= 80f) h.minimap = new HudBox(M, bw, size, size);
+            size = Math.Min(size, below - 8f - mapTop);
+            if (size >= 80f) h.minimap = new HudBox(M, mapTop, size, size);
         }
 
         h.tutorial = default(HudBox);
@@ -539,7 +539,7 @@ public static class HudLayout
     /// </summary>
     static float PlaceBar(Hud h, float vw, bool touch, float labelW, float mmu)
     {
-        float bh = touch ? Phys(ChatButtonH, 5f, mmu) : 24f;
+        float bh = touch ? Phys(ChatButtonH, SmallMm, mmu) : 24f;
         float full = BarMinFull(labelW);
         float right = vw - M, left = h.card.xMax + 10f, room = right - left;
         float whole = vw - 24f;
@@ -625,8 +625,8 @@ public static class HudLayout
             single += btn[i];
             if (i < StatusSplit) firstRow += btn[i];
         }
-        float w1 = single + ChatButtonH;
-        float w2 = Math.Max(firstRow, single - firstRow) + ChatButtonH;
+        float w1 = single + 30f;
+        float w2 = Math.Max(firstRow, single - firstRow) + 30f;
         float rh = StatusRowH(touch);
         float statusBottom = vh - (touch ? edge : M);
         float width = bandR - bandL;
@@ -636,7 +636,7 @@ public static class HudLayout
         if (width >= w1 || width >= w2)
         {
             rows = width >= w1 ? 1 : 2;
-            perRow = rows == 1 ? btn.Length : 3;
+            perRow = rows == 1 ? btn.Length : StatusSplit;
             w = rows == 1 ? w1 : w2;
             x = Clamp((vw - w) / 2f, bandL, bandR - w);
             y = statusBottom - (rows * rh + 4f);
@@ -648,14 +648,14 @@ public static class HudLayout
                 float maxRow = 0f;
                 for (int i = 0; i < btn.Length; i++) maxRow = Math.Max(maxRow, btn[i]);
                 rows = btn.Length; perRow = 1;
-                w = maxRow + ChatButtonH;
+                w = maxRow + 30f;
                 x = M;
                 y = leftTop - 8f - (rows * rh + 4f);
             }
             else
             {
                 rows = (vw - 24f) >= w1 ? 1 : 2;
-                perRow = rows == 1 ? btn.Length : 3;
+                perRow = rows == 1 ? btn.Length : StatusSplit;
                 w = rows == 1 ? w1 : w2;
                 x = (vw - w) / 2f;
                 y = cornersTop - 8f - (rows * rh + 4f);

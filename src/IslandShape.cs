@@ -44,12 +44,12 @@ public static class IslandShape
     public static Profile WithTown(
         Profile p, float x, float y, float radius, Circle[] blobs, Bay bay)
     {
-        var r2 = p;
-        r2.townR = 0f;
+        var noTown = p;
+        noTown.townR = 0f;
         p.townX = x;
         p.townY = y;
         p.townR = radius;
-        p.townH = Height(x, y, blobs, bay, r2);
+        p.townH = Height(x, y, blobs, bay, noTown);
         return p;
     }
 

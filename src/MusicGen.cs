@@ -54,8 +54,8 @@ public class MusicGen
             return root + chord[h % 3] + 12;
         }
 
-        var comp = 4 + (int)(h % 5);
-        return root + Scale[comp];
+        var degree = 4 + (int)(h % 5);
+        return root + Scale[degree];
     }
 
     private static double Pluck(double hz, double age)

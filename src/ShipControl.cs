@@ -54,12 +54,12 @@ public class ShipControl : MonoBehaviour {
 
         // 3) Килевое сопротивление — «гасит» боковое скольжение
         Vector3 vel = body.linearVelocity;
-        Vector3 lateral = transform.forward * Vector3.Dot(vel, transform.forward);
-        Vector3 sideslip = vel - lateral;
+        Vector3 along = transform.forward * Vector3.Dot(vel, transform.forward);
+        Vector3 sideslip = vel - along;
         // Scales only the sideways part of velocity each physics step, and the bow-aligned part
         // passes through unchanged. With keelGrip 0.9 and a 0.02 s step, 1 − 0.9·0.02·10 = 0.82,
         // so 82% of the drift survives each step.
-        body.linearVelocity = lateral + sideslip * (1f - keelGrip * Time.fixedDeltaTime * 10f);
+        body.linearVelocity = along + sideslip * (1f - keelGrip * Time.fixedDeltaTime * 10f);
 
         // 4) Ограничение максимальной скорости
         if (body.linearVelocity.magnitude > maxSpeed)

@@ -91,7 +91,7 @@ public class Tutorial
     public static readonly Step[] Steps = new[]
     {
         new Step { text = "Поднимите паруса", hint = "Стрелка вверх. Каждое нажатие — на ступень выше",
-            done = c => c.sail > 1 },
+            done = c => c.sail > Furled },
         new Step { text = "Поверните штурвал", hint = "Удерживайте ◀ или ▶. Помните: без хода парусник не разворачивается",
             done = c => Math.Abs(c.speed) > 12 && c.rudder != 0 },
         new Step { text = "Проложите курс к гавани", hint = "Откройте карту (K) и нажмите «Идти» напротив порта. Корабль дойдёт сам и остановится",

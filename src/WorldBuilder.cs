@@ -223,7 +223,7 @@ public class WorldBuilder : MonoBehaviour
         bay.halfWidth = isl.bayHalfWidth;
         // bayLength is multiplied by 0.7, the same factor FillPorts divides by to turn meters back
         // into units.
-        bay.length = w.bayLength * 0.7f;
+        bay.length = w.bayLength * GameSpace.Scale;
         return bay;
     }
 
@@ -497,7 +497,7 @@ public class WorldBuilder : MonoBehaviour
         box.center = obj.transform.InverseTransformPoint(b.center);
         // The bounds are taken unturned; dividing by townScale gives local size for uniform scale
         // only, plus a 15% margin.
-        box.size = new Vector3(b.size.x, b.size.y, b.size.z)
+        box.size = b.size
                    / townScale * 1.15f; // чуть больше модели
         obj.transform.rotation = turn;
 
@@ -557,8 +557,8 @@ public class WorldBuilder : MonoBehaviour
             r.x    = p.xUnits;
             r.y    = p.yUnits;
             // пристань — из метров в юниты
-            r.dockX = isl != null ? isl.dockX / 0.7f : p.xUnits;
-            r.dockY = isl != null ? isl.dockZ / 0.7f : p.yUnits;
+            r.dockX = isl != null ? isl.dockX / GameSpace.Scale : p.xUnits;
+            r.dockY = isl != null ? isl.dockZ / GameSpace.Scale : p.yUnits;
             Ports[i] = r;
         }
     }
