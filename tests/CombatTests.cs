@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// Issue 3: volleys, hits, sinking with a prize, wrecks, own sinking and respawn.
+/// Volleys, hits, sinking with a prize, wrecks, own sinking and respawn.
 public class CombatTests : IClassFixture<ServerFixture>
 {
     readonly ServerFixture srv;

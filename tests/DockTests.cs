@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// Issue 3: docking (too fast, then slow), the town view and its building labels, undocking.
+/// Docking (too fast, then slow), the town view and its building labels, undocking.
 public class DockTests : IClassFixture<ServerFixture>
 {
     readonly ServerFixture srv;

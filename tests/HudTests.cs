@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// Issue 6: миникарта, залп, вестник, награда за вход.
+/// Миникарта, залп, вестник, награда за вход.
 public class HudTests : IClassFixture<ServerFixture>
 {
     readonly ServerFixture srv;

@@ -11,7 +11,7 @@ using server::SeaServer;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// Issue 3: accounts over https and the link over wss, against the stand-in server.
+/// Accounts over https and the link over wss, against the stand-in server.
 public class LinkTests : IClassFixture<ServerFixture>
 {
     readonly ServerFixture srv;
@@ -101,7 +101,7 @@ public class LinkTests : IClassFixture<ServerFixture>
         // A login from elsewhere: the older game goes to the login form and stays there, its token revoked.
         object login = srv.Game.Login(new() { ["login"] = "lena", ["password"] = "secret1" });
         string token = (string)login.GetType().GetProperty("token").GetValue(login);
-        var other = new NativeWebSocket.WebSocket($"wss://{srv.Host}/ws?t={token}&v=1");
+        var other = new NativeWebSocket.WebSocket($"wss://{srv.Host}/ws?t={token}&v={SeaClient.ProtocolVersion}");
         int closed = 0;
         other.OnClose += c => closed = (int)c;
         _ = other.Connect();

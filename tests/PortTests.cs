@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// Issue 5: окно порта — по закладке на заведение, у причала стенда сервера.
+/// Окно порта — по закладке на заведение, у причала стенда сервера.
 public class PortTests : IClassFixture<ServerFixture>
 {
     readonly ServerFixture srv;

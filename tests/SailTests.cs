@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// Issue 3: sailing, the world map and autopilot, other ships, the camera.
+/// Sailing, the world map and autopilot, other ships, the camera.
 public class SailTests : IClassFixture<ServerFixture>
 {
     readonly ServerFixture srv;

@@ -7,7 +7,7 @@ using server::SeaServer;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// Issue 3: chat, settings kept between starts, sound, the unknown-packet probe.
+/// Chat, settings kept between starts, sound, the unknown-packet probe.
 public class SessionTests : IClassFixture<ServerFixture>
 {
     readonly ServerFixture srv;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Xunit;
 
-/// Issue 2: игра собирается и стартует, сцены fleet и ship.
+/// Игра собирается и стартует, сцены fleet и ship.
 public class StartTests
 {
     [Fact]

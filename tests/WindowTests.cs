@@ -5,7 +5,7 @@ using server::SeaServer;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// Issue 4: окна капитана (C, B, P, L, O) — ответы стенда сервера.
+/// Окна капитана (C, B, P, L, O) — ответы стенда сервера.
 public class WindowTests : IClassFixture<ServerFixture>
 {
     readonly ServerFixture srv;

@@ -103,11 +103,10 @@ public partial class Game
         wrecks.Add(new Wreck { Id = nextWreck++, X = victim.X, Y = victim.Y, Until = now + 120 });
         SendAll(Wrecks());
         if (victim is Bot b) b.RespawnAt = now + 20;
-        if (victim is Player v) { v.Hold.Clear(); C(v.Account).Deaths++; }
+        if (victim is Player v) { v.Hold.Clear(); CapOf(v.Account).Deaths++; }
         if (killer is Player k)
         {
-            var c = C(k.Account);
-            c.Kills++;   // для книги капитана и рейтинга
+            CapOf(k.Account).Kills++;   // для книги капитана и рейтинга
             k.Gold += prize;
             Award(k, 50);
         }

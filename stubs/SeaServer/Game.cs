@@ -1,6 +1,6 @@
 // Part of the stand-in for the game's server: players, bots, the tick, the dispatch of client packets.
 //
-// For the port tabs (PortTabs.cs) and the windows (Windows.cs): everything runs under `lock (Gate)`
+// The port tabs (PortTabs.cs) and the windows (Windows.cs) run under `lock (Gate)`
 // (the dispatch already holds it). A captain is a Player: Gold, Tokens, Hold (good → qty), Ammo,
 // AmmoType, Cannon, GunsPort/GunsStar, Crew/CrewMax, Hp/MaxHp, Cls, DockedAt (-1 at sea), Bank, Account
 // (Login, Nick, TutorialDone). Answer with Send(p, new PacketWriter(op).Json(obj).Done()), or the
@@ -453,7 +453,7 @@ public partial class Game
     public void SendPortState(Player p)
     {
         var port = World.PortById(p.DockedAt);
-        if (port != null) Send(p, new PacketWriter(11).Json(PortState(p, port, T(p))).Done());
+        if (port != null) Send(p, new PacketWriter(11).Json(PortState(p, port, TabsOf(p))).Done());
     }
 
     public int BuyPrice(Port port, int good) => Goods[good].Price * (good == Surplus(port) ? 6 : good == Deficit(port) ? 15 : 10) / 10;

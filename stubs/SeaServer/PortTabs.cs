@@ -35,7 +35,7 @@ public partial class Game
     };
     static readonly byte[] PortOps = { 7, 8, 10, 18, 19, 20, 21, 24, 25, 26, 28, 29, 30, 31, 33, 34, 35, 38, 39, 40, 43 };
 
-    Tabs T(Player p)
+    Tabs TabsOf(Player p)
     {
         if (tabs.TryGetValue(p, out var t)) return t;
         // В родном порту ждут пустой бриг и разбитый шлюп — есть что водить и что разбирать.
@@ -73,8 +73,8 @@ public partial class Game
     static void Mount(Player p, int n) { for (int i = 0; i < n; i++) if (p.GunsPort <= p.GunsStar) p.GunsPort++; else p.GunsStar++; }
     int Rep(Tabs t, int nation) => t.Rep.GetValueOrDefault(nation, 20);
     /// <summary>Цены рынка для капитана: на службе у державы порта — со скидкой и надбавкой губернатора.</summary>
-    int Buy(Player p, Port port, int good) => BuyPrice(port, good) * (100 - (T(p).Serve == port.Nation ? ServeDiscount : 0)) / 100;
-    int Sell(Player p, Port port, int good) => SellPrice(port, good) * (100 + (T(p).Serve == port.Nation ? ServeBonus : 0)) / 100;
+    int Buy(Player p, Port port, int good) => BuyPrice(port, good) * (100 - (TabsOf(p).Serve == port.Nation ? ServeDiscount : 0)) / 100;
+    int Sell(Player p, Port port, int good) => SellPrice(port, good) * (100 + (TabsOf(p).Serve == port.Nation ? ServeBonus : 0)) / 100;
     /// <summary>Свой разбитый корабль у этого причала и его капитальный ремонт: золото и доски из трюма.</summary>
     static Spare Lost(Tabs t, int port) => t.Fleet.LastOrDefault(x => x.Port == port && x.Lost);
     static (int Gold, int Boards) MendCost(int cls) => (ShipT[cls].Hp * 2, Boards(cls) / 2);
@@ -84,7 +84,7 @@ public partial class Game
         if (Array.IndexOf(PortOps, op) < 0) return false;
         var port = World.PortById(p.DockedAt);
         if (port == null) { PortResult(p, false, "Вы не в порту"); return true; }
-        var t = T(p);
+        var t = TabsOf(p);
         int sub = op is 18 or 24 or 31 or 35 or 40 ? r.U8() : -1;
         string err = sub == 0 ? null : op switch
         {
@@ -136,7 +136,7 @@ public partial class Game
     /// <summary>Потопленный корабль ложится разбитым у причала родного порта, в море выходят на даровом шлюпе (так пишет игра).</summary>
     void LoseShip(Player p)
     {
-        T(p).Fleet.Add(new Spare { Id = nextTabId++, Cls = p.Cls, Port = home.Id, Wrecked = true, Lost = true });
+        TabsOf(p).Fleet.Add(new Spare { Id = nextTabId++, Cls = p.Cls, Port = home.Id, Wrecked = true, Lost = true });
         var s = ShipT[0];
         p.Cls = 0; p.CrewMax = s.Crew; p.Crew = Math.Min(p.Crew, s.Crew);
         p.GunsPort = Math.Min(p.GunsPort, s.Guns); p.GunsStar = Math.Min(p.GunsStar, s.Guns);
@@ -173,7 +173,7 @@ public partial class Game
         Duty(port, sum);
         Stock[(port.Id, good)] -= qty;
         Add(p.Hold, good, qty);
-        C(p.Account).Traded += Math.Abs(qty);   // «товара» в книге капитана и рейтинг «Торговля»
+        CapOf(p.Account).Traded += Math.Abs(qty);   // «товара» в книге капитана и рейтинг «Торговля»
         return null;
     }
 
@@ -409,7 +409,7 @@ public partial class Game
                 p.Gold -= price; Lots.Add(New(sub == 5 ? 3 : sub == 6 ? 5 : 4, a, sub == 5 ? n : 1)); return null;
             case 8:
                 if (lot == null || lot.Kind < 3) return "Такого заказа нет";
-                var to = lot.Owner == null ? null : T(lot.Owner);
+                var to = lot.Owner == null ? null : TabsOf(lot.Owner);
                 var dst = to == null ? null : to.Stores.TryGetValue(port.Id, out var d) ? d : to.Stores[port.Id] = new Stash();
                 if (lot.Kind == 3)
                 {
@@ -480,7 +480,7 @@ public partial class Game
                 SendAll(Names(AllShips())); return null;
             case 5:
             case 6:
-                var c = C(p.Account);
+                var c = CapOf(p.Account);
                 if (c.Bh == null) break;
                 if (c.Rank < 2) return "Службу братства решает глава";
                 if ((c.Bh.Serve == port.Nation) == (sub == 5)) return sub == 5 ? "Братство уже на службе" : "Братство здесь не служит";
@@ -501,7 +501,7 @@ public partial class Game
             need = 10, canEnlist = rep >= 10 && t.Serve != port.Nation, serving = t.Serve == port.Nation,
             servingOther = t.Serve >= 0 && t.Serve != port.Nation ? World.NationNames[t.Serve] : "",
             discount = t.Serve == port.Nation ? ServeDiscount : 0, sellBonus = t.Serve == port.Nation ? ServeBonus / 100f : 0f,
-            bh = C(p.Account).Bh is Bh b ? new { name = b.Name, tag = b.Tag, nationName = b.Serve >= 0 ? World.NationNames[b.Serve] : "", mine = b.Serve == port.Nation } : null,
+            bh = CapOf(p.Account).Bh is Bh b ? new { name = b.Name, tag = b.Tag, nationName = b.Serve >= 0 ? World.NationNames[b.Serve] : "", mine = b.Serve == port.Nation } : null,
             contract = t.GovTask ? GovJob(p.Hold.GetValueOrDefault(2) >= 10) : null,
             offer = t.GovTask ? null : GovJob(false),
         };
@@ -553,7 +553,7 @@ public partial class Game
         SendAll(Names(AllShips()));
         // Своя окраска приходит клиенту с состоянием капитана.
         SeedWindows();
-        Send(p, new PacketWriter(16).Json(CaptainState(p, C(p.Account))).Done());
+        Send(p, new PacketWriter(16).Json(CaptainState(p, CapOf(p.Account))).Done());
         return null;
     }
 }

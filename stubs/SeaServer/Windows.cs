@@ -67,7 +67,7 @@ public partial class Game
     private partial bool OnWindowPacket(Player p, byte op, PacketReader r)
     {
         SeedWindows();
-        var c = C(p.Account);
+        var c = CapOf(p.Account);
         if (p.DockedAt >= 0) c.Seen.Add(p.DockedAt);
         switch (op)
         {
@@ -112,15 +112,15 @@ public partial class Game
         return c;
     }
 
-    Cap C(Account a)
+    Cap CapOf(Account a)
     {
         if (!caps.TryGetValue(a, out var c)) caps[a] = c = new Cap { Id = nextCap++, Acc = a, Since = Now };
         return c;
     }
 
-    IEnumerable<Cap> AllCaps() => botCaps.Concat(Accounts.Values.Where(a => a.Player != null).Select(C));
+    IEnumerable<Cap> AllCaps() => botCaps.Concat(Accounts.Values.Where(a => a.Player != null).Select(CapOf));
     Cap CapById(int id) => AllCaps().FirstOrDefault(x => x.Id == id);
-    Cap CapByNick(string n) => botCaps.FirstOrDefault(x => Eq(x.Nick, n)) ?? (Accounts.Values.FirstOrDefault(a => Eq(a.Nick, n)) is Account a ? C(a) : null);
+    Cap CapByNick(string n) => botCaps.FirstOrDefault(x => Eq(x.Nick, n)) ?? (Accounts.Values.FirstOrDefault(a => Eq(a.Nick, n)) is Account a ? CapOf(a) : null);
     static bool Eq(string a, string b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
     static long Ms() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     int Points(Cap c) => c.Level + 1 - c.Skills.Sum();
@@ -161,7 +161,7 @@ public partial class Game
     /// <summary>Награда (op 17): опыт, достигнутые достижения платят один раз, уровень растёт, пока опыт не ниже нужного.</summary>
     void Award(Player p, int xp)
     {
-        var c = C(p.Account);
+        var c = CapOf(p.Account);
         var got = Achievements(p, c).Where(a => a.Item5 && c.Paid.Add(a.Item1)).ToList();
         if (xp == 0 && got.Count == 0) return;
         xp += got.Sum(a => a.Item3);
@@ -189,7 +189,7 @@ public partial class Game
             achievements = Achievements(p, c).Select(AchRow),
             reputation = Enumerable.Range(1, 6).Select(n =>
             {
-                int v = Rep(T(p), n);
+                int v = Rep(TabsOf(p), n);
                 return new { id = n, value = v, nation = World.NationNames[n], label = v >= 70 ? "почёт" : v >= 10 ? "приязнь" : v >= -10 ? "безразличие" : "вражда", hostile = v < -10 };
             }),
             crew = new { now = p.Crew, max = p.CrewMax }, guns = new { now = p.GunsPort + p.GunsStar, max = cls.Guns * 2 },
@@ -444,7 +444,7 @@ public partial class Game
                              offerFromThem = me == null ? 0 : offers.GetValueOrDefault((b, me)), offerFromUs = me == null ? 0 : offers.GetValueOrDefault((me, b)) };
             }),
             myNations = me == null ? new object[0] : Enumerable.Range(1, 6).Select(n => (object)new
-                { nation = World.NationNames[n], value = me.Members.Where(m => m.P != null).Sum(m => Rep(T(m.P), n)) }).ToArray(),
+                { nation = World.NationNames[n], value = me.Members.Where(m => m.P != null).Sum(m => Rep(TabsOf(m.P), n)) }).ToArray(),
             canAct = me != null && c.Rank >= 2,
         };
     }
@@ -596,10 +596,10 @@ public partial class Game
             Purse(p);
         }
         int day = can ? (cont ? c.Streak % DailyT.Length + 1 : 1) : (c.Streak - 1) % DailyT.Length + 1;
-        object R(int d) => new { day = d, amount = DailyT[d - 1], title = "жетоны" };
+        object Reward(int d) => new { day = d, amount = DailyT[d - 1], title = "жетоны" };
         Send(p, new PacketWriter(36).Json(new
         {
-            can, streak = cont ? c.Streak : 0, day, reward = R(day), cycle = Enumerable.Range(1, DailyT.Length).Select(R), tokens = p.Tokens,
+            can, streak = cont ? c.Streak : 0, day, reward = Reward(day), cycle = Enumerable.Range(1, DailyT.Length).Select(Reward), tokens = p.Tokens,
         }).Done());
     }
 }

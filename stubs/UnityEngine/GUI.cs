@@ -139,8 +139,7 @@ namespace UnityEngine
         public static bool Toggle(bool on, string text, params GUILayoutOption[] o)
         {
             Rect r = Gui.Place("[x] " + text, GUI.skin.label, o);
-            bool hit = Gui.Hit(text, r);
-            if (hit) on = !on;
+            if (Gui.Hit(text, r)) on = !on;
             Gui.Record("toggle", (on ? "[x] " : "[ ] ") + text, r, true);
             return on;
         }

@@ -49,7 +49,7 @@ namespace UnityEngine
     public static class PlayerPrefs
     {
         static Dictionary<string, string> map;
-        static string File => Path.Combine(Engine.PrefsFolder, "prefs.json");
+        static string FilePath => Path.Combine(Engine.PrefsFolder, "prefs.json");
 
         static Dictionary<string, string> Map
         {
@@ -57,7 +57,7 @@ namespace UnityEngine
             {
                 if (map == null)
                 {
-                    map = System.IO.File.Exists(File) ? JsonSerializer.Deserialize<Dictionary<string, string>>(System.IO.File.ReadAllText(File)) : new Dictionary<string, string>();
+                    map = File.Exists(FilePath) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) : new Dictionary<string, string>();
                 }
                 return map;
             }
@@ -80,7 +80,7 @@ namespace UnityEngine
         {
             if (map == null) return;
             Directory.CreateDirectory(Engine.PrefsFolder);
-            System.IO.File.WriteAllText(File, JsonSerializer.Serialize(map));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(map));
         }
     }
 
